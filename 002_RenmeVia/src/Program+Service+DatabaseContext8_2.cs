@@ -1,0 +1,5 @@
+using Swashbuckle.AspNetCore.SwaggerUI;
+
+internal partial class Program
+{
+}
