@@ -141,7 +141,7 @@ internal partial class Program
             using var scope = app.Services.CreateScope();
             await scope.ServiceProvider.GetRequiredService<LocalizationService>().EnsureSeedDataAsync();
             var virtualTables = scope.ServiceProvider.GetRequiredService<VirtualHoldingTableService>();
-            await virtualTables.RemoveLegacyDataAsync();
+            await virtualTables.RemoveLegacyDataAsync(app.Lifetime.ApplicationStopping);
         });
     }
 

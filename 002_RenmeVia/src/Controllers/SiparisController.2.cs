@@ -9,11 +9,7 @@ using RenmeVia.Security;
 
 namespace RenmeVia.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-[Authorize]
 // POS-09: bu controller'a kasiyer rolü erişebilir (sadece 'kasa' izni).
-[RequiresPermission("kasa")]
 public partial class SiparisController : ControllerBase
 {
     /// <summary>
@@ -112,84 +108,5 @@ public partial class SiparisController : ControllerBase
                 catch (MySqlException) { }
             }
         }
-    }
-
-    /// <summary>
-    ///     POS-03: Kapatılmış bir siparişi yeniden açar (audit: kim/ne zaman).
-    ///     Sadece `Odendi=1` durumundaki siparişlerde izin verilir.
-    /// </summary>
-    // POST api/siparis/{orderId}/reopen
-    [HttpPost("{orderId}/reopen")]
-    public async Task<ActionResult> ReopenOrder(string orderId, [FromBody] ReopenOrderRequest? body)
-    {
-        if (string.IsNullOrWhiteSpace(orderId)) return BadRequest();
-
-        await using var conn = DatabaseHelper.GetConnection();
-        await conn.OpenAsync();
-
-        // 1) Sipariş mevcut mu + ödendi mi kontrol et
-        const string checkSql = """
-                         SELECT Odendi, Masa_UUID
-                         FROM siparis
-                         WHERE Siparis_UUID = @Siparis_UUID
-                         LIMIT 1;
-                         """;
-
-        bool currentlyOdendi;
-        string masaUuid;
-        {
-            await using var checkCmd = new MySqlCommand(checkSql, conn);
-            checkCmd.Parameters.AddWithValue("@Siparis_UUID", orderId);
-            await using var r = await checkCmd.ExecuteReaderAsync();
-            if (!await r.ReadAsync()) return NotFound();
-            currentlyOdendi = r.GetBoolean(0);
-            masaUuid = r.IsDBNull(1) ? "" : r.GetString(1);
-        }
-
-        if (!currentlyOdendi)
-            return BadRequest(new { error = "Sipariş zaten açık, reopen gerekli değil." });
-
-        // 2) Reopen: Odendi=0, Odeme_Zamani=NULL, ReopenedAt + ReopenedBy güncelle
-        const string updSql = """
-                        UPDATE siparis
-                        SET Odendi = 0,
-                            Odeme_Zamani = NULL,
-                            ReopenedAt = CURRENT_TIMESTAMP,
-                            ReopenedBy = @ReopenedBy
-                        WHERE Siparis_UUID = @Siparis_UUID AND Odendi = 1;
-                        """;
-
-        var reopenedBy = body?.User ?? User.Identity?.Name ?? "unknown";
-        {
-            await using var updCmd = new MySqlCommand(updSql, conn);
-            updCmd.Parameters.AddWithValue("@ReopenedBy", reopenedBy);
-            updCmd.Parameters.AddWithValue("@Siparis_UUID", orderId);
-            var rowsAffected = await updCmd.ExecuteNonQueryAsync();
-            if (rowsAffected == 0) return Conflict(new { error = "Reopen race: başka biri önce reopen yaptı." });
-        }
-
-        // Enqueue to the oplog so other devices pull the reopen on the next sync.
-        // Read back the reopen timestamp from the orders row.
-        DateTime? reopenTsLocal = null;
-        {
-            const string tsSql = "SELECT ReopenedAt FROM siparis WHERE Siparis_UUID=@id";
-            await using var tc = new MySqlCommand(tsSql, conn);
-            tc.Parameters.AddWithValue("@id", orderId);
-            var v = await tc.ExecuteScalarAsync();
-            if (v != null && v != DBNull.Value)
-            {
-                reopenTsLocal = v is DateTime dt ? dt : ((DateTimeOffset)v).ToLocalTime().DateTime;
-            }
-        }
-        _sync.Enqueue("siparis", orderId, "update", await _sync.BuildOrderPayloadJsonAsync(orderId, reopenTsLocal));
-
-        return Ok(new
-        {
-            siparisUUID = orderId,
-            masaUUID = masaUuid,
-            odendi = false,
-            reopenedBy = reopenedBy,
-            message = "Sipariş yeniden açıldı, push edilecek."
-        });
     }
 }

@@ -8,10 +8,6 @@ using RenmeVia.Security;
 
 namespace RenmeVia.Controllers;
 
-[RequiresPermission("kasa")]
-[ApiController]
-[Route("api/[controller]")]
-[Authorize]
 public partial class SiparisController : ControllerBase
 {
     [HttpPost("{orderId}/reopen")]

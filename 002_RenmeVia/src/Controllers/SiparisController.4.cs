@@ -8,10 +8,6 @@ using System.Security.Claims;
 
 namespace RenmeVia.Controllers;
 
-[Authorize]
-[ApiController]
-[Route("api/[controller]")]
-[RequiresPermission("kasa")]
 public partial class SiparisController : ControllerBase
 {
     /// <summary>

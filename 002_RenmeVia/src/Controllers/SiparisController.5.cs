@@ -9,11 +9,7 @@ using System.Threading.Tasks;
 
 namespace RenmeVia.Controllers
 {
-    [Authorize]
-    [ApiController]
-    [Route("api/[controller]")]
-    [RequiresPermission("kasa")]
-    public class SiparisController : ControllerBase
+    public partial class SiparisController : ControllerBase
     {
         /// <summary>
         /// Sipariş kesinleştirme

@@ -83,41 +83,6 @@ namespace RenmeVia.Controllers
             return Ok(item);
         }
 
-        [HttpPost("{orderId}/reopen")]
-        public async Task<ActionResult> Reopen(string orderId, [FromBody] ReopenOrderRequest body)
-        {
-            using var conn = DatabaseHelper.GetConnection();
-            await conn.OpenAsync();
-            using var tx = await conn.BeginTransactionAsync();
-            try
-            {
-                decimal remainingAmount = await ComputeCloseableRemainingAmountAsync(conn, tx, orderId);
-                // Allows up to 0.01 left unpaid to absorb rounding. Anything above it refuses with
-                // the remaining amount.
-                if (remainingAmount > 0.01m)
-                {
-                    await tx.RollbackAsync();
-                    return BadRequest(new
-                    {
-                        error = "Adisyon ancak tam tutar tahsil edildikten sonra kapatilabilir.",
-                        kalan_tutar = remainingAmount
-                    });
-                }
-                await ConfirmAllOrderPaymentsAsync(conn, tx, orderId);
-                // Writes the closed state as false with no payment time.
-                await UpdateOrderClosedStateAsync(conn, tx, orderId, false, null);
-                await tx.CommitAsync();
-                // Called only after commit, so a push never carries changes that were rolled back.
-                _sync.TriggerPushSoon();
-                return Ok();
-            }
-            catch
-            {
-                await tx.RollbackAsync();
-                return StatusCode(500, new { error = "Adisyon yeniden acilamadi." });
-            }
-        }
-
         // PUT api/siparis
         [HttpPut]
         public async Task<ActionResult> Update([FromBody] Siparis item)

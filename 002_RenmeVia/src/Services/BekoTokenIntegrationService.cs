@@ -7,7 +7,6 @@ using Microsoft.Extensions.Options;
 using MySqlConnector;
 using Microsoft.Extensions.Configuration;
 using RenmeVia.Models;
-using RenmeVia.Repositories;
 
 namespace RenmeVia.Services
 {

@@ -6,7 +6,6 @@ using System.Net.Security;
 using System.Text;
 using Microsoft.Extensions.Options;
 using MySqlConnector;
-using RenmeVia.Configuration;
 using RenmeVia.Data;
 using RenmeVia.Models;
 

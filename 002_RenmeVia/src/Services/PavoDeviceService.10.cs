@@ -4,20 +4,12 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json;
 using MySqlConnector;
-using RenmeVia.Inventory;
 using RenmeVia.Models;
 
 namespace RenmeVia.Services;
 
 public sealed partial class PavoDeviceService
 {
-    private sealed partial record PavoPaymentMediator(
-        int Id,
-        string Name,
-        int PaymentTypeId,
-        bool IsExternal,
-        bool IsOffline,
-        IReadOnlyList<int> OperationTypeIds);
     private sealed record DevicePendingCandidateSale(
         string SaleGroupId,
         string OrderId,

@@ -56,7 +56,7 @@ public sealed partial class PavoDeviceService
         }
     }
 
-    private sealed class PavoCancelSalePayload
+    private sealed partial class PavoCancelSalePayload
     {
         [JsonPropertyName("RefererApp")]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

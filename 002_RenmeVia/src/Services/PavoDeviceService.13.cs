@@ -16,7 +16,7 @@ public sealed partial class PavoDeviceService
     /// sale is not still open on the device. The sequence cursor is saved to the POS row whether
     /// the call succeeds or throws.
     /// </summary>
-    public async Task<PavoPaymentResult> StartReceiptOnlyAsync(
+    private async Task<PavoPaymentResult> StartReceiptOnlyAsync(
         MySqlConnection connection,
         string orderId,
         string paymentId,

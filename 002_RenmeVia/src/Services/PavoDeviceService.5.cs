@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using RenmeVia.Data.Repositories;
 using RenmeVia.Models;
 
 namespace RenmeVia.Services;

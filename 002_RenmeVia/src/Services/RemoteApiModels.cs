@@ -55,39 +55,6 @@ public sealed class RemoteInitializationResult
     public string MarketplaceSoftwareKey { get; set; } = string.Empty;
 }
 
-/// <summary>
-/// Lists start empty so missing arrays deserialize as empty collections and the upsert loops run
-/// zero times without null checks.
-/// </summary>
-public sealed class RemoteSnapshotData
-{
-    public RemoteSnapshotDate Date { get; set; } = new();
-    public List<RemoteCorporate> Corporates { get; set; } = [];
-    public List<RemoteProgram> Programs { get; set; } = [];
-    public List<RemoteUiLanguage> Languages { get; set; } = [];
-    public List<RemoteUiLabel> Labels { get; set; } = [];
-    public int ActiveProductCount { get; set; }
-    /// <summary>
-    /// Nullable on purpose. Null or a value of 0 or less lets each product keep its own rate; a
-    /// positive value overrides every product's rate.
-    /// </summary>
-    public decimal? KdvOran { get; set; }
-    public List<RemoteCategory> Categories { get; set; } = [];
-    public List<RemoteProduct> Products { get; set; } = [];
-    public RemoteStore Store { get; set; } = new();
-    public RemoteMenuSettings Menu { get; set; } = new();
-    public RemoteMenu Selfqr { get; set; } = new();
-    /// <summary>
-    /// Deletion and owner arrays stay as raw JsonElement rows because their keys are read by
-    /// several alternate names in snake and Pascal case.
-    /// </summary>
-    public List<JsonElement> SilinenKategoriler { get; set; } = [];
-    public List<JsonElement> SilinenUrunler { get; set; } = [];
-    public List<JsonElement> Sahipler { get; set; } = [];
-    public List<JsonElement> Subeler { get; set; } = [];
-    public List<JsonElement> Magazalar { get; set; } = [];
-}
-
 public sealed class RemoteSnapshotDate
 {
     public string AtLocal { get; set; } = string.Empty;
@@ -134,97 +101,6 @@ public sealed class RemoteProgram
     public DateTime? AtTime { get; set; }
 }
 
-public sealed class RemoteUiLanguage
-{
-    public string DilKodu { get; set; } = string.Empty;
-    public string DilAd { get; set; } = string.Empty;
-    public string DilEn { get; set; } = string.Empty;
-    public string BayrakKodu { get; set; } = string.Empty;
-    public int SagdanSola { get; set; }
-    public int Sira { get; set; }
-    public int Aktif { get; set; }
-}
-
-public sealed class RemoteUiLabel
-{
-    public string LabelKey { get; set; } = string.Empty;
-    public string Alan { get; set; } = string.Empty;
-    public string Grup { get; set; } = string.Empty;
-    public string Bilesen { get; set; } = string.Empty;
-    public string Aciklama { get; set; } = string.Empty;
-    public string VarsayilanDilKodu { get; set; } = "TR";
-    public string VarsayilanMetin { get; set; } = string.Empty;
-    public List<RemoteUiLabelTranslation> Ceviriler { get; set; } = [];
-    /// <summary>
-    /// Kept as text and parsed during the upsert; an unparseable value falls back to the import
-    /// time.
-    /// </summary>
-    public string GuncellemeZamani { get; set; } = string.Empty;
-}
-
-public sealed class RemoteUiLabelTranslation
-{
-    public string DilKodu { get; set; } = string.Empty;
-    public string Metin { get; set; } = string.Empty;
-    /// <summary>
-    /// Any nonzero value is stored as 1.
-    /// </summary>
-    public int AiUretim { get; set; }
-    public string GuncellemeZamani { get; set; } = string.Empty;
-}
-
-public sealed class RemoteCategory
-{
-    public string UrunKategoriUuid { get; set; } = string.Empty;
-    public string KategoriUuid { get; set; } = string.Empty;
-    public string KategoriAdi { get; set; } = string.Empty;
-    public string ZeminRengi { get; set; } = string.Empty;
-    public string FontRengi { get; set; } = string.Empty;
-    public string Aciklama { get; set; } = string.Empty;
-    /// <summary>
-    /// Null means the local sort order is left untouched on update; see UpsertCategoriesAsync.
-    /// </summary>
-    public int? Sira { get; set; }
-    public int? Aktif { get; set; }
-    /// <summary>
-    /// String timestamp compared against the local atTime to decide whether an incoming row is
-    /// newer.
-    /// </summary>
-    public string AtTime { get; set; } = string.Empty;
-    /// <summary>
-    /// Only exactly 1 counts as deleted; other nonzero values are stored as 0.
-    /// </summary>
-    public int? IsDeleted { get; set; }
-}
-
-public sealed class RemoteProduct
-{
-    public string UrunUuid { get; set; } = string.Empty;
-    public string UrunKodu { get; set; } = string.Empty;
-    public string ErpUrunKodu { get; set; } = string.Empty;
-    public string UrunAdi { get; set; } = string.Empty;
-    public string UrunKategoriUuid { get; set; } = string.Empty;
-    /// <summary>
-    /// A null price is stored as 0.
-    /// </summary>
-    public decimal? BirimFiyati { get; set; }
-    /// <summary>
-    /// Used only when the snapshot has no positive store-wide KdvOran, and then only if it is
-    /// itself positive.
-    /// </summary>
-    public decimal? KdvOran { get; set; }
-    public string? Aciklama { get; set; }
-    /// <summary>
-    /// Only exactly 1 marks the product active; null or any other value stores 0.
-    /// </summary>
-    public int? Aktif { get; set; }
-    public int? Sira { get; set; }
-    public int? Yazdirilmasin { get; set; }
-    public decimal? AlisFiyati { get; set; }
-    public int? AlerjenMi { get; set; }
-    public string AtTime { get; set; } = string.Empty;
-    public int? IsDeleted { get; set; }
-}
 
 public sealed class RemoteStore
 {

@@ -3,22 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace RenmeVia.Services;
 
-/// <summary>
-/// Thrown when a call to the QR menu service fails; it keeps the HTTP status and the raw response
-/// body so callers can log or show what the service actually returned. Because it derives from
-/// InvalidOperationException, existing catch blocks for that type also catch it.
-/// </summary>
-public sealed class SelfQrMenuRequestException : InvalidOperationException
-{
-    public SelfQrMenuRequestException(string message, System.Net.HttpStatusCode statusCode, string responseBody) : base(message)
-    {
-        StatusCode = statusCode;
-        ResponseBody = responseBody;
-    }
-
-    public System.Net.HttpStatusCode StatusCode { get; }
-    public string ResponseBody { get; }
-}
 
 public sealed class RemoteSnapshotEnvelope
 {
