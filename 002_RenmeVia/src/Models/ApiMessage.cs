@@ -1,0 +1,7 @@
+namespace RenmeVia.Models
+{
+    /// <summary>
+    /// A plain message body, serialised as { "message": ... }.
+    /// </summary>
+    public sealed record ApiMessage(string message);
+}
