@@ -111,6 +111,12 @@ public sealed class LocalDeviceInfoProvider
 
     private string? GetMachineGuid()
     {
+        // The registry exists only on Windows; elsewhere the snapshot carries no machine id.
+        if (!OperatingSystem.IsWindows())
+        {
+            return null;
+        }
+
         try
         {
             // On a 64-bit OS the 64-bit view is forced so a 32-bit process reads the real
@@ -161,6 +167,12 @@ public sealed class LocalDeviceInfoProvider
     private List<T> QueryWmiList<T>(string query, Func<ManagementObject, T?> map)
         where T : class
     {
+        // WMI exists only on Windows; elsewhere the hardware lists stay empty.
+        if (!OperatingSystem.IsWindows())
+        {
+            return [];
+        }
+
         try
         {
             using var searcher = new ManagementObjectSearcher(query);

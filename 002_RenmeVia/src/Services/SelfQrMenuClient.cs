@@ -5,13 +5,15 @@ using RenmeVia.Models;
 
 namespace RenmeVia.Services;
 
-public sealed class SelfQrMenuClient
+public sealed partial class SelfQrMenuClient
 {
     private readonly HttpClient _httpClient;
+    private readonly LocalApiAddressResolver _localApiAddressResolver;
 
-    public SelfQrMenuClient(HttpClient httpClient)
+    public SelfQrMenuClient(HttpClient httpClient, LocalApiAddressResolver localApiAddressResolver)
     {
         _httpClient = httpClient;
+        _localApiAddressResolver = localApiAddressResolver;
     }
 
     /// <summary>
