@@ -125,7 +125,8 @@ internal partial class Program
     internal static async Task EnsureDatabaseDependentMaintenanceAsync(WebApplication app)
     {
         await ExecuteBestEffortAsync(app, "Web kullanicisindan yerel root kullanici aynalama", () => MirrorWebUserToLocalRootAsync(app.Services, app.Configuration));
-        await ExecuteBestEffortAsync(app, "Beko Token tablolari", () => app.Services.GetRequiredService<BekoTokenDeviceService>().EnsureTablesAsync());
+        // joined when BekoTokenDeviceService exists
+        // await ExecuteBestEffortAsync(app, "Beko Token tablolari", () => app.Services.GetRequiredService<BekoTokenDeviceService>().EnsureTablesAsync());
         await ExecuteBestEffortAsync(app, "Siparis silme tombstone schema", DatabaseHelper.EnsureOrderTombstoneSchemaAsync);
         await ExecuteBestEffortAsync(app, "Print schema", DatabaseHelper.EnsurePrintSchemaAsync);
         await ExecuteBestEffortAsync(app, "Yetkilendirme schema", DatabaseHelper.EnsureAuthorizationSchemaAsync);
@@ -139,7 +140,8 @@ internal partial class Program
         await ExecuteBestEffortAsync(app, "Yerel dil ve eski Loca temizligi", async () =>
         {
             using var scope = app.Services.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<LocalizationService>().EnsureSeedDataAsync();
+            // joined when LocalizationService exists
+            // await scope.ServiceProvider.GetRequiredService<LocalizationService>().EnsureSeedDataAsync();
             var virtualTables = scope.ServiceProvider.GetRequiredService<VirtualHoldingTableService>();
             await virtualTables.RemoveLegacyDataAsync(app.Lifetime.ApplicationStopping);
         });

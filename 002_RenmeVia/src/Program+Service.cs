@@ -84,70 +84,70 @@ internal partial class Program
 
         builder.Services.Configure<SelfQrMenuOptions>(builder.Configuration.GetSection("SelfQrMenu"));
         builder.Services.Configure<AutoUpdateOptions>(builder.Configuration.GetSection("AutoUpdate"));
-        builder.Services.Configure<PavoOptions>(builder.Configuration.GetSection("Pavo"));
+        // builder.Services.Configure<PavoOptions>(builder.Configuration.GetSection("Pavo")); // joined when PavoOptions exists
         builder.Services.Configure<PayGoOptions>(builder.Configuration.GetSection("PayGo"));
         builder.Services.Configure<IngenicoOptions>(builder.Configuration.GetSection("Ingenico"));
-        builder.Services.Configure<YemeksepetiOptions>(builder.Configuration.GetSection("Yemeksepeti"));
+        // builder.Services.Configure<YemeksepetiOptions>(builder.Configuration.GetSection("Yemeksepeti")); // joined when YemeksepetiOptions exists
         builder.Services.Configure<TrendyolGoOptions>(builder.Configuration.GetSection("TrendyolGo"));
-        builder.Services.Configure<GetirFoodOptions>(builder.Configuration.GetSection("Getir"));
+        // builder.Services.Configure<GetirFoodOptions>(builder.Configuration.GetSection("Getir")); // joined when GetirFoodOptions exists
         builder.Services.Configure<UberEatsOptions>(builder.Configuration.GetSection("UberEats"));
         builder.Services.Configure<BekoTokenOptions>(builder.Configuration.GetSection("BekoToken"));
         builder.Services.Configure<HuginS1Options>(builder.Configuration.GetSection("HuginS1"));
         builder.Services.AddDataProtection();
         builder.Services.AddHttpClient();
-        builder.Services.AddHttpClient<TrendyolGoApiClient>();
-        builder.Services.AddHttpClient<GetirFoodApiClient>();
-        builder.Services.AddHttpClient<YemeksepetiApiClient>();
+        // builder.Services.AddHttpClient<TrendyolGoApiClient>(); // joined when TrendyolGoApiClient exists
+        // builder.Services.AddHttpClient<GetirFoodApiClient>(); // joined when GetirFoodApiClient exists
+        // builder.Services.AddHttpClient<YemeksepetiApiClient>(); // joined when YemeksepetiApiClient exists
         builder.Services.AddHttpClient<UberEatsApiClient>();
-        builder.Services.AddHttpClient<PavoDeviceService>((serviceProvider, client) =>
-        {
-            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
-            client.Timeout = TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds));
-        }).ConfigurePrimaryHttpMessageHandler(serviceProvider =>
-        {
-            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
-            var handler = new HttpClientHandler();
-            if (options.IgnoreCertificateErrors)
-                handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
-            return handler;
-        });
-        builder.Services.AddHttpClient<EltradePrintServerService>(client => client.Timeout = TimeSpan.FromSeconds(30));
-        builder.Services.AddHttpClient<BekoTokenApiClient>((serviceProvider, client) =>
-        {
-            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BekoTokenOptions>>().Value;
-            client.Timeout = TimeSpan.FromSeconds(Math.Max(10, options.RequestTimeoutSeconds));
-        });
-        builder.Services.AddSingleton<EltradeDirectFiscalService>();
+        // builder.Services.AddHttpClient<PavoDeviceService>((serviceProvider, client) => // joined when PavoDeviceService exists
+        // {
+            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
+            // client.Timeout = TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds));
+        // }).ConfigurePrimaryHttpMessageHandler(serviceProvider =>
+        // {
+            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
+            // var handler = new HttpClientHandler();
+            // if (options.IgnoreCertificateErrors)
+                // handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
+            // return handler;
+        // });
+        // builder.Services.AddHttpClient<EltradePrintServerService>(client => client.Timeout = TimeSpan.FromSeconds(30)); // joined when EltradePrintServerService exists
+        // builder.Services.AddHttpClient<BekoTokenApiClient>((serviceProvider, client) => // joined when BekoTokenApiClient exists
+        // {
+            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BekoTokenOptions>>().Value;
+            // client.Timeout = TimeSpan.FromSeconds(Math.Max(10, options.RequestTimeoutSeconds));
+        // });
+        // builder.Services.AddSingleton<EltradeDirectFiscalService>(); // joined when EltradeDirectFiscalService exists
         builder.Services.AddSingleton<LocalApiAddressResolver>();
         builder.Services.AddSingleton<LocalDeviceInfoProvider>();
         builder.Services.AddSingleton<SyncRuntimeState>();
-        builder.Services.AddSingleton<SelfQrMenuClient>();
-        builder.Services.AddSingleton<MarketplaceIntegrationSettingsService>();
-        builder.Services.AddSingleton<CatalogSyncService>();
-        builder.Services.AddSingleton<HistoricalDataRetentionService>();
-        builder.Services.AddSingleton<SelfQrCloudEventService>();
-        builder.Services.AddSingleton<YemeksepetiIntegrationService>();
-        builder.Services.AddSingleton<TrendyolGoIntegrationService>();
-        builder.Services.AddSingleton<TrendyolGoManagementService>();
-        builder.Services.AddSingleton<GetirFoodIntegrationService>();
-        builder.Services.AddSingleton<UberEatsIntegrationService>();
-        builder.Services.AddSingleton<MarketplaceAggregatorService>();
+        // builder.Services.AddSingleton<SelfQrMenuClient>(); // joined when SelfQrMenuClient exists
+        // builder.Services.AddSingleton<MarketplaceIntegrationSettingsService>(); // joined when MarketplaceIntegrationSettingsService exists
+        // builder.Services.AddSingleton<CatalogSyncService>(); // joined when CatalogSyncService exists
+        // builder.Services.AddSingleton<HistoricalDataRetentionService>(); // joined when HistoricalDataRetentionService exists
+        // builder.Services.AddSingleton<SelfQrCloudEventService>(); // joined when SelfQrCloudEventService exists
+        // builder.Services.AddSingleton<YemeksepetiIntegrationService>(); // joined when YemeksepetiIntegrationService exists
+        // builder.Services.AddSingleton<TrendyolGoIntegrationService>(); // joined when TrendyolGoIntegrationService exists
+        // builder.Services.AddSingleton<TrendyolGoManagementService>(); // joined when TrendyolGoManagementService exists
+        // builder.Services.AddSingleton<GetirFoodIntegrationService>(); // joined when GetirFoodIntegrationService exists
+        // builder.Services.AddSingleton<UberEatsIntegrationService>(); // joined when UberEatsIntegrationService exists
+        // builder.Services.AddSingleton<MarketplaceAggregatorService>(); // joined when MarketplaceAggregatorService exists
         builder.Services.AddSingleton<VirtualHoldingTableService>();
         builder.Services.AddSingleton<AutoUpdateService>();
-        builder.Services.AddSingleton<ReceiptPrintService>();
+        // builder.Services.AddSingleton<ReceiptPrintService>(); // joined when ReceiptPrintService exists
         builder.Services.AddSingleton<PayGoDeviceService>();
         builder.Services.AddSingleton<IngenicoDeviceService>();
-        builder.Services.AddSingleton<BekoTokenDeviceService>();
+        // builder.Services.AddSingleton<BekoTokenDeviceService>(); // joined when BekoTokenDeviceService exists
         builder.Services.AddSingleton<OdealDeviceService>();
         builder.Services.AddSingleton<InposDeviceService>();
-        builder.Services.AddSingleton<HuginS1DeviceService>();
+        // builder.Services.AddSingleton<HuginS1DeviceService>(); // joined when HuginS1DeviceService exists
         builder.Services.AddSingleton<PermissionService>();
-        builder.Services.AddSingleton<LocalizationService>();
+        // builder.Services.AddSingleton<LocalizationService>(); // joined when LocalizationService exists
         builder.Services.AddSingleton<DevClientLabelScanner>();
-        builder.Services.AddSingleton<LicenseRuntimeService>();
+        // builder.Services.AddSingleton<LicenseRuntimeService>(); // joined when LicenseRuntimeService exists
         builder.Services.AddSingleton<OperatorSessionTracker>();
-        builder.Services.AddScoped<PaymentReceiptDeviceRouterService>();
-        builder.Services.AddHostedService<Worker>();
+        // builder.Services.AddScoped<PaymentReceiptDeviceRouterService>(); // joined when PaymentReceiptDeviceRouterService exists
+        // builder.Services.AddHostedService<Worker>(); // joined when Worker exists
         DatabaseHelper.Configure(builder.Configuration);
 
         var kestrelEndpoints = builder.Configuration.GetSection("Kestrel:Endpoints");
