@@ -41,6 +41,9 @@ public partial class CatalogSyncService
                 definition.PrimaryKeys.Add(columnName);
         }
 
+        // The metadata reader is closed before the row selects below run on the same connection.
+        await metadataReader.DisposeAsync();
+
         // When nothing is left after exclusion, no select is issued and the result is empty.
         if (definitions.Count == 0)
             return new List<object>();
