@@ -9,4 +9,9 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.Urls.Add($"http://127.0.0.1:{cloudPort}");
 CloudPortal.Map(app);
+// The AutoUpdate manifests (AutoUpdate:ManifestUrl) are plain files of the updates folder.
+app.MapGet("/updates/{file}", (string file) =>
+    Path.Combine(AppContext.BaseDirectory, "updates", Path.GetFileName(file)) is var path && File.Exists(path)
+        ? Results.File(path, "application/json")
+        : Results.NotFound());
 await app.RunAsync();
