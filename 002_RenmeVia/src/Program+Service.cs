@@ -121,16 +121,16 @@ internal partial class Program
         builder.Services.AddSingleton<LocalApiAddressResolver>();
         builder.Services.AddSingleton<LocalDeviceInfoProvider>();
         builder.Services.AddSingleton<SyncRuntimeState>();
-        // builder.Services.AddSingleton<SelfQrMenuClient>(); // joined when SelfQrMenuClient exists
-        // builder.Services.AddSingleton<MarketplaceIntegrationSettingsService>(); // joined when MarketplaceIntegrationSettingsService exists
-        // builder.Services.AddSingleton<CatalogSyncService>(); // joined when CatalogSyncService exists
-        // builder.Services.AddSingleton<HistoricalDataRetentionService>(); // joined when HistoricalDataRetentionService exists
+        builder.Services.AddHttpClient<SelfQrMenuClient>();
+        builder.Services.AddSingleton<MarketplaceIntegrationSettingsService>();
+        builder.Services.AddSingleton<CatalogSyncService>();
+        builder.Services.AddSingleton<HistoricalDataRetentionService>();
         // builder.Services.AddSingleton<SelfQrCloudEventService>(); // joined when SelfQrCloudEventService exists
         // builder.Services.AddSingleton<YemeksepetiIntegrationService>(); // joined when YemeksepetiIntegrationService exists
         // builder.Services.AddSingleton<TrendyolGoIntegrationService>(); // joined when TrendyolGoIntegrationService exists
         // builder.Services.AddSingleton<TrendyolGoManagementService>(); // joined when TrendyolGoManagementService exists
         // builder.Services.AddSingleton<GetirFoodIntegrationService>(); // joined when GetirFoodIntegrationService exists
-        // builder.Services.AddSingleton<UberEatsIntegrationService>(); // joined when UberEatsIntegrationService exists
+        builder.Services.AddSingleton<UberEatsIntegrationService>();
         // builder.Services.AddSingleton<MarketplaceAggregatorService>(); // joined when MarketplaceAggregatorService exists
         builder.Services.AddSingleton<VirtualHoldingTableService>();
         builder.Services.AddSingleton<AutoUpdateService>();
@@ -144,10 +144,10 @@ internal partial class Program
         builder.Services.AddSingleton<PermissionService>();
         // builder.Services.AddSingleton<LocalizationService>(); // joined when LocalizationService exists
         builder.Services.AddSingleton<DevClientLabelScanner>();
-        // builder.Services.AddSingleton<LicenseRuntimeService>(); // joined when LicenseRuntimeService exists
+        builder.Services.AddSingleton<LicenseRuntimeService>();
         builder.Services.AddSingleton<OperatorSessionTracker>();
         // builder.Services.AddScoped<PaymentReceiptDeviceRouterService>(); // joined when PaymentReceiptDeviceRouterService exists
-        // builder.Services.AddHostedService<Worker>(); // joined when Worker exists
+        builder.Services.AddHostedService<Worker>();
         DatabaseHelper.Configure(builder.Configuration);
 
         var kestrelEndpoints = builder.Configuration.GetSection("Kestrel:Endpoints");

@@ -66,10 +66,22 @@ public sealed class ServerFixture : IDisposable
         {
             var count = Convert.ToInt32(await ScalarAsync(
                 "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name IN ('kiosk_ayar','license_runtime_info','local_kullanici_yetki')"));
-            if (count == 3) { await Task.Delay(1500); return; }
+            if (count == 3) break;
             await Task.Delay(100);
         }
-        throw new TimeoutException("Sunucu baslangic bakimi bitmedi.");
+
+        // The Worker's first sync pass pulls the cloud export, which may replace local rows; tests
+        // start after it.
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+            "Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{RootUser}:{RootPassword}")));
+        for (var i = 0; i < 600; i++)
+        {
+            var status = await client.GetStringAsync("api/Sync/status");
+            if (!status.Contains("\"LastPushAttemptUtc\":null") && status.Contains("\"IsRunning\":false")) return;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("Sunucu baslangic bakimi ve ilk senkronizasyon bitmedi.");
     }
 
     public async Task<HttpClient> ClientAsync(string? user = RootUser, string? password = RootPassword, string? session = null)

@@ -1,8 +1,8 @@
 namespace RenmeVia.Services;
 
 /// <summary>
-/// Runs the background loops: each one calls its service, logs a failure as a warning and waits for
-/// its own delay before the next pass. A loop never stops the others.
+/// Runs the background loops: each one waits its own delay (so the first pass comes after the startup
+/// schema steps), calls its service and logs a failure as a warning. A loop never stops the others.
 /// </summary>
 public sealed class Worker : BackgroundService
 {
@@ -34,6 +34,7 @@ public sealed class Worker : BackgroundService
         {
             try
             {
+                await Task.Delay(delay(), stoppingToken);
                 await pass(stoppingToken);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
@@ -43,15 +44,6 @@ public sealed class Worker : BackgroundService
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "{Name} dongusu hata verdi.", name);
-            }
-
-            try
-            {
-                await Task.Delay(delay(), stoppingToken);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
             }
         }
     }
