@@ -79,7 +79,7 @@ public sealed class AuthFloorCatalogTests(ServerFixture server)
         var product = Guid.NewGuid().ToString();
         var group = Guid.NewGuid().ToString();
         var printer = Guid.NewGuid().ToString();
-        (await root.PostAsJsonAsync("api/UrunKategori", new { Urun_Kategori_UUID = category, Urun_Kategori = "Corbalar " + category[..6], Local_Sira = 1 })).EnsureSuccessStatusCode();
+        (await root.PostAsJsonAsync("api/UrunKategori", new { Urun_Kategori_UUID = category, Urun_Kategori = "Corbalar " + category[..6], Local_Sira = Random.Shared.Next(1000, 1_000_000) })).EnsureSuccessStatusCode();
         var urun = await root.PostAsJsonAsync("api/Urun", new { Urun_UUID = product, Urun_Kodu = "C" + product[..6], Urun_Adi = "Mercimek " + product[..6], Birim_Fiyati = 120m, Kdv_Oran = 10m, Urun_Kategori_UUID = category, Aktif = true });
         Assert.True(urun.IsSuccessStatusCode, await urun.Content.ReadAsStringAsync());
         (await root.PostAsJsonAsync("api/UrunSecenekGrup", new { Urun_Secenek_Grup_UUID = group, Urun_UUID = product, Urun_Secenek_Grup = "Ekmek", Max_Secim = 1 })).EnsureSuccessStatusCode();
