@@ -9,6 +9,10 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.Urls.Add($"http://127.0.0.1:{cloudPort}");
 CloudPortal.Map(app);
+await Getir.StartAsync();
+await TrendyolGo.StartAsync();
+await Yemeksepeti.StartAsync();
+await UberEats.StartAsync();
 // The AutoUpdate manifests (AutoUpdate:ManifestUrl) are plain files of the updates folder.
 app.MapGet("/updates/{file}", (string file) =>
     Path.Combine(AppContext.BaseDirectory, "updates", Path.GetFileName(file)) is var path && File.Exists(path)

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Options;
+
 namespace RenmeVia.Services;
 
 /// <summary>
@@ -22,10 +24,22 @@ public sealed class Worker : BackgroundService
     {
         var sync = _services.GetRequiredService<CatalogSyncService>();
         var retention = _services.GetRequiredService<HistoricalDataRetentionService>();
+        var yemeksepeti = _services.GetRequiredService<YemeksepetiIntegrationService>();
+        var trendyolGo = _services.GetRequiredService<TrendyolGoIntegrationService>();
+        var getir = _services.GetRequiredService<GetirFoodIntegrationService>();
+        var uberEats = _services.GetRequiredService<UberEatsIntegrationService>();
+        var yemeksepetiOptions = _services.GetRequiredService<IOptionsMonitor<YemeksepetiOptions>>();
+        var trendyolGoOptions = _services.GetRequiredService<IOptionsMonitor<TrendyolGoOptions>>();
+        var getirOptions = _services.GetRequiredService<IOptionsMonitor<GetirFoodOptions>>();
+        var uberEatsOptions = _services.GetRequiredService<IOptionsMonitor<UberEatsOptions>>();
 
         return Task.WhenAll(
             RunLoopAsync("SelfQR senkronizasyon", sync.RunDueOperationsAsync, () => SyncTick, stoppingToken),
-            RunLoopAsync("Gecmis veri saklama", retention.RunOnceAsync, () => RetentionTick, stoppingToken));
+            RunLoopAsync("Gecmis veri saklama", retention.RunOnceAsync, () => RetentionTick, stoppingToken),
+            RunLoopAsync("Yemeksepeti kuyruk", yemeksepeti.ProcessQueueAsync, () => yemeksepetiOptions.CurrentValue.GetProcessDelay(), stoppingToken),
+            RunLoopAsync("Trendyol Go siparis cekme", trendyolGo.RunNowAsync, () => trendyolGoOptions.CurrentValue.GetPollDelay(), stoppingToken),
+            RunLoopAsync("Getir siparis cekme", getir.RunNowAsync, () => getirOptions.CurrentValue.GetPollDelay(), stoppingToken),
+            RunLoopAsync("Uber Eats olaylari", uberEats.RunOnceAsync, () => TimeSpan.FromSeconds(Math.Clamp(uberEatsOptions.CurrentValue.ProcessIntervalSeconds, 5, 300)), stoppingToken));
     }
 
     private async Task RunLoopAsync(string name, Func<CancellationToken, Task> pass, Func<TimeSpan> delay, CancellationToken stoppingToken)
