@@ -71,9 +71,9 @@ public sealed class YemeksepetiManagementController : ControllerBase
     /// <summary>Outlet status request opsiyonlari.</summary>
     public sealed class OutletStatusRequest
     {
-        public string Status { get; set; }
-        public string ClosedReason { get; set; }
-        public string ClosedUntil { get; set; }
+        public string? Status { get; set; }
+        public string? ClosedReason { get; set; }
+        public string? ClosedUntil { get; set; }
     }
 
     /// <summary>Magazayi acar/kapatir.</summary>
