@@ -90,6 +90,6 @@ public sealed class MarketplaceController : ControllerBase
     /// </summary>
     public sealed class PartialApproveRequest
     {
-        public List<string> UnavailableItemIds { get; set; }
+        public List<string>? UnavailableItemIds { get; set; }
     }
 }

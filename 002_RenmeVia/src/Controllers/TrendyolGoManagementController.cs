@@ -22,19 +22,19 @@ public sealed class TrendyolGoManagementController : ControllerBase
 
     public sealed class ClaimActionRequest
     {
-        public List<string> ClaimItemIds { get; set; }
+        public List<string>? ClaimItemIds { get; set; }
     }
 
     public sealed class ClaimRejectRequest
     {
-        public List<string> ClaimItemIds { get; set; }
+        public List<string>? ClaimItemIds { get; set; }
         public int? ReasonId { get; set; }
-        public string Note { get; set; }
+        public string? Note { get; set; }
     }
 
     public sealed class StoreStatusRequest
     {
-        public string Status { get; set; }
+        public string? Status { get; set; }
     }
 
     public sealed class DeliveryTimeRequest
@@ -45,12 +45,12 @@ public sealed class TrendyolGoManagementController : ControllerBase
 
     public sealed class ReviewReplyRequest
     {
-        public string Reply { get; set; }
+        public string? Reply { get; set; }
     }
 
     public sealed class RawJsonRequest
     {
-        public string Json { get; set; }
+        public string? Json { get; set; }
     }
 
     /// <summary>
