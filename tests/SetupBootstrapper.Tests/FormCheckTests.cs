@@ -102,14 +102,15 @@ public sealed class FormCheckTests
     public void ManageScreen_KeyboardPress_DoesNothing_AndAFailure_ShowsTheLogPath()
     {
         var backend = Path.Combine(Path.GetTempPath(), "renmevia-test-" + Guid.NewGuid().ToString("N"));
-        // A folder where appsettings.json goes, so writing it fails.
-        Directory.CreateDirectory(Path.Combine(backend, "appsettings.json"));
         Program.SaveState(new UpdateConfigModel { BackendInstallDir = backend, FrontendInstallDir = backend });
         try
         {
             Assert.False(JobTests.Manage("Kaldir", mouse: false).Ran);
             Assert.NotNull(Program.LoadState());
+            Assert.False(Directory.Exists(backend));
 
+            // A folder where appsettings.json goes, so writing it fails.
+            Directory.CreateDirectory(Path.Combine(backend, "appsettings.json"));
             var update = JobTests.Manage("Guncelle");
             Assert.False(update.Ran);
             Assert.Contains(SetupDiagnostics.LogPath, update.Messages.Last());

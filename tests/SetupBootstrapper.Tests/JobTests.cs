@@ -139,8 +139,8 @@ public sealed class JobTests
                     Ui.Invoke(languages, "OnSelectionChangeCommitted", EventArgs.Empty);
                     await Ui.Until(() => localization.SelectedLanguageCode == "en");
 
-                    Assert.Equal("Install", Ui.Find<Button>(form, button => button.Left == 385).Text);
-                    Assert.Equal("Cancel", Ui.Find<Button>(form, button => button.Left == 519).Text);
+                    Assert.Equal("Sign up", Ui.Tab(form, 1).Text);
+                    Assert.Equal("Cancel", ((Button)form.CancelButton).Text);
                 });
                 Assert.NotEmpty(changedOn);
                 Assert.All(changedOn, id => Assert.Equal(Thread.CurrentThread.ManagedThreadId, id));

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -19,10 +20,16 @@ internal sealed class Ui
 
     public readonly List<string> Messages = new();
 
+    // Mono's WinForms posts every async continuation to the first UI thread, so all windows of
+    // the run live on this one thread.
+    private static readonly BlockingCollection<Action> Work = new();
+    private static readonly Thread UiThread = StartUiThread();
+
     public static void Run(Action<Ui> body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             var ui = new Ui();
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -30,14 +37,24 @@ internal sealed class Ui
             timer.Start();
             try { body(ui); }
             catch (Exception ex) { failure = ex; }
+            finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "UI thread timed out");
+        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "UI thread timed out");
         if (failure != null)
         {
             ExceptionDispatchInfo.Capture(failure).Throw();
         }
+    }
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
     }
 
     /// <summary>Shows the form modally as Main does and runs the script once it is shown.</summary>

@@ -13,7 +13,7 @@ internal static class SetupDiagnostics
         {
             // Each line carries a millisecond timestamp and the process id, so entries from
             // several installer processes sharing one temp file can be told apart.
-            var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [PID {Environment.ProcessId}] {message}{Environment.NewLine}";
+            var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [PID {System.Diagnostics.Process.GetCurrentProcess().Id}] {message}{Environment.NewLine}";
 
             // The lock serializes appends only within this process.
             lock (SyncRoot)

@@ -1861,12 +1861,12 @@ internal sealed class SetupForm : Form
 
         // Used when no ready fixed drive is found or enumeration throws, so the list is never
         // empty.
-        return new[] { NormalizeDriveRoot(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\") };
+        return new[] { NormalizeDriveRoot(SafePathRoot(Environment.SystemDirectory) ?? "C:\\") };
     }
 
     private static string DetectDefaultInstallDriveRoot()
     {
-        var programFilesRoot = NormalizeDriveRoot(Path.GetPathRoot(
+        var programFilesRoot = NormalizeDriveRoot(SafePathRoot(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)));
         var eligibleRoots = GetEligibleInstallDriveRoots();
 
@@ -1883,15 +1883,21 @@ internal sealed class SetupForm : Form
         // Always returns a root ending in a separator, for example "D:" becomes "D:\". Empty input
         // resolves to the system drive.
         var normalized = string.IsNullOrWhiteSpace(driveRoot)
-            ? Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\"
+            ? SafePathRoot(Environment.SystemDirectory) ?? "C:\\"
             : Path.GetPathRoot(driveRoot) ?? driveRoot.Trim();
 
-        if (!normalized.EndsWith(Path.DirectorySeparatorChar))
+        if (!normalized.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
         {
             return normalized + Path.DirectorySeparatorChar;
         }
 
         return normalized;
+    }
+
+    // Mono on Linux gives "" for ProgramFiles and SystemDirectory, and Path.GetPathRoot("") throws.
+    private static string? SafePathRoot(string path)
+    {
+        return string.IsNullOrWhiteSpace(path) ? null : Path.GetPathRoot(path);
     }
 
     private static string BuildBackendInstallDir(string driveRoot)
@@ -1907,7 +1913,7 @@ internal sealed class SetupForm : Form
     private static string BuildInstallDir(string driveRoot, string folderName)
     {
         var normalizedDriveRoot = NormalizeDriveRoot(driveRoot);
-        var defaultProgramFilesRoot = NormalizeDriveRoot(Path.GetPathRoot(
+        var defaultProgramFilesRoot = NormalizeDriveRoot(SafePathRoot(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)));
 
         // On the Program Files drive the real Program Files folder is used. Other drives get a
@@ -2037,8 +2043,8 @@ internal sealed class SetupForm : Form
     {
         return !string.IsNullOrWhiteSpace(value)
             && value.All(ch => char.IsLower(ch) || char.IsDigit(ch) || ch == '-')
-            && !value.StartsWith('-')
-            && !value.EndsWith('-');
+            && !value.StartsWith("-", StringComparison.Ordinal)
+            && !value.EndsWith("-", StringComparison.Ordinal);
     }
 
     private static bool IsValidUsername(string value)
@@ -2056,7 +2062,7 @@ internal sealed class SetupForm : Form
             return false;
         }
 
-        if (!trimmed.Contains("://", StringComparison.Ordinal))
+        if (trimmed.IndexOf("://", StringComparison.Ordinal) < 0)
         {
             trimmed = "https://" + trimmed;
         }
@@ -2115,7 +2121,7 @@ internal sealed class SetupForm : Form
         {
             try
             {
-                using var listener = new TcpListener(IPAddress.Loopback, port);
+                var listener = new TcpListener(IPAddress.Loopback, port);
                 listener.Start();
                 listener.Stop();
                 return true;
