@@ -6,6 +6,7 @@ cd "$(dirname "$0")"
 bash scripts/mariadb.sh || exit 1
 dotnet build stubs/Stubs.csproj -c Release -nologo -v q || exit 1
 dotnet build tests/RenmeVia.Tests/RenmeVia.Tests.csproj -nologo -v q || exit 1
+dotnet build tests/SetupBootstrapper.Tests/SetupBootstrapper.Tests.csproj -c Release -nologo -v q || exit 1
 
 # A fresh test database from schema.sql; the server's startup steps add the rest.
 TEST_DB="${TEST_DB:-selmetra_test}"
@@ -29,5 +30,8 @@ fi
 
 status=0
 dotnet test tests/RenmeVia.Tests/RenmeVia.Tests.csproj --no-build -nologo || status=1
-bash tests/SetupBootstrapper.Tests/run.sh || status=1
+# The installer's tests run under mono on a virtual display (they install into the installer's own
+# places, as root).
+MONO_IOMAP=all xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+  tests/SetupBootstrapper.Tests/bin/Release/net48/SetupBootstrapper.Tests.dll || status=1
 exit $status
