@@ -134,7 +134,7 @@ internal partial class Program
         // builder.Services.AddSingleton<MarketplaceAggregatorService>(); // joined when MarketplaceAggregatorService exists
         builder.Services.AddSingleton<VirtualHoldingTableService>();
         builder.Services.AddSingleton<AutoUpdateService>();
-        // builder.Services.AddSingleton<ReceiptPrintService>(); // joined when ReceiptPrintService exists
+        builder.Services.AddSingleton<ReceiptPrintService>();
         builder.Services.AddSingleton<PayGoDeviceService>();
         builder.Services.AddSingleton<IngenicoDeviceService>();
         // builder.Services.AddSingleton<BekoTokenDeviceService>(); // joined when BekoTokenDeviceService exists
