@@ -9,4 +9,5 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.Urls.Add($"http://127.0.0.1:{cloudPort}");
 CloudPortal.Map(app);
+ReceiptPrinter.Start(app);
 await app.RunAsync();
