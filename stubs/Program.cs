@@ -13,6 +13,7 @@ await Getir.StartAsync();
 await TrendyolGo.StartAsync();
 await Yemeksepeti.StartAsync();
 await UberEats.StartAsync();
+ReceiptPrinter.Start(app);
 // The AutoUpdate manifests (AutoUpdate:ManifestUrl) are plain files of the updates folder.
 app.MapGet("/updates/{file}", (string file) =>
     Path.Combine(AppContext.BaseDirectory, "updates", Path.GetFileName(file)) is var path && File.Exists(path)
