@@ -289,6 +289,7 @@ namespace RenmeVia.Models
         public string Action { get; set; } = string.Empty;
         public string? Confirmation { get; set; }
         public int? MediatorId { get; set; }
+        public int? CoilId { get; set; }
     }
 
     public class PavoDeviceMaintenanceResponse

@@ -1228,7 +1228,7 @@ WHERE Siparis_Odeme_UUID IN (
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    private static async Task RefreshOrderPaymentStateAsync(
+    internal static async Task RefreshOrderPaymentStateAsync(
         MySqlConnection connection,
         MySqlTransaction transaction,
         string orderId,

@@ -225,7 +225,11 @@ WHERE o.Siparis_UUID = @orderId
         PavoDeviceMaintenanceRequest request,
         CancellationToken cancellationToken)
     {
-        var operation = (request?.Operation ?? string.Empty).Trim().ToLowerInvariant();
+        var operation = (request?.Action ?? string.Empty).Trim().ToLowerInvariant();
+        // The terminal actions PrintController sets (refresh-terminal, perform-eod) run on the Pavo
+        // maintenance path, which also picks the default POS when none is given.
+        if (operation is "updateterminaldata" or "performeod")
+            return await ExecuteDeviceMaintenanceAsync(request!, cancellationToken);
         var posId = (request?.PosId ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(posId))
             throw new InvalidOperationException("Cihaz bakimi icin PosId gerekir.");
@@ -269,12 +273,12 @@ WHERE o.Siparis_UUID = @orderId
 
     private static async Task<decimal> ComputeRemainingAmountAsync(MySqlConnection connection, string orderId, CancellationToken cancellationToken)
     {
-        // Remaining balance is line totals minus cancelled amounts minus confirmed non-discount
-        // payments. Discount rows are excluded here and counted separately by callers. Example:
-        // lines 120.00 with 20.00 cancelled and a 30.00 paid row leave 70.00.
+        // Remaining balance is line totals minus confirmed non-discount payments. Discount rows are
+        // excluded here and counted separately by callers. Example: lines 100.00 and a 30.00 paid
+        // row leave 70.00.
         const string sql = @"
 SELECT
-    COALESCE((SELECT SUM(s.Toplam_Tutar - COALESCE(s.Iptal_Miktari, 0)) FROM siparis_detay s WHERE s.Siparis_UUID = @id), 0) -
+    COALESCE((SELECT SUM(s.Tutar) FROM siparis_detay s WHERE s.Siparis_UUID = @id), 0) -
     COALESCE((
         SELECT SUM(o.Tutar)
         FROM siparis_odeme o
@@ -498,6 +502,8 @@ ORDER BY Odeme_Tarih ASC, Siparis_Odeme_UUID ASC;");
             SaleNumber = saleNumber,
             ClosePartnerOrderIfFullyPaid = closeOrder,
             Receipt = receiptRequest,
+            InvoiceCustomer = invoiceCustomer,
+            LocalPayments = localPayments,
         };
 
         return WithStartMessage(
@@ -609,7 +615,7 @@ ORDER BY Odeme_Tarih ASC, Siparis_Odeme_UUID ASC;");
             null,
             null,
             null,
-            OfflineQueued: true);
+            PendingOffline: true);
     }
 
     private void QueuePendingOfflinePayment(
