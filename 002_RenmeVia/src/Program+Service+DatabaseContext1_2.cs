@@ -125,8 +125,7 @@ internal partial class Program
     internal static async Task EnsureDatabaseDependentMaintenanceAsync(WebApplication app)
     {
         await ExecuteBestEffortAsync(app, "Web kullanicisindan yerel root kullanici aynalama", () => MirrorWebUserToLocalRootAsync(app.Services, app.Configuration));
-        // joined when BekoTokenDeviceService exists
-        // await ExecuteBestEffortAsync(app, "Beko Token tablolari", () => app.Services.GetRequiredService<BekoTokenDeviceService>().EnsureTablesAsync());
+        await ExecuteBestEffortAsync(app, "Beko Token tablolari", () => app.Services.GetRequiredService<BekoTokenDeviceService>().EnsureTablesAsync());
         await ExecuteBestEffortAsync(app, "Siparis silme tombstone schema", DatabaseHelper.EnsureOrderTombstoneSchemaAsync);
         await ExecuteBestEffortAsync(app, "Print schema", DatabaseHelper.EnsurePrintSchemaAsync);
         await ExecuteBestEffortAsync(app, "Yetkilendirme schema", DatabaseHelper.EnsureAuthorizationSchemaAsync);

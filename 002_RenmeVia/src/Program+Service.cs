@@ -84,7 +84,7 @@ internal partial class Program
 
         builder.Services.Configure<SelfQrMenuOptions>(builder.Configuration.GetSection("SelfQrMenu"));
         builder.Services.Configure<AutoUpdateOptions>(builder.Configuration.GetSection("AutoUpdate"));
-        // builder.Services.Configure<PavoOptions>(builder.Configuration.GetSection("Pavo")); // joined when PavoOptions exists
+        builder.Services.Configure<PavoOptions>(builder.Configuration.GetSection("Pavo"));
         builder.Services.Configure<PayGoOptions>(builder.Configuration.GetSection("PayGo"));
         builder.Services.Configure<IngenicoOptions>(builder.Configuration.GetSection("Ingenico"));
         // builder.Services.Configure<YemeksepetiOptions>(builder.Configuration.GetSection("Yemeksepeti")); // joined when YemeksepetiOptions exists
@@ -99,25 +99,25 @@ internal partial class Program
         // builder.Services.AddHttpClient<GetirFoodApiClient>(); // joined when GetirFoodApiClient exists
         // builder.Services.AddHttpClient<YemeksepetiApiClient>(); // joined when YemeksepetiApiClient exists
         builder.Services.AddHttpClient<UberEatsApiClient>();
-        // builder.Services.AddHttpClient<PavoDeviceService>((serviceProvider, client) => // joined when PavoDeviceService exists
-        // {
-            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
-            // client.Timeout = TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds));
-        // }).ConfigurePrimaryHttpMessageHandler(serviceProvider =>
-        // {
-            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
-            // var handler = new HttpClientHandler();
-            // if (options.IgnoreCertificateErrors)
-                // handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
-            // return handler;
-        // });
-        // builder.Services.AddHttpClient<EltradePrintServerService>(client => client.Timeout = TimeSpan.FromSeconds(30)); // joined when EltradePrintServerService exists
-        // builder.Services.AddHttpClient<BekoTokenApiClient>((serviceProvider, client) => // joined when BekoTokenApiClient exists
-        // {
-            // var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BekoTokenOptions>>().Value;
-            // client.Timeout = TimeSpan.FromSeconds(Math.Max(10, options.RequestTimeoutSeconds));
-        // });
-        // builder.Services.AddSingleton<EltradeDirectFiscalService>(); // joined when EltradeDirectFiscalService exists
+        builder.Services.AddHttpClient<PavoDeviceService>((serviceProvider, client) =>
+        {
+            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
+            client.Timeout = TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds));
+        }).ConfigurePrimaryHttpMessageHandler(serviceProvider =>
+        {
+            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<PavoOptions>>().Value;
+            var handler = new HttpClientHandler();
+            if (options.IgnoreCertificateErrors)
+                handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
+            return handler;
+        });
+        builder.Services.AddHttpClient<EltradePrintServerService>(client => client.Timeout = TimeSpan.FromSeconds(30));
+        builder.Services.AddHttpClient<BekoTokenApiClient>((serviceProvider, client) =>
+        {
+            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BekoTokenOptions>>().Value;
+            client.Timeout = TimeSpan.FromSeconds(Math.Max(10, options.RequestTimeoutSeconds));
+        });
+        builder.Services.AddSingleton<EltradeDirectFiscalService>();
         builder.Services.AddSingleton<LocalApiAddressResolver>();
         builder.Services.AddSingleton<LocalDeviceInfoProvider>();
         builder.Services.AddSingleton<SyncRuntimeState>();
@@ -137,16 +137,16 @@ internal partial class Program
         // builder.Services.AddSingleton<ReceiptPrintService>(); // joined when ReceiptPrintService exists
         builder.Services.AddSingleton<PayGoDeviceService>();
         builder.Services.AddSingleton<IngenicoDeviceService>();
-        // builder.Services.AddSingleton<BekoTokenDeviceService>(); // joined when BekoTokenDeviceService exists
+        builder.Services.AddSingleton<BekoTokenDeviceService>();
         builder.Services.AddSingleton<OdealDeviceService>();
         builder.Services.AddSingleton<InposDeviceService>();
-        // builder.Services.AddSingleton<HuginS1DeviceService>(); // joined when HuginS1DeviceService exists
+        builder.Services.AddSingleton<HuginS1DeviceService>();
         builder.Services.AddSingleton<PermissionService>();
         // builder.Services.AddSingleton<LocalizationService>(); // joined when LocalizationService exists
         builder.Services.AddSingleton<DevClientLabelScanner>();
         // builder.Services.AddSingleton<LicenseRuntimeService>(); // joined when LicenseRuntimeService exists
         builder.Services.AddSingleton<OperatorSessionTracker>();
-        // builder.Services.AddScoped<PaymentReceiptDeviceRouterService>(); // joined when PaymentReceiptDeviceRouterService exists
+        builder.Services.AddScoped<PaymentReceiptDeviceRouterService>();
         // builder.Services.AddHostedService<Worker>(); // joined when Worker exists
         DatabaseHelper.Configure(builder.Configuration);
 
