@@ -14,4 +14,5 @@ app.MapGet("/updates/{file}", (string file) =>
     Path.Combine(AppContext.BaseDirectory, "updates", Path.GetFileName(file)) is var path && File.Exists(path)
         ? Results.File(path, "application/json")
         : Results.NotFound());
+await PavoDevice.StartAsync(Environment.GetEnvironmentVariable("STUB_PAVO_PORT") ?? "18443");
 await app.RunAsync();

@@ -31,6 +31,7 @@ public sealed class ServerFixture : IDisposable
     public const string RootUser = "root";
     public const string RootPassword = "<root-password>";
     public static readonly string Database = Environment.GetEnvironmentVariable("TEST_DB") ?? "selmetra_test";
+    public const string BekoWebhookToken = "beko-test-token";
     public static readonly string CloudUrl = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("STUB_CLOUD_PORT") ?? "18080");
 
     static ServerFixture()
@@ -44,6 +45,7 @@ public sealed class ServerFixture : IDisposable
         Set("SelfQrMenu__Username", "testweb");
         Set("SelfQrMenu__Password", "testweb-parola");
         Set("AutoUpdate__ManifestUrl", CloudUrl + "/updates/manifest.json");
+        Set("BekoToken__WebhookAuthorizationToken", BekoWebhookToken);
     }
 
     private static void Set(string key, string value)

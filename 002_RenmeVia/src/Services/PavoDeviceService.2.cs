@@ -283,7 +283,7 @@ SELECT
         SELECT SUM(o.Tutar)
         FROM siparis_odeme o
         WHERE o.Siparis_UUID = @id
-          AND COALESCE(o.Odeme_Kontrol, 0) = 1
+          AND COALESCE(o.Odeme_Kontrol, 0) = 0
           AND NOT (
               o.Odeme_Tipi IN ('Indirim', 'Indirim%')
               OR COALESCE(o.Aciklama, '') = @discountNoteMarker OR COALESCE(o.Aciklama, '') LIKE @discountPercentPrefix

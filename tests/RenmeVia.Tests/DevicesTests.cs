@@ -1,0 +1,126 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using RenmeVia.Models;
+using RenmeVia.Services;
+
+namespace RenmeVia.Tests;
+
+/// <summary>
+/// Payment and fiscal devices (J16, J17, J19, J20) against the Pavo stand-in of stubs/ (STUB_PAVO_PORT).
+/// </summary>
+[Collection("server")]
+public sealed class DevicesTests(ServerFixture server)
+{
+    private static readonly int PavoPort = int.Parse(Environment.GetEnvironmentVariable("STUB_PAVO_PORT") ?? "18443");
+
+    private async Task<string> CreatePosAsync(HttpClient root, string brand, string serial, int sequence = 1)
+    {
+        var response = await root.PostAsJsonAsync("api/Pos", new { Gorunen_Adi = brand + " " + serial, Makine_No = serial, Pos_Marka = brand, Pos_IP = "127.0.0.1", Baglanti_Port = PavoPort, PavoSequence = sequence });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Pos_UUID").GetString()!;
+    }
+
+    /// <summary>An order of two lines (2 x 40 + 20) with one pending payment of the given type.</summary>
+    private static async Task<(string OrderId, string PaymentId)> CreateOrderAsync(string paymentType, decimal amount)
+    {
+        var orderId = Guid.NewGuid().ToString();
+        var paymentId = Guid.NewGuid().ToString();
+        await ServerFixture.ExecAsync("INSERT INTO siparis (Siparis_UUID, Masa_UUID, Siparis_Tarih) VALUES (@o, @m, NOW())", ("@o", orderId), ("@m", Guid.NewGuid().ToString()));
+        await ServerFixture.ExecAsync("INSERT INTO siparis_detay (Siparis_Detay_UUID, Siparis_UUID, Urun_Adi, Miktar, Birim_Fiyat, Tutar, Kdv_Oran) VALUES (UUID(), @o, 'Kebap', 2, 40, 80, 10), (UUID(), @o, 'Ayran', 1, 20, 20, 10)", ("@o", orderId));
+        await ServerFixture.ExecAsync("INSERT INTO siparis_odeme (Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar, Odeme_Kontrol) VALUES (@p, @o, NOW(), @t, @a, 1)", ("@p", paymentId), ("@o", orderId), ("@t", paymentType), ("@a", amount));
+        return (orderId, paymentId);
+    }
+
+    private Task<PrintOperationResponse> ReceiptAsync(string orderId, string paymentId, string posId)
+    {
+        using var scope = server.Services.CreateScope();
+        var router = scope.ServiceProvider.GetRequiredService<PaymentReceiptDeviceRouterService>();
+        return router.StartReceiptOnlyAsync(orderId, null, CancellationToken.None, [paymentId], null, null, posId, null);
+    }
+
+    [Fact]
+    public async Task Pavo_pairs_sells_after_a_sequence_resync_cancels_and_ends_the_day()
+    {
+        var root = await server.ClientAsync();
+        var serial = "PV" + Guid.NewGuid().ToString("N")[..8];
+        // Pairing uses sequences 1 and 2 on the device; the pos row then still says 1.
+        var pair = await root.PostAsJsonAsync("api/Pos/pavo/pair", new { Pos_IP = "127.0.0.1", Baglanti_Port = PavoPort, Makine_No = serial, PavoSequence = 1 });
+        Assert.True(pair.IsSuccessStatusCode, await pair.Content.ReadAsStringAsync());
+        Assert.Equal("FP-" + serial, (await pair.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("fingerprint").GetString());
+        var posId = await CreatePosAsync(root, "Pavo", serial);
+        var (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
+
+        var result = await ReceiptAsync(orderId, paymentId, posId);
+
+        Assert.Equal(6, result.StatusId);
+        Assert.Equal(0m, result.RemainingAmount);
+        Assert.Equal(1, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odendi FROM siparis WHERE Siparis_UUID = @o", ("@o", orderId))));
+        var saleId = (string)(await ServerFixture.ScalarAsync("SELECT Pavo_Satis_UUID FROM siparis_odeme WHERE Siparis_Odeme_UUID = @p AND Odeme_Kontrol = 0", ("@p", paymentId)))!;
+        // The device refused sequence 1, named 3, and the sale went through with it.
+        Assert.Equal(4, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT PavoSequence FROM pos WHERE Pos_UUID = @p", ("@p", posId))));
+
+        var pavo = server.Services.GetRequiredService<PavoDeviceService>();
+        var cancelled = await pavo.CancelPersistedSaleAsync(saleId, CancellationToken.None);
+        Assert.Equal(11, cancelled.StatusId);
+        Assert.Equal(11, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Pavo_StatusId FROM pavo_satis WHERE Pavo_Satis_UUID = @s", ("@s", saleId))));
+
+        var eod = await pavo.RunDeviceMaintenanceAsync(new PavoDeviceMaintenanceRequest { PosId = posId, Action = "performEod" }, CancellationToken.None);
+        Assert.True(eod.Completed);
+        Assert.Contains("Gun sonu alindi", eod.Message);
+    }
+
+    [Fact]
+    public async Task A_declined_card_fails_the_receipt_and_leaves_the_payment_pending()
+    {
+        var root = await server.ClientAsync();
+        var serial = "PV" + Guid.NewGuid().ToString("N")[..8];
+        var posId = await CreatePosAsync(root, "Pavo", serial);
+        // The stand-in declines card amounts above its card limit (5000).
+        var (orderId, paymentId) = await CreateOrderAsync("Kart", 6000m);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ReceiptAsync(orderId, paymentId, posId));
+
+        Assert.Contains("ResponseCode=51", error.Message);
+        Assert.Equal(1, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odeme_Kontrol FROM siparis_odeme WHERE Siparis_Odeme_UUID = @p", ("@p", paymentId))));
+        Assert.NotNull(await ServerFixture.ScalarAsync("SELECT ps.Son_Hata_Mesaji FROM pavo_satis ps JOIN siparis_odeme o ON o.Pavo_Satis_UUID = ps.Pavo_Satis_UUID WHERE o.Siparis_Odeme_UUID = @p", ("@p", paymentId)));
+        Assert.Equal(0, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odendi FROM siparis WHERE Siparis_UUID = @o", ("@o", orderId))));
+    }
+
+    [Fact]
+    public async Task The_router_picks_the_device_by_the_pos_brand()
+    {
+        var root = await server.ClientAsync();
+
+        // Test receipt printer: the sale is simulated and reported completed.
+        var (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
+        var test = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "FisYazici", "T1" + Guid.NewGuid().ToString("N")[..6]));
+        Assert.Equal(6, test.StatusId);
+        Assert.StartsWith("TESTSIM-", (string?)await ServerFixture.ScalarAsync("SELECT Pavo_SaleNumber FROM pavo_satis WHERE Siparis_UUID = @o", ("@o", orderId)));
+
+        // PayGo hands back the Android URI payload for the open balance.
+        (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
+        var payGo = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "PayGo", "PG1" + Guid.NewGuid().ToString("N")[..6]));
+        Assert.Equal(10000, payGo.PayGoAndroidUri!.AmountCents);
+
+        // Odeal ends in its own refusal.
+        var odeal = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "Odeal", "OD1" + Guid.NewGuid().ToString("N")[..6])));
+        Assert.Contains("Odeal", odeal.Message, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public async Task Beko_webhook_with_a_wrong_token_is_refused()
+    {
+        var client = server.CreateClient();
+        await server.ReadyAsync();
+        var body = new { BasketID = "B-unknown", Status = 1, PaidAmount = 10m };
+
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "yanlis");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", ServerFixture.BekoWebhookToken);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+    }
+}
