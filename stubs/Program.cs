@@ -15,4 +15,8 @@ app.MapGet("/updates/{file}", (string file) =>
         ? Results.File(path, "application/json")
         : Results.NotFound());
 await PavoDevice.StartAsync(Environment.GetEnvironmentVariable("STUB_PAVO_PORT") ?? "18443");
+IngenicoTerminal.Start(Environment.GetEnvironmentVariable("STUB_INGENICO_PORT") ?? "18450");
+HuginS1.Start(Environment.GetEnvironmentVariable("STUB_HUGIN_PORT") ?? "18451");
+EltradeA3.Start(Environment.GetEnvironmentVariable("STUB_ELTRADE_LINK") ?? "/tmp/renmevia-eltrade-a3");
+await BekoTokenCloud.StartAsync(Environment.GetEnvironmentVariable("STUB_BEKO_PORT") ?? "18452");
 await app.RunAsync();
