@@ -16,9 +16,11 @@ public sealed class DevicesTests(ServerFixture server)
 {
     private static readonly int PavoPort = int.Parse(Environment.GetEnvironmentVariable("STUB_PAVO_PORT") ?? "18443");
 
-    private async Task<string> CreatePosAsync(HttpClient root, string brand, string serial, int sequence = 1)
+    private static readonly int HuginPort = int.Parse(Environment.GetEnvironmentVariable("STUB_HUGIN_PORT") ?? "18451");
+
+    private async Task<string> CreatePosAsync(HttpClient root, string brand, string serial, int? port = null)
     {
-        var response = await root.PostAsJsonAsync("api/Pos", new { Gorunen_Adi = brand + " " + serial, Makine_No = serial, Pos_Marka = brand, Pos_IP = "127.0.0.1", Baglanti_Port = PavoPort, PavoSequence = sequence });
+        var response = await root.PostAsJsonAsync("api/Pos", new { Gorunen_Adi = brand + " " + serial, Makine_No = serial, Pos_Marka = brand, Pos_IP = "127.0.0.1", Baglanti_Port = port ?? PavoPort, PavoSequence = 1 });
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Pos_UUID").GetString()!;
     }
@@ -104,6 +106,12 @@ public sealed class DevicesTests(ServerFixture server)
         (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
         var payGo = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "PayGo", "PG1" + Guid.NewGuid().ToString("N")[..6]));
         Assert.Equal(10000, payGo.PayGoAndroidUri!.AmountCents);
+
+        // The Hugin S1 register prints the receipt and the payment is settled.
+        (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
+        var hugin = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "HuginS1", "HG" + Guid.NewGuid().ToString("N")[..6], HuginPort));
+        Assert.Equal(6, hugin.StatusId);
+        Assert.Equal(0m, hugin.RemainingAmount);
 
         // Odeal ends in its own refusal.
         var odeal = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "Odeal", "OD1" + Guid.NewGuid().ToString("N")[..6])));
