@@ -119,16 +119,22 @@ public sealed class DevicesTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Beko_webhook_with_a_wrong_token_is_refused()
+    public async Task Beko_basket_is_settled_by_the_webhook_and_a_wrong_token_is_refused()
     {
-        var client = server.CreateClient();
-        await server.ReadyAsync();
-        var body = new { BasketID = "B-unknown", Status = 1, PaidAmount = 10m };
+        var root = await server.ClientAsync();
+        var (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
+        var basket = (await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "BekoToken", "BK" + Guid.NewGuid().ToString("N")[..6]))).BekoTokenPending!;
+        Assert.Equal(100m, basket.Amount);
 
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "yanlis");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+        var cloud = server.CreateClient();
+        var body = new { BasketID = basket.BasketId, Status = 1, PaidAmount = 100m };
+        cloud.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "yanlis");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await cloud.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+        Assert.Equal("Bekliyor", (await root.GetFromJsonAsync<JsonElement>($"api/beko-token/basket/{basket.SepetUuid}/status")).GetProperty("Durum").GetString());
 
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", ServerFixture.BekoWebhookToken);
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+        cloud.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", ServerFixture.BekoWebhookToken);
+        Assert.Equal(HttpStatusCode.OK, (await cloud.PostAsJsonAsync("api/beko-token/webhook", body)).StatusCode);
+        Assert.Equal("Tamamlandi", (await root.GetFromJsonAsync<JsonElement>($"api/beko-token/basket/{basket.SepetUuid}/status")).GetProperty("Durum").GetString());
+        Assert.Equal(1, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odendi FROM siparis WHERE Siparis_UUID = @o", ("@o", orderId))));
     }
 }

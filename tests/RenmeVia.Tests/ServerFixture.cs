@@ -46,6 +46,11 @@ public sealed class ServerFixture : IDisposable
         Set("SelfQrMenu__Password", "testweb-parola");
         Set("AutoUpdate__ManifestUrl", CloudUrl + "/updates/manifest.json");
         Set("BekoToken__WebhookAuthorizationToken", BekoWebhookToken);
+        var bekoCloud = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("STUB_BEKO_PORT") ?? "18452");
+        Set("BekoToken__AuthBaseUrl", bekoCloud);
+        Set("BekoToken__ApiBaseUrl", bekoCloud);
+        Set("BekoToken__ClientId", "renmevia-test");
+        Set("BekoToken__ClientSecret", "renmevia-test-secret");
     }
 
     private static void Set(string key, string value)
