@@ -133,11 +133,13 @@ namespace RenmeVia.Services
                     throw new InvalidOperationException("Secilen POS Beko Token olarak isaretli degil.");
             }
 
-            // The basket covers the order's pending payments (or the ones chosen), discounts aside.
+            // The basket collects the order's pending payments (or the ones chosen); discount rows
+            // are settled with them but not collected.
             var ids = (paymentIds ?? Array.Empty<string>()).Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var sql = @"SELECT Siparis_Odeme_UUID, Tutar FROM siparis_odeme
-WHERE Siparis_UUID = @id AND COALESCE(Odeme_Kontrol, 0) = 1 AND Tutar > 0
-  AND NOT (Odeme_Tipi IN ('Indirim', 'Indirim%') OR COALESCE(Aciklama, '') = @marker OR COALESCE(Aciklama, '') LIKE @percent)";
+            var sql = @"SELECT Siparis_Odeme_UUID,
+       CASE WHEN Odeme_Tipi IN ('Indirim', 'Indirim%') OR COALESCE(Aciklama, '') = @marker OR COALESCE(Aciklama, '') LIKE @percent THEN 0 ELSE Tutar END AS Tutar
+FROM siparis_odeme
+WHERE Siparis_UUID = @id AND COALESCE(Odeme_Kontrol, 0) = 1 AND Tutar > 0";
             if (ids.Count > 0)
                 sql += " AND Siparis_Odeme_UUID IN (" + string.Join(",", ids.Select((_, i) => $"@pid{i}")) + ")";
             var payments = new List<(string Id, decimal Amount)>();
@@ -153,10 +155,10 @@ WHERE Siparis_UUID = @id AND COALESCE(Odeme_Kontrol, 0) = 1 AND Tutar > 0
                     payments.Add((reader.GetString("Siparis_Odeme_UUID"), decimal.Round(reader.GetDecimal("Tutar"), 2)));
             }
 
-            if (payments.Count == 0)
+            var amount = payments.Sum(payment => payment.Amount);
+            if (amount <= 0m)
                 throw new InvalidOperationException("Odeme tablosu bos. Once tahsilat ekranindaki tabloyu hazirlayin.");
 
-            var amount = payments.Sum(payment => payment.Amount);
             var items = new System.Text.Json.Nodes.JsonArray();
             await using (var command = new MySqlCommand("SELECT Urun_Adi, Miktar, Tutar FROM siparis_detay WHERE Siparis_UUID = @id AND Miktar > 0 ORDER BY Sira;", connection))
             {

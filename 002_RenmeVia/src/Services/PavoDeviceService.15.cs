@@ -430,7 +430,7 @@ public sealed partial class PavoDeviceService
     }
 
     /// <summary>
-    /// "query": reads the device information (serial, terminals, network) under the device lock.
+    /// "query": reads the device information (serial, network, terminals) under the device lock.
     /// </summary>
     private async Task<PavoDeviceMaintenanceResponse> ExecuteMaintenanceQueryAsync(PavoPosConfig pos, CancellationToken cancellationToken)
     {
@@ -439,7 +439,16 @@ public sealed partial class PavoDeviceService
         var sequenceCursor = new PavoSequenceCursor(pos.Sequence);
         try
         {
-            return await SendHandleOnlyMaintenanceCommandAsync(pos, "GetDeviceInfo", "query", sequenceCursor, cancellationToken);
+            var info = await SendGetDeviceInfoAsync(pos.Endpoint, pos.SerialNumber, sequenceCursor.Consume(), cancellationToken);
+            return new PavoDeviceMaintenanceResponse
+            {
+                Completed = true,
+                Action = "query",
+                PosId = pos.Id,
+                PosName = pos.DisplayName,
+                Message = $"Pavo cihazi yanit verdi. Seri={info.SerialNumber ?? "-"}, Ag={(info.NetworkStatus == true ? "bagli" : "bagli degil")}, Terminal={info.TerminalCount ?? 0}.",
+                CheckedAt = DateTime.UtcNow
+            };
         }
         finally
         {
