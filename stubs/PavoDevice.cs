@@ -1,6 +1,6 @@
 // Stands in for a Pavo payment/fiscal device: its HTTPS JSON interface (POST /{Method}) on loopback with a
-// self-signed certificate (the server accepts it when Pavo:IgnoreCertificateErrors is set). It keeps sales in
-// memory, checks the transaction sequence of every request (a lower number than the device expects is refused
+// self-signed certificate (the server accepts it when Pavo:IgnoreCertificateErrors is set). It keeps each device's
+// sales in memory, checks the transaction sequence of every request (a lower number than the device expects is refused
 // with the number it expects), totals the sale lines and payments it is sent, and declines card payments above
 // its card limit (STUB_PAVO_CARD_LIMIT, default 5000) with bank response code 51.
 using System.Net;
@@ -15,6 +15,7 @@ public static class PavoDevice
     private sealed class Sale
     {
         public int Id;
+        public string Serial = "";
         public string OrderNo = "";
         public string SaleNumber = "";
         public string SaleUid = Guid.NewGuid().ToString();
@@ -65,6 +66,7 @@ public static class PavoDevice
         ExpectedSequence[serial] = sequence + 1;
 
         var sale = request["Sale"] as JsonObject;
+        var sales = Sales.Where(s => s.Serial == serial).ToList();
         switch (method)
         {
             case "Pairing":
@@ -85,24 +87,24 @@ public static class PavoDevice
                         new JsonObject { ["Id"] = 2, ["Name"] = "BKM TechPos Aktif", ["PaymentTypeId"] = 2, ["IsExternal"] = false, ["IsOffline"] = false })
                 });
             case "CompleteSale":
-                return CompleteSale(sale ?? new JsonObject(), sequence);
+                return CompleteSale(serial, sales, sale ?? new JsonObject(), sequence);
             case "GetSaleResult":
             case "GetCancellationResult":
             case "CompletedSale":
             case "CheckPendingSale":
-                return Find(sale) is { } found ? Ok(sequence, ToData(found)) : Error(404, "Satis bulunamadi.", null);
+                return Find(sales, sale) is { } found ? Ok(sequence, ToData(found)) : Error(404, "Satis bulunamadi.", null);
             case "LastProcessedSale":
-                return Sales.Count == 0 ? Ok(sequence, null, "Islenmis satis yok.") : Ok(sequence, ToData(Sales[^1]));
+                return sales.Count == 0 ? Ok(sequence, null, "Islenmis satis yok.") : Ok(sequence, ToData(sales[^1]));
             case "InitiateCancellation":
             case "AbandonSuspendedSale":
-                if (Find(sale) is not { } target)
+                if (Find(sales, sale) is not { } target)
                     return Error(404, "Satis bulunamadi.", null);
                 target.StatusId = method == "InitiateCancellation" ? 11 : 7;
                 return Ok(sequence, ToData(target));
             case "UpdateTerminalData":
                 return Ok(sequence, null, "Terminal verileri guncellendi.");
             case "PerformBatchEod":
-                var open = Sales.Where(s => !s.InEod && s.StatusId == 6).ToList();
+                var open = sales.Where(s => !s.InEod && s.StatusId == 6).ToList();
                 open.ForEach(s => s.InEod = true);
                 return Ok(sequence, new JsonObject { ["gunSonu"] = $"Gun sonu alindi: {open.Count} satis, toplam {open.Sum(s => s.GrossPrice):0.00} TL" });
             default:
@@ -110,10 +112,10 @@ public static class PavoDevice
         }
     }
 
-    private static JsonObject CompleteSale(JsonObject sale, int sequence)
+    private static JsonObject CompleteSale(string serial, List<Sale> sales, JsonObject sale, int sequence)
     {
         var orderNo = sale["OrderNo"]?.ToString() ?? "";
-        if (Sales.Any(s => s.OrderNo == orderNo))
+        if (sales.Any(s => s.OrderNo == orderNo))
             return Error(129, "repeatedOrderNo: order no ayni olan satis var.", null);
 
         var gross = sale["GrossPrice"]?.GetValue<decimal>() ?? 0m;
@@ -150,6 +152,7 @@ public static class PavoDevice
         var created = new Sale
         {
             Id = Sales.Count + 1,
+            Serial = serial,
             OrderNo = orderNo,
             SaleNumber = "S" + (Sales.Count + 1).ToString("D6"),
             GrossPrice = gross,
@@ -161,12 +164,12 @@ public static class PavoDevice
         return Ok(sequence, ToData(created));
     }
 
-    private static Sale? Find(JsonObject? sale)
+    private static Sale? Find(List<Sale> sales, JsonObject? sale)
     {
         var orderNo = sale?["OrderNo"]?.ToString();
         var saleNumber = sale?["SaleNumber"]?.ToString();
         var id = sale?["Id"]?.GetValue<int>();
-        return Sales.LastOrDefault(s =>
+        return sales.LastOrDefault(s =>
             (orderNo is not null && s.OrderNo == orderNo) || (saleNumber is not null && s.SaleNumber == saleNumber) || (id is not null && s.Id == id));
     }
 
