@@ -13,7 +13,6 @@ public static class BekoTokenCloud
 {
     private static readonly ConcurrentDictionary<string, string> Tokens = new();
     private static readonly ConcurrentDictionary<string, (string Url, string Token)> Webhooks = new();
-    private static int _basketNo;
 
     public static async Task StartAsync(string port)
     {
@@ -45,7 +44,7 @@ public static class BekoTokenCloud
                     Webhooks[clientId] = (body["WebhookUrl"]?.ToString() ?? "", body["WebhookAuthorizationToken"]?.ToString() ?? "");
                     return Results.Json(new { success = true });
                 case "CreateBasket":
-                    var basketId = "BT" + Interlocked.Increment(ref _basketNo).ToString("D6");
+                    var basketId = "BT" + Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
                     var amount = body["Amount"]?.GetValue<decimal>() ?? 0m;
                     if (Webhooks.TryGetValue(clientId, out var webhook))
                         _ = Task.Run(() => CallBackAsync(webhook.Url, webhook.Token, basketId, amount));
