@@ -125,7 +125,7 @@ internal partial class Program
         builder.Services.AddSingleton<MarketplaceIntegrationSettingsService>();
         builder.Services.AddSingleton<CatalogSyncService>();
         builder.Services.AddSingleton<HistoricalDataRetentionService>();
-        // builder.Services.AddSingleton<SelfQrCloudEventService>(); // joined when SelfQrCloudEventService exists
+        builder.Services.AddSingleton<SelfQrCloudEventService>();
         builder.Services.AddSingleton<YemeksepetiIntegrationService>();
         builder.Services.AddSingleton<TrendyolGoIntegrationService>();
         builder.Services.AddSingleton<TrendyolGoManagementService>();

@@ -28,6 +28,7 @@ public sealed class Worker : BackgroundService
         var trendyolGo = _services.GetRequiredService<TrendyolGoIntegrationService>();
         var getir = _services.GetRequiredService<GetirFoodIntegrationService>();
         var uberEats = _services.GetRequiredService<UberEatsIntegrationService>();
+        var cloudEvents = _services.GetRequiredService<SelfQrCloudEventService>();
         var yemeksepetiOptions = _services.GetRequiredService<IOptionsMonitor<YemeksepetiOptions>>();
         var trendyolGoOptions = _services.GetRequiredService<IOptionsMonitor<TrendyolGoOptions>>();
         var getirOptions = _services.GetRequiredService<IOptionsMonitor<GetirFoodOptions>>();
@@ -36,6 +37,7 @@ public sealed class Worker : BackgroundService
         return Task.WhenAll(
             RunLoopAsync("SelfQR senkronizasyon", sync.RunDueOperationsAsync, () => SyncTick, stoppingToken),
             RunLoopAsync("Gecmis veri saklama", retention.RunOnceAsync, () => RetentionTick, stoppingToken),
+            RunLoopAsync("SelfQR bulut olaylari", cloudEvents.RunOnceAsync, cloudEvents.GetPollDelay, stoppingToken),
             RunLoopAsync("Yemeksepeti kuyruk", yemeksepeti.ProcessQueueAsync, () => yemeksepetiOptions.CurrentValue.GetProcessDelay(), stoppingToken),
             RunLoopAsync("Trendyol Go siparis cekme", trendyolGo.RunNowAsync, () => trendyolGoOptions.CurrentValue.GetPollDelay(), stoppingToken),
             RunLoopAsync("Getir siparis cekme", getir.RunNowAsync, () => getirOptions.CurrentValue.GetPollDelay(), stoppingToken),
