@@ -61,6 +61,55 @@ public sealed class PrintTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Kitchen_tickets_follow_urun_yazici_and_a_printed_line_is_not_printed_again()
+    {
+        var root = await server.ClientAsync();
+        var (table, order, kitchen, bar, category) = await SetUpAsync();
+        var kebab = await AddLineAsync(order, category, "Adana Kebap", 2, 250m, printed: false);
+        var ayran = await AddLineAsync(order, category, "Ayran", 1, 30m, printed: false, routeTo: bar);
+        await AddLineAsync(order, category, "Mercimek", 1, 90m, printed: true);
+
+        var first = await root.PostAsJsonAsync("api/Print/kitchen/order", new { OrderId = order });
+        var result = await first.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(first.IsSuccessStatusCode, result.ToString());
+        Assert.Equal(2, result.GetProperty("PrintedTicketCount").GetInt32());
+
+        // The category sends the kebab to the kitchen; the product's own route sends the ayran to the bar.
+        var kitchenTicket = Assert.Single(await JobsAsync(PrinterPorts[0], table, 1));
+        Assert.Contains("2 x Adana Kebap", kitchenTicket);
+        Assert.DoesNotContain("Ayran", kitchenTicket);
+        Assert.DoesNotContain("Mercimek", kitchenTicket);
+        var barTicket = Assert.Single(await JobsAsync(PrinterPorts[1], table, 1));
+        Assert.Contains("1 x Ayran", barTicket);
+        Assert.DoesNotContain("Adana", barTicket);
+
+        Assert.Equal(2L, Convert.ToInt64(await ServerFixture.ScalarAsync(
+            "SELECT COUNT(*) FROM siparis_detay WHERE Siparis_Detay_UUID IN (@a, @b) AND Yazdirildi = 1", ("@a", kebab), ("@b", ayran))));
+        var again = await (await root.PostAsJsonAsync("api/Print/kitchen/order", new { OrderId = order })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(0, again.GetProperty("PrintedTicketCount").GetInt32());
+        Assert.Single(await JobsAsync(PrinterPorts[0], table, 2));
+    }
+
+    [Fact]
+    public async Task Bill_prints_every_line_the_payments_and_what_remains()
+    {
+        var root = await server.ClientAsync();
+        var (table, order, _, _, category) = await SetUpAsync();
+        await AddLineAsync(order, category, "Adana Kebap", 2, 250m, printed: true);
+        await AddLineAsync(order, category, "Ayran", 1, 30m, printed: false);
+        await ServerFixture.ExecAsync("INSERT INTO siparis_odeme (Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar) VALUES (UUID(), @s, NOW(), 'Nakit', 100)", ("@s", order));
+
+        var response = await root.PostAsJsonAsync("api/Print/bill", new { OrderId = order });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+
+        var bill = Assert.Single(await JobsAsync(PrinterPorts[0], table, 1)).Split('\n');
+        Assert.Contains(bill, l => l.StartsWith("2    Adana Kebap") && l.EndsWith("500,00"));
+        Assert.Contains(bill, l => l.StartsWith("1    Ayran") && l.EndsWith("30,00"));
+        Assert.Contains(bill, l => l.StartsWith("TOPLAM TUTAR") && l.EndsWith("530,00"));
+        Assert.Contains(bill, l => l.StartsWith("KALAN") && l.EndsWith("430,00"));
+    }
+
+    [Fact]
     public async Task Kitchen_screen_lists_its_routed_lines_marks_them_done_and_refuses_a_wrong_password()
     {
         var (_, order, kitchen, _, category) = await SetUpAsync();
