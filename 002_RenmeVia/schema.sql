@@ -241,3 +241,85 @@ INSERT INTO `w_doviz` (`Doviz`, `Doviz_Simge`) VALUES
   ('USD', '$'),
   ('EUR', '€'),
   ('GBP', '£');
+
+-- ---------------------------------------------------------------------------------------
+-- Orders: the other order dialect. SiparisController.DiscountItem.cs (transfer) writes
+-- these columns, which the rest of the code names otherwise (KDV_Orani / Kdv_Oran ...);
+-- its INSERT INTO siparis leaves Siparis_Tarih out, so that gets a default.
+ALTER TABLE `siparis`
+  MODIFY `Siparis_Tarih` datetime NOT NULL DEFAULT current_timestamp(),
+  ADD COLUMN `Garson_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Musteri_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Servisci_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Adisyon_No` varchar(50) DEFAULT NULL,
+  ADD COLUMN `Siparis_Turu` varchar(20) DEFAULT NULL,
+  ADD COLUMN `SiparisDurumu` varchar(20) DEFAULT NULL,
+  ADD COLUMN `Kapali` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN `Toplam_Tutar` decimal(20,6) NOT NULL DEFAULT 0.000000,
+  ADD COLUMN `Kdv_Tutari` decimal(20,6) NOT NULL DEFAULT 0.000000,
+  ADD COLUMN `Olusturma_Zamani` datetime DEFAULT NULL,
+  ADD COLUMN `Guncelleme_Zamani` datetime DEFAULT NULL;
+
+ALTER TABLE `siparis_detay`
+  ADD COLUMN `Menu_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Masa_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Garson_UUID` char(36) DEFAULT NULL,
+  ADD COLUMN `Fiyat_ID` char(36) DEFAULT NULL,
+  ADD COLUMN `KDV_Orani` decimal(20,6) NOT NULL DEFAULT 0.000000,
+  ADD COLUMN `Kaynak_Tipi` varchar(64) DEFAULT NULL,
+  ADD COLUMN `Hazirlanma_Durumu` varchar(30) DEFAULT NULL,
+  ADD COLUMN `Adet_Serbest` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN `Olusturma_Zamani` datetime DEFAULT NULL,
+  ADD COLUMN `Guncelleme_Zamani` datetime DEFAULT NULL;
+
+-- Start-up (EnsurePrintSchemaAsync) creates this table only when it is missing, so it is
+-- created here as the code writes it, plus the transfer's columns (Kapanis_UUID .. Tarih).
+CREATE TABLE `siparis_detay_kapanis` (
+  `Siparis_UUID` char(36) NOT NULL,
+  `Siparis_Detay_UUID` char(36) NOT NULL,
+  `Miktar` decimal(20,6) NOT NULL DEFAULT 0.000000,
+  `Iptal_Miktar` decimal(20,6) NOT NULL DEFAULT 0.000000,
+  `Olusturma_Zamani` datetime NOT NULL,
+  `Guncelleme_Zamani` datetime NOT NULL,
+  `Iptal_Aciklama` varchar(500) DEFAULT NULL,
+  `Iptal_Guncelleme_Zamani` datetime DEFAULT NULL,
+  `Kapanis_UUID` char(36) DEFAULT NULL,
+  `Kaynak` varchar(30) DEFAULT NULL,
+  `Kaynak_Tipi` varchar(64) DEFAULT NULL,
+  `Garson_UUID` char(36) DEFAULT NULL,
+  `Siparis_Turu` varchar(20) DEFAULT NULL,
+  `Tarih` datetime DEFAULT NULL,
+  PRIMARY KEY (`Siparis_UUID`,`Siparis_Detay_UUID`),
+  KEY `IX_siparis_detay_kapanis_detay` (`Siparis_Detay_UUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8 COLLATE=utf8_bin;
+
+-- POST api/Siparis/kasa (SiparisController.5.cs): confirms an open bill at the cash desk.
+-- One row: Status 'OK' with the bill's number in FatNo (text), or an error code.
+DELIMITER //
+CREATE PROCEDURE `sp_KasaTransferAL`(
+  IN p_sipNo varchar(36),
+  IN p_musKod varchar(36),
+  IN p_kullanici varchar(100),
+  IN p_machine_name varchar(100),
+  IN p_printer_name varchar(100))
+BEGIN
+  DECLARE v_fatNo varchar(50);
+  IF NOT EXISTS (SELECT 1 FROM siparis WHERE Siparis_UUID = p_sipNo) THEN
+    SELECT 'SIPARIS_BULUNAMADI' AS Status, NULL AS FatNo;
+  ELSEIF EXISTS (SELECT 1 FROM siparis WHERE Siparis_UUID = p_sipNo AND Odendi = 1) THEN
+    SELECT 'SIPARIS_KAPALI' AS Status, NULL AS FatNo;
+  ELSE
+    SELECT Adisyon_No INTO v_fatNo FROM siparis WHERE Siparis_UUID = p_sipNo FOR UPDATE;
+    IF v_fatNo IS NULL OR v_fatNo = '' THEN
+      SELECT CAST(COALESCE(MAX(CAST(Adisyon_No AS UNSIGNED)), 0) + 1 AS CHAR) INTO v_fatNo
+        FROM siparis WHERE Adisyon_No REGEXP '^[0-9]+$';
+    END IF;
+    UPDATE siparis
+       SET Adisyon_No = v_fatNo,
+           Musteri_UUID = COALESCE(NULLIF(p_musKod, ''), Musteri_UUID),
+           Guncelleme_Zamani = NOW()
+     WHERE Siparis_UUID = p_sipNo;
+    SELECT 'OK' AS Status, v_fatNo AS FatNo;
+  END IF;
+END //
+DELIMITER ;

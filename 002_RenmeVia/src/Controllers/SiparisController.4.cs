@@ -16,7 +16,7 @@ public partial class SiparisController : ControllerBase
     [HttpPost("{id}/masa-degistir")]
     public async Task<ActionResult<SiparisTransferResponse>> MasaDegistir(
         string id,
-        [FromBody] SiparisMasaDegistirRequest? request,
+        [FromBody] SiparisTransferRequest? request,
         CancellationToken cancellationToken)
     {
         var sourceOrderId = (request?.Kaynak_Siparis_UUID ?? string.Empty).Trim();

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using MySqlConnector;
+using RenmeVia.Data;
 using RenmeVia.Models;
 using RenmeVia.Security;
 using System;
@@ -23,9 +24,7 @@ namespace RenmeVia.Controllers
         {
             try
             {
-                using var conn = new MySqlConnection(
-                    DbHelper.ConnectionString
-                );
+                using var conn = DatabaseHelper.GetConnection();
                 await conn.OpenAsync();
 
                 using var cmd = new MySqlCommand(@"

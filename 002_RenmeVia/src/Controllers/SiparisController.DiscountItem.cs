@@ -434,6 +434,19 @@ WHERE Siparis_Detay_UUID = @sourceId;";
                     insert.Parameters.AddWithValue("@newAmount", newAmount);
                     await insert.ExecuteNonQueryAsync(cancellationToken);
                 }
+                else
+                {
+                    // The reused open line of the target takes the moved quantity at the source
+                    // line's unit price.
+                    await using var addToLine = new MySqlCommand(
+                        "UPDATE siparis_detay SET Miktar = Miktar + @qty, Tutar = Tutar + @amount, Guncelleme_Zamani = NOW() WHERE Siparis_Detay_UUID = @id;",
+                        conn,
+                        transaction);
+                    addToLine.Parameters.AddWithValue("@qty", qty);
+                    addToLine.Parameters.AddWithValue("@amount", Math.Round(detail.Tutar / Math.Max(0.01m, detail.Miktar) * qty, 2, MidpointRounding.AwayFromZero));
+                    addToLine.Parameters.AddWithValue("@id", destinationDetailId);
+                    await addToLine.ExecuteNonQueryAsync(cancellationToken);
+                }
 
                 sourceTargetItems.Add(new SiparisDetayKapatItem
                 {

@@ -157,11 +157,10 @@ namespace RenmeVia.Controllers
 
         /// <summary>
         /// Returns the order total minus the payments whose Odeme_Kontrol is 0 or null, so payments
-        /// with any other Odeme_Kontrol value do not reduce it. MAX takes the largest Toplam_Tutar
-        /// among the joined detail rows, and the outer COALESCE turns an order with no payments
-        /// into a zero sum. Example: Toplam_Tutar 100, payments of 60 (Odeme_Kontrol 0) and 40
-        /// (Odeme_Kontrol 1) give 40. An orderId with no siparis row makes MAX yield NULL, and this
-        /// returns 0.
+        /// with any other Odeme_Kontrol value do not reduce it. The total is the sum of the lines'
+        /// Tutar, and the outer COALESCE turns an order with no payments into a zero sum. Example:
+        /// lines of 100, payments of 60 (Odeme_Kontrol 0) and 40 (Odeme_Kontrol 1) give 40. An
+        /// orderId with no siparis row returns 0.
         /// </summary>
         private static async Task<decimal> ComputeCloseableRemainingAmountAsync(
             MySqlConnection conn,
@@ -171,13 +170,12 @@ namespace RenmeVia.Controllers
         {
             const string sql = """
 SELECT
-    MAX(COALESCE(sd.Toplam_Tutar, 0))
+    COALESCE((SELECT SUM(sd.Tutar) FROM siparis_detay sd WHERE sd.Siparis_UUID = @orderId), 0)
     - COALESCE(SUM(CASE
         WHEN COALESCE(o.Odeme_Kontrol, 0) = 0 THEN COALESCE(o.Tutar, 0)
         ELSE 0
     END), 0) AS KalanTutar
 FROM siparis s
-LEFT JOIN siparis_detay sd ON sd.Siparis_UUID = s.Siparis_UUID
 LEFT JOIN siparis_odeme o ON o.Siparis_UUID = s.Siparis_UUID
 WHERE s.Siparis_UUID = @orderId;
 """;

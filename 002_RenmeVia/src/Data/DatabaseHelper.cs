@@ -298,7 +298,7 @@ namespace RenmeVia.Data
                 await EnsureColumnAsync(conn, "pos", "Lisans_Referansi", "VARCHAR(255) COLLATE utf8_bin NULL AFTER Cihaz_Seri_No");
                 await EnsureColumnAsync(conn, "pos", "PavoFingerprint", "VARCHAR(64) COLLATE utf8_bin NULL AFTER Lisans_Referansi");
 
-                await EnsureColumnAsync(conn, "siparis_odeme", "Fis_Basildi", "TINYINT(1) NOT NULL DEFAULT 0");
+                await EnsureColumnAsync(conn, "siparis_odeme", "Fis_Yazildi", "TINYINT(1) NOT NULL DEFAULT 0");
                 await EnsureColumnAsync(conn, "siparis_odeme", "Fis_Yazan_Kullanici", "VARCHAR(100) COLLATE utf8_bin NULL DEFAULT NULL");
                 await EnsureColumnAsync(conn, "program", "Offline_Odeme_Yanitinda_Oto_Kapat", "TINYINT(1) NOT NULL DEFAULT 1 AFTER Doviz");
                 await EnsureColumnAsync(conn, "program", "Masa_Cift_Tiklama_Eylemi", "VARCHAR(32) COLLATE utf8_bin NOT NULL DEFAULT 'urun_ekleme' AFTER Offline_Odeme_Yanitinda_Oto_Kapat");
