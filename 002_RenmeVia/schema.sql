@@ -273,14 +273,15 @@ ALTER TABLE `siparis_detay`
   ADD COLUMN `Guncelleme_Zamani` datetime DEFAULT NULL;
 
 -- Start-up (EnsurePrintSchemaAsync) creates this table only when it is missing, so it is
--- created here as the code writes it, plus the transfer's columns (Kapanis_UUID .. Tarih).
+-- created here as the code writes it, plus the transfer's columns (Kapanis_UUID .. Tarih);
+-- the transfer's INSERTs leave the two times out, so they get defaults.
 CREATE TABLE `siparis_detay_kapanis` (
   `Siparis_UUID` char(36) NOT NULL,
   `Siparis_Detay_UUID` char(36) NOT NULL,
   `Miktar` decimal(20,6) NOT NULL DEFAULT 0.000000,
   `Iptal_Miktar` decimal(20,6) NOT NULL DEFAULT 0.000000,
-  `Olusturma_Zamani` datetime NOT NULL,
-  `Guncelleme_Zamani` datetime NOT NULL,
+  `Olusturma_Zamani` datetime NOT NULL DEFAULT current_timestamp(),
+  `Guncelleme_Zamani` datetime NOT NULL DEFAULT current_timestamp(),
   `Iptal_Aciklama` varchar(500) DEFAULT NULL,
   `Iptal_Guncelleme_Zamani` datetime DEFAULT NULL,
   `Kapanis_UUID` char(36) DEFAULT NULL,

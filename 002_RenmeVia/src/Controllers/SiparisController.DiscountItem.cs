@@ -463,9 +463,10 @@ WHERE Siparis_Detay_UUID = @sourceId;";
                     qty,
                     cancellationToken);
 
-                // The source line counts as fully moved when less than 0.0001 stays open. In that
-                // case the line and its close records are removed instead of reduced.
-                if (sourceRemainingQty - qty <= 0.0001m)
+                // The source line counts as fully moved when less than 0.0001 of it stays. In that
+                // case the line and its close records are removed instead of reduced; a line with
+                // a closed part keeps that part.
+                if (detail.Miktar - qty <= 0.0001m)
                 {
                     // Transfer close rows for this line are removed before the line itself, so no
                     // close record points at a deleted detail.
@@ -525,10 +526,11 @@ WHERE Siparis_UUID = @orderId
                     // The partial-discount tombstone is written before the quantity drops, while
                     // the old quantity is still on the line.
                     await TombstonePartialDetailDiscountAsync(conn, transaction, sourceOrderId, detail.Urun_UUID, detail.Menu_UUID, qty, cancellationToken);
+                    // MariaDB applies SET from left to right, so Tutar is taken before Miktar drops.
                     await using var updCmd = new MySqlCommand(
                         @"UPDATE siparis_detay
-SET Miktar = Miktar - @qty,
-    Tutar = Tutar - (Tutar / NULLIF(Miktar, 0)) * @qty,
+SET Tutar = Tutar - (Tutar / NULLIF(Miktar, 0)) * @qty,
+    Miktar = Miktar - @qty,
     Guncelleme_Zamani = NOW()
 WHERE Siparis_Detay_UUID = @id AND Siparis_UUID = @orderId;",
                         conn,

@@ -276,8 +276,8 @@ WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
     }
 
     /// <summary>
-    /// After a fully moved line is deleted: its remaining close rows (partial closes) are removed
-    /// and the line is tombstoned for sync.
+    /// After a fully moved line is deleted: its remaining close rows with a quantity are removed
+    /// (cancel-only rows stay for the reports) and the line is tombstoned for sync.
     /// </summary>
     private static async Task TombstonePartialDetailClosesAsync(
         MySqlConnection conn,
@@ -287,7 +287,7 @@ WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
         CancellationToken cancellationToken)
     {
         await using var cmd = new MySqlCommand(
-            "DELETE FROM siparis_detay_kapanis WHERE Siparis_UUID = @orderId AND Siparis_Detay_UUID = @detailId;",
+            "DELETE FROM siparis_detay_kapanis WHERE Siparis_UUID = @orderId AND Siparis_Detay_UUID = @detailId AND Miktar <> 0;",
             conn,
             transaction);
         cmd.Parameters.AddWithValue("@orderId", orderId);

@@ -313,6 +313,7 @@ WHERE Siparis_UUID = @siparisId
                 await using var reader = await getCmd.ExecuteReaderAsync(cancellationToken);
                 if (!await reader.ReadAsync(cancellationToken))
                 {
+                    await reader.DisposeAsync();
                     await transaction.RollbackAsync(cancellationToken);
                     return NotFound("Siparis detayi bulunamadi.");
                 }
