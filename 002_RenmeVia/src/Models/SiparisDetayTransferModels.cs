@@ -3,12 +3,12 @@ namespace RenmeVia.Models
     /// <summary>
     /// One request body for the three moves of SiparisController: masa-degistir reads
     /// Kaynak_Siparis_UUID/Hedef_Masa_UUID/Detay_UUIDler, transfer reads Siparis_UUID..Kaynak_Masa_UUID,
-    /// kasa reads sipNo..printerName. Each endpoint checks its own fields, so none is required here.
+    /// kasa reads sipNo..printerName. Each endpoint checks its own fields.
     /// </summary>
     public class SiparisTransferRequest
     {
-        public string? Kaynak_Siparis_UUID { get; set; } = string.Empty;
-        public string? Hedef_Masa_UUID { get; set; } = string.Empty;
+        public string Kaynak_Siparis_UUID { get; set; } = string.Empty;
+        public string Hedef_Masa_UUID { get; set; } = string.Empty;
         public List<string> Detay_UUIDler { get; set; } = new();
 
         public string? Siparis_UUID { get; set; }
