@@ -269,12 +269,12 @@ WHERE o.Siparis_UUID = @orderId
 
     private static async Task<decimal> ComputeRemainingAmountAsync(MySqlConnection connection, string orderId, CancellationToken cancellationToken)
     {
-        // Remaining balance is line totals (a cancel already lowers the line's Tutar) minus
-        // non-discount payments. Discount rows are excluded here and counted separately by callers.
-        // Example: lines 100.00 after a 20.00 cancel and a 30.00 paid row leave 70.00.
+        // Remaining balance is line totals minus cancelled amounts minus confirmed non-discount
+        // payments. Discount rows are excluded here and counted separately by callers. Example:
+        // lines 120.00 with 20.00 cancelled and a 30.00 paid row leave 70.00.
         const string sql = @"
 SELECT
-    COALESCE((SELECT SUM(s.Tutar) FROM siparis_detay s WHERE s.Siparis_UUID = @id), 0) -
+    COALESCE((SELECT SUM(s.Toplam_Tutar - COALESCE(s.Iptal_Miktari, 0)) FROM siparis_detay s WHERE s.Siparis_UUID = @id), 0) -
     COALESCE((
         SELECT SUM(o.Tutar)
         FROM siparis_odeme o
