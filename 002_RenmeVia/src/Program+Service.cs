@@ -87,17 +87,17 @@ internal partial class Program
         // builder.Services.Configure<PavoOptions>(builder.Configuration.GetSection("Pavo")); // joined when PavoOptions exists
         builder.Services.Configure<PayGoOptions>(builder.Configuration.GetSection("PayGo"));
         builder.Services.Configure<IngenicoOptions>(builder.Configuration.GetSection("Ingenico"));
-        // builder.Services.Configure<YemeksepetiOptions>(builder.Configuration.GetSection("Yemeksepeti")); // joined when YemeksepetiOptions exists
+        builder.Services.Configure<YemeksepetiOptions>(builder.Configuration.GetSection("Yemeksepeti"));
         builder.Services.Configure<TrendyolGoOptions>(builder.Configuration.GetSection("TrendyolGo"));
-        // builder.Services.Configure<GetirFoodOptions>(builder.Configuration.GetSection("Getir")); // joined when GetirFoodOptions exists
+        builder.Services.Configure<GetirFoodOptions>(builder.Configuration.GetSection("Getir"));
         builder.Services.Configure<UberEatsOptions>(builder.Configuration.GetSection("UberEats"));
         builder.Services.Configure<BekoTokenOptions>(builder.Configuration.GetSection("BekoToken"));
         builder.Services.Configure<HuginS1Options>(builder.Configuration.GetSection("HuginS1"));
         builder.Services.AddDataProtection();
         builder.Services.AddHttpClient();
-        // builder.Services.AddHttpClient<TrendyolGoApiClient>(); // joined when TrendyolGoApiClient exists
-        // builder.Services.AddHttpClient<GetirFoodApiClient>(); // joined when GetirFoodApiClient exists
-        // builder.Services.AddHttpClient<YemeksepetiApiClient>(); // joined when YemeksepetiApiClient exists
+        builder.Services.AddHttpClient<TrendyolGoApiClient>();
+        builder.Services.AddHttpClient<GetirFoodApiClient>();
+        builder.Services.AddHttpClient<YemeksepetiApiClient>();
         builder.Services.AddHttpClient<UberEatsApiClient>();
         // builder.Services.AddHttpClient<PavoDeviceService>((serviceProvider, client) => // joined when PavoDeviceService exists
         // {
@@ -126,12 +126,12 @@ internal partial class Program
         builder.Services.AddSingleton<CatalogSyncService>();
         builder.Services.AddSingleton<HistoricalDataRetentionService>();
         // builder.Services.AddSingleton<SelfQrCloudEventService>(); // joined when SelfQrCloudEventService exists
-        // builder.Services.AddSingleton<YemeksepetiIntegrationService>(); // joined when YemeksepetiIntegrationService exists
-        // builder.Services.AddSingleton<TrendyolGoIntegrationService>(); // joined when TrendyolGoIntegrationService exists
-        // builder.Services.AddSingleton<TrendyolGoManagementService>(); // joined when TrendyolGoManagementService exists
-        // builder.Services.AddSingleton<GetirFoodIntegrationService>(); // joined when GetirFoodIntegrationService exists
+        builder.Services.AddSingleton<YemeksepetiIntegrationService>();
+        builder.Services.AddSingleton<TrendyolGoIntegrationService>();
+        builder.Services.AddSingleton<TrendyolGoManagementService>();
+        builder.Services.AddSingleton<GetirFoodIntegrationService>();
         builder.Services.AddSingleton<UberEatsIntegrationService>();
-        // builder.Services.AddSingleton<MarketplaceAggregatorService>(); // joined when MarketplaceAggregatorService exists
+        builder.Services.AddSingleton<MarketplaceAggregatorService>();
         builder.Services.AddSingleton<VirtualHoldingTableService>();
         builder.Services.AddSingleton<AutoUpdateService>();
         // builder.Services.AddSingleton<ReceiptPrintService>(); // joined when ReceiptPrintService exists
