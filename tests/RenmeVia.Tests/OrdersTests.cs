@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using RenmeVia.Services;
 
 namespace RenmeVia.Tests;
 
@@ -209,5 +211,24 @@ public sealed class OrdersTests(ServerFixture server)
         var cleanup = await OkAsync(HttpMethod.Post, $"api/SiparisOdeme/cleanup-stale-pending/{order}");
         Assert.Equal(1, cleanup.GetProperty("deletedPaymentCount").GetInt32());
         Assert.Equal("1", await ColumnAsync("SELECT COUNT(*) FROM siparis_odeme WHERE Siparis_UUID = @id", order));
+    }
+
+    [Fact]
+    public async Task Cancelling_a_device_payment_cancels_its_sale_and_leaves_the_bill_to_reopen()
+    {
+        var order = await OrderAsync(await TableAsync());
+        await LineAsync(order, "kebap", 1, 100m);
+        var payment = await PayAsync(order, 100m);
+        var pos = Guid.NewGuid().ToString();
+        await ServerFixture.ExecAsync("INSERT INTO pos (Pos_UUID, Pos_Marka) VALUES (@id, 'FisYazici')", ("@id", pos));
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<PaymentReceiptDeviceRouterService>().StartReceiptOnlyAsync(order, null, CancellationToken.None, [payment], null, null, pos, null);
+        var sale = await ColumnAsync("SELECT Pavo_Satis_UUID FROM siparis_odeme WHERE Siparis_Odeme_UUID = @id", payment);
+        Assert.Equal("1", await ColumnAsync("SELECT Odendi + 0 FROM siparis WHERE Siparis_UUID = @id", order));
+
+        var cancelled = await OkAsync(HttpMethod.Delete, $"api/SiparisOdeme/{payment}");
+        Assert.True(cancelled.GetProperty("CancelledPavoSale").GetBoolean() && cancelled.GetProperty("ReopenPending").GetBoolean(), cancelled.ToString());
+        Assert.Equal("11", await ColumnAsync("SELECT Pavo_StatusId FROM pavo_satis WHERE Pavo_Satis_UUID = @id", sale!));
+        Assert.Equal("0", await ColumnAsync("SELECT COUNT(*) FROM siparis_odeme WHERE Siparis_UUID = @id", order));
     }
 }
