@@ -129,4 +129,50 @@ public sealed class PrintTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.GetAsync("api/KitchenDisplay/orders")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.PostAsJsonAsync("api/KitchenDisplay/complete", new { SiparisDetayUuid = line, YaziciUuid = kitchen })).StatusCode);
     }
+
+    [Fact]
+    public async Task Z_close_stores_and_prints_the_day_and_is_refused_to_a_user_who_sees_only_their_own_data()
+    {
+        var root = await server.ClientAsync();
+        var (_, order, _, _, category) = await SetUpAsync();
+        await AddLineAsync(order, category, "Iskender", 1, 400m, printed: true);
+
+        var name = "rapor" + Guid.NewGuid().ToString("N")[..6];
+        var created = await root.PostAsJsonAsync("api/Kullanici", new
+        {
+            Kullanici_Adi = name, Kullanici_Rol = "garson", Yeni_Parola = "parola1",
+            Permissions = new[] { new { ResourceKey = "reports", CanRead = true, CanCreate = true, CanUpdate = true } },
+        });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var own = await server.ClientAsync(name, "parola1");
+        Assert.Equal(HttpStatusCode.OK, (await own.GetAsync($"api/Reports/overview?from={DateTime.Today:yyyy-MM-dd}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await own.PostAsJsonAsync("api/Reports/z/close", new { From = DateTime.Today })).StatusCode);
+
+        var close = await root.PostAsJsonAsync("api/Reports/z/close", new { From = DateTime.Today.AddDays(-1) });
+        var z = await close.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(close.IsSuccessStatusCode && z.GetProperty("Printed").GetBoolean(), z.ToString());
+        var history = await root.GetFromJsonAsync<JsonElement>("api/Reports/z/history");
+        Assert.Equal(z.GetProperty("ReportId").GetString(), history[0].GetProperty("ReportId").GetString());
+
+        var sales = z.GetProperty("Summary").GetProperty("TotalSales").GetDecimal().ToString("#,0.00", new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." });
+        var printed = (await JobsAsync(PrinterPorts[0], "Z RAPORU", 1)).Last().Split('\n');
+        Assert.Contains(printed, l => l.StartsWith("No ") && l.EndsWith(" " + z.GetProperty("SequenceNo").GetInt32()));
+        Assert.Contains(printed, l => l.StartsWith("Toplam Ciro") && l.EndsWith(" " + sales));
+    }
+
+    [Fact]
+    public async Task Reports_before_the_retention_window_come_from_the_cloud_archive()
+    {
+        using var cloud = new HttpClient();
+        await cloud.PostAsJsonAsync($"{ServerFixture.CloudUrl}/stub/reports/overview", new { Kpi = new { TotalSales = 1234.5m, OrderCount = 7 } });
+        await cloud.PostAsJsonAsync($"{ServerFixture.CloudUrl}/stub/reports/waiters", new { users = new[] { new { user_id = "u1", username = "arsiv", order_count = 3, total_sales = 99m } } });
+
+        var root = await server.ClientAsync();
+        var range = $"from={DateTime.Today.AddDays(-30):yyyy-MM-dd}&to={DateTime.Today.AddDays(-20):yyyy-MM-dd}";
+        var overview = await root.GetFromJsonAsync<JsonElement>("api/Reports/overview?" + range);
+        Assert.Equal("archive", overview.GetProperty("Source").GetProperty("Mode").GetString());
+        Assert.Equal(1234.5m, overview.GetProperty("Kpi").GetProperty("TotalSales").GetDecimal());
+        var waiters = await root.GetFromJsonAsync<JsonElement>("api/Reports/waiters?" + range);
+        Assert.Contains(waiters.EnumerateArray(), w => w.ToString().Contains("arsiv"));
+    }
 }
