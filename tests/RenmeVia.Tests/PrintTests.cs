@@ -47,7 +47,7 @@ public sealed class PrintTests(ServerFixture server)
     }
 
     /// <summary>Texts of the jobs the stand-in printer got on a port that mention the table.</summary>
-    private async Task<List<string>> JobsAsync(int port, string table, int expected)
+    private async Task<List<string>> JobsAsync(int port, string table, int expected, Func<string, bool>? match = null)
     {
         using var http = new HttpClient();
         var texts = new List<string>();
@@ -55,7 +55,7 @@ public sealed class PrintTests(ServerFixture server)
         {
             if (i > 0) await Task.Delay(100);
             var jobs = await http.GetFromJsonAsync<JsonElement>($"{ServerFixture.CloudUrl}/printer/jobs?port={port}");
-            texts = jobs.EnumerateArray().Select(j => j.GetProperty("text").GetString()!).Where(t => t.Contains(table)).ToList();
+            texts = jobs.EnumerateArray().Select(j => j.GetProperty("text").GetString()!).Where(t => t.Contains(table) && (match == null || match(t))).ToList();
         }
         return texts;
     }
@@ -148,6 +148,7 @@ public sealed class PrintTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.OK, (await own.GetAsync($"api/Reports/overview?from={DateTime.Today:yyyy-MM-dd}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await own.PostAsJsonAsync("api/Reports/z/close", new { From = DateTime.Today })).StatusCode);
 
+        using (var printer = new HttpClient()) await printer.DeleteAsync($"{ServerFixture.CloudUrl}/printer/jobs");
         var close = await root.PostAsJsonAsync("api/Reports/z/close", new { From = DateTime.Today.AddDays(-1) });
         var z = await close.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(close.IsSuccessStatusCode && z.GetProperty("Printed").GetBoolean(), z.ToString());
@@ -155,8 +156,9 @@ public sealed class PrintTests(ServerFixture server)
         Assert.Equal(z.GetProperty("ReportId").GetString(), history[0].GetProperty("ReportId").GetString());
 
         var sales = z.GetProperty("Summary").GetProperty("TotalSales").GetDecimal().ToString("#,0.00", new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." });
-        var printed = (await JobsAsync(PrinterPorts[0], "Z RAPORU", 1)).Last().Split('\n');
-        Assert.Contains(printed, l => l.StartsWith("No ") && l.EndsWith(" " + z.GetProperty("SequenceNo").GetInt32()));
+        var sequence = " " + z.GetProperty("SequenceNo").GetInt32();
+        var printed = Assert.Single(await JobsAsync(PrinterPorts[0], "Z RAPORU", 1,
+            t => t.Split('\n').Any(l => l.StartsWith("No ") && l.EndsWith(sequence)))).Split('\n');
         Assert.Contains(printed, l => l.StartsWith("Toplam Ciro") && l.EndsWith(" " + sales));
     }
 
