@@ -140,8 +140,7 @@ internal partial class Program
         await ExecuteBestEffortAsync(app, "Yerel dil ve eski Loca temizligi", async () =>
         {
             using var scope = app.Services.CreateScope();
-            // joined when LocalizationService exists
-            // await scope.ServiceProvider.GetRequiredService<LocalizationService>().EnsureSeedDataAsync();
+            await scope.ServiceProvider.GetRequiredService<LocalizationService>().EnsureSeedDataAsync();
             var virtualTables = scope.ServiceProvider.GetRequiredService<VirtualHoldingTableService>();
             await virtualTables.RemoveLegacyDataAsync(app.Lifetime.ApplicationStopping);
         });

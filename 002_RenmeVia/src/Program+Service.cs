@@ -142,7 +142,7 @@ internal partial class Program
         builder.Services.AddSingleton<InposDeviceService>();
         // builder.Services.AddSingleton<HuginS1DeviceService>(); // joined when HuginS1DeviceService exists
         builder.Services.AddSingleton<PermissionService>();
-        // builder.Services.AddSingleton<LocalizationService>(); // joined when LocalizationService exists
+        builder.Services.AddSingleton<LocalizationService>();
         builder.Services.AddSingleton<DevClientLabelScanner>();
         // builder.Services.AddSingleton<LicenseRuntimeService>(); // joined when LicenseRuntimeService exists
         builder.Services.AddSingleton<OperatorSessionTracker>();
