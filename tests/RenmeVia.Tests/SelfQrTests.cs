@@ -67,6 +67,38 @@ public sealed class SelfQrTests(ServerFixture server)
         Assert.Equal(0L, await ServerFixture.ScalarAsync("SELECT COUNT(*) FROM siparis s JOIN masa m ON m.Masa_UUID = s.Masa_UUID WHERE m.Masa_No = @t", ("@t", closedTable)));
     }
 
+    [Fact]
+    public async Task Cloud_events_add_lines_and_record_a_waiter_call_once_even_when_an_order_is_pulled_twice()
+    {
+        var (table, product) = await TableAndProductAsync();
+        var (_, import) = await GuestAsync("POST", "api/basket-import", Basket(table, product, "demo.example"));
+        var sessionUuid = import.GetProperty("SessionUuid").GetString();
+        var orderId = import.GetProperty("SessionOrderId").GetString();
+        var orderEvent = new
+        {
+            cloud_event_uuid = Guid.NewGuid().ToString(),
+            event_type = "order",
+            session_uuid = sessionUuid,
+            payload = new { groups = new[] { new { items = new[] { new { productUuid = product, quantity = 3 } } } } },
+        };
+        var callEvent = new { cloud_event_uuid = Guid.NewGuid().ToString(), event_type = "waiter_call", session_uuid = sessionUuid, payload = new { reason = "siparis" } };
+        foreach (var evt in new object[] { orderEvent, orderEvent, callEvent })
+            (await Cloud.PostAsJsonAsync("stub/selfqr/events", evt)).EnsureSuccessStatusCode();
+
+        // The Worker pulls at its poll delay and acknowledges each copy it handles.
+        for (var i = 0; i < 100 && (await AcksAsync(orderEvent.cloud_event_uuid) < 2 || await AcksAsync(callEvent.cloud_event_uuid) < 1); i++)
+            await Task.Delay(200);
+
+        Assert.Equal(2L, await ServerFixture.ScalarAsync("SELECT COUNT(*) FROM siparis_detay WHERE Siparis_UUID = @o", ("@o", orderId)));
+        Assert.Equal(3m, Convert.ToDecimal(await ServerFixture.ScalarAsync("SELECT Miktar FROM siparis_detay WHERE Siparis_UUID = @o AND Sira = 2", ("@o", orderId))));
+        Assert.Equal("applied", await ServerFixture.ScalarAsync("SELECT Durum FROM selfqr_cloud_event WHERE SelfQr_Cloud_Event_UUID = @e", ("@e", orderEvent.cloud_event_uuid)));
+        Assert.Equal("siparis", await ServerFixture.ScalarAsync("SELECT Cagri_Nedeni FROM selfqr_garson_cagri WHERE SelfQr_Masa_Oturum_UUID = @s AND Kapanis_Zamani IS NULL", ("@s", sessionUuid)));
+    }
+
+    private static async Task<int> AcksAsync(string eventId) =>
+        (await Cloud.GetFromJsonAsync<JsonElement>("stub/sync/state")).GetProperty("cloud_event_acks").EnumerateArray()
+            .Count(a => a.GetProperty("cloud_event_uuid").GetString() == eventId && a.GetProperty("status").GetString() == "applied");
+
     private static object Basket(string table, string product, string? alanAdi) => new
     {
         AlanAdi = alanAdi,
