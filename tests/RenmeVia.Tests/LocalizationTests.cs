@@ -1,9 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using RenmeVia.Services;
 
 namespace RenmeVia.Tests;
@@ -59,12 +58,18 @@ public sealed class LocalizationTests(ServerFixture server)
         foreach (var (method, path) in DevTools)
             Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(client, method, path)).StatusCode);
 
-        using var unconfigured = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+        // Without cloud settings (no SelfQrMenu host, user or password) the tools answer 503.
+        var cache = server.Services.GetRequiredService<IOptionsMonitorCache<SelfQrMenuOptions>>();
+        cache.TryRemove(Options.DefaultName);
+        cache.TryAdd(Options.DefaultName, new SelfQrMenuOptions());
+        try
         {
-            builder.UseContentRoot(AppContext.BaseDirectory);
-            builder.ConfigureServices(services => services.PostConfigure<SelfQrMenuOptions>(options => options.Username = string.Empty));
-        });
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await SendAsync(unconfigured.CreateClient(), "POST", "dev/push")).StatusCode);
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await SendAsync(client, "POST", "dev/push")).StatusCode);
+        }
+        finally
+        {
+            cache.TryRemove(Options.DefaultName);
+        }
     }
 
     private static Task<HttpResponseMessage> SendAsync(HttpClient client, string method, string path) =>
