@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 
@@ -61,9 +60,7 @@ public sealed class GetirFoodApiClient
         string? jsonBody,
         CancellationToken ct)
     {
-        var url = options.ApiBaseUrl.TrimEnd('/') + path;
-        using var request = new HttpRequestMessage(method, url);
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        using var request = new HttpRequestMessage(method, options.ApiBaseUrl.TrimEnd('/') + path);
         if (!string.IsNullOrWhiteSpace(token))
         {
             request.Headers.TryAddWithoutValidation("token", token);
@@ -72,20 +69,6 @@ public sealed class GetirFoodApiClient
         {
             request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
         }
-
-        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeoutSource.CancelAfter(TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds)));
-        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead, timeoutSource.Token);
-        var payload = await response.Content.ReadAsStringAsync(ct);
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new MarketplaceApiException(
-                (int)response.StatusCode,
-                $"Getir istegi basarisiz ({(int)response.StatusCode}) {method} {path}: {Truncate(payload)}");
-        }
-        return payload;
+        return await MarketplaceHttp.SendAsync(_httpClient, request, options.RequestTimeoutSeconds, "Getir", $"{method} {path}", ct);
     }
-
-    private static string Truncate(string? value)
-        => string.IsNullOrEmpty(value) ? string.Empty : value.Length <= 500 ? value : value[..500];
 }

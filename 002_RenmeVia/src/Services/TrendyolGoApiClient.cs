@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 
@@ -142,7 +141,6 @@ public sealed class TrendyolGoApiClient
     {
         var url = options.ApiBaseUrl.TrimEnd('/') + "/" + relativePath;
         using var request = new HttpRequestMessage(method, url);
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         request.Headers.TryAddWithoutValidation("Authorization", options.ResolveAuthorizationHeader());
         request.Headers.TryAddWithoutValidation("User-Agent", options.BuildUserAgent());
         request.Headers.TryAddWithoutValidation("x-agentname", options.GetAgentName());
@@ -152,16 +150,7 @@ public sealed class TrendyolGoApiClient
             request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
         }
 
-        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeoutSource.CancelAfter(TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds)));
-        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead, timeoutSource.Token);
-        var payload = await response.Content.ReadAsStringAsync(cancellationToken);
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new MarketplaceApiException(
-                (int)response.StatusCode,
-                $"Trendyol Go istegi basarisiz ({(int)response.StatusCode}) {method} {relativePath}: {(payload.Length <= 500 ? payload : payload[..500])}");
-        }
+        var payload = await MarketplaceHttp.SendAsync(_httpClient, request, options.RequestTimeoutSeconds, "Trendyol Go", $"{method} {relativePath}", cancellationToken);
         return JsonDocument.Parse(string.IsNullOrWhiteSpace(payload) ? "{}" : payload);
     }
 }

@@ -27,7 +27,7 @@ public sealed class YemeksepetiApiClient
                 new("client_secret", options.ClientSecret)
             })
         };
-        var payload = await SendAsync(request, options, "token", ct);
+        var payload = await MarketplaceHttp.SendAsync(_httpClient, request, options.RequestTimeoutSeconds, "Yemeksepeti", "token", ct);
         using var doc = JsonDocument.Parse(payload);
         var root = doc.RootElement;
         var token = root.TryGetProperty("access_token", out var tokenEl) && tokenEl.ValueKind == JsonValueKind.String ? tokenEl.GetString() : null;
@@ -85,22 +85,6 @@ public sealed class YemeksepetiApiClient
         {
             request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
         }
-        return await SendAsync(request, options, $"{method} {path}", ct);
-    }
-
-    private async Task<string> SendAsync(HttpRequestMessage request, YemeksepetiOptions options, string what, CancellationToken ct)
-    {
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeoutSource.CancelAfter(TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds)));
-        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead, timeoutSource.Token);
-        var payload = await response.Content.ReadAsStringAsync(ct);
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new MarketplaceApiException(
-                (int)response.StatusCode,
-                $"Yemeksepeti istegi basarisiz ({(int)response.StatusCode}) {what}: {(payload.Length <= 500 ? payload : payload[..500])}");
-        }
-        return payload;
+        return await MarketplaceHttp.SendAsync(_httpClient, request, options.RequestTimeoutSeconds, "Yemeksepeti", $"{method} {path}", ct);
     }
 }
