@@ -21,17 +21,8 @@ public partial class SiparisController
         public decimal Tutar { get; set; }
     }
 
-    private static async Task<int> CountAsync(
-        MySqlConnection conn,
-        MySqlTransaction transaction,
-        string sql,
-        string id,
-        CancellationToken cancellationToken)
-    {
-        await using var cmd = new MySqlCommand(sql, conn, transaction);
-        cmd.Parameters.AddWithValue("@id", id);
-        return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken), CultureInfo.InvariantCulture);
-    }
+    private static async Task<int> CountAsync(MySqlConnection conn, MySqlTransaction transaction, string sql, string id, CancellationToken cancellationToken)
+        => Convert.ToInt32(await ExecuteScalarWithSharedConnectionAsync(conn, transaction, sql, cancellationToken, ("id", id)), CultureInfo.InvariantCulture);
 
     private static Task<int> GetOrderCountAsync(MySqlConnection conn, MySqlTransaction transaction, string orderId, CancellationToken cancellationToken)
         => CountAsync(conn, transaction, "SELECT COUNT(*) FROM siparis WHERE Siparis_UUID = @id", orderId, cancellationToken);
@@ -226,7 +217,7 @@ ORDER BY (COALESCE(Masa_UUID, '') = @tableId AND COALESCE(Garson_UUID, '') = @wa
     /// Kaynak_Tipi = source bill). The row is keyed by the source line id, which is no line of the
     /// target, so it closes nothing there; a second move of the same line adds to it.
     /// </summary>
-    private static async Task TransferSourceCloseItemAsync(
+    private static Task TransferSourceCloseItemAsync(
         MySqlConnection conn,
         MySqlTransaction transaction,
         string sourceDetailId,
@@ -234,9 +225,9 @@ ORDER BY (COALESCE(Masa_UUID, '') = @tableId AND COALESCE(Garson_UUID, '') = @wa
         string sourceOrderId,
         decimal qty,
         CancellationToken cancellationToken)
-    {
-        var now = DateTime.Now;
-        await using var cmd = new MySqlCommand(
+        => ExecuteWithSharedConnectionAsync(
+            conn,
+            transaction,
             @"INSERT INTO siparis_detay_kapanis (
     Kapanis_UUID, Siparis_UUID, Siparis_Detay_UUID, Miktar, Kaynak, Kaynak_Tipi, Tarih, Olusturma_Zamani, Guncelleme_Zamani)
 VALUES (
@@ -245,35 +236,30 @@ ON DUPLICATE KEY UPDATE
     Miktar = Miktar + VALUES(Miktar),
     Tarih = VALUES(Tarih),
     Guncelleme_Zamani = VALUES(Guncelleme_Zamani);",
-            conn,
-            transaction);
-        cmd.Parameters.AddWithValue("@kapanisId", Guid.NewGuid().ToString());
-        cmd.Parameters.AddWithValue("@targetOrderId", targetOrderId);
-        cmd.Parameters.AddWithValue("@sourceDetailId", sourceDetailId);
-        cmd.Parameters.AddWithValue("@qty", qty);
-        cmd.Parameters.AddWithValue("@sourceOrderId", sourceOrderId);
-        cmd.Parameters.AddWithValue("@now", now);
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
-    }
+            cancellationToken,
+            ("kapanisId", Guid.NewGuid().ToString()),
+            ("targetOrderId", targetOrderId),
+            ("sourceDetailId", sourceDetailId),
+            ("qty", qty),
+            ("sourceOrderId", sourceOrderId),
+            ("now", DateTime.Now));
 
     /// <summary>A menu line's components are its chosen options; they go with the line.</summary>
-    private static async Task DeleteMenuLineComponentsAsync(
+    private static Task DeleteMenuLineComponentsAsync(
         MySqlConnection conn,
         MySqlTransaction transaction,
         string orderId,
         string detailId,
         CancellationToken cancellationToken)
-    {
-        await using var cmd = new MySqlCommand(
+        => ExecuteWithSharedConnectionAsync(
+            conn,
+            transaction,
             @"DELETE sds FROM siparis_detay_secenek sds
 INNER JOIN siparis_detay sd ON sd.Siparis_Detay_UUID = sds.Siparis_Detay_UUID
 WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
-            conn,
-            transaction);
-        cmd.Parameters.AddWithValue("@orderId", orderId);
-        cmd.Parameters.AddWithValue("@detailId", detailId);
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
-    }
+            cancellationToken,
+            ("orderId", orderId),
+            ("detailId", detailId));
 
     /// <summary>
     /// After a fully moved line is deleted: its remaining close rows with a quantity are removed
@@ -286,13 +272,13 @@ WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
         string detailId,
         CancellationToken cancellationToken)
     {
-        await using var cmd = new MySqlCommand(
-            "DELETE FROM siparis_detay_kapanis WHERE Siparis_UUID = @orderId AND Siparis_Detay_UUID = @detailId AND Miktar <> 0;",
+        await ExecuteWithSharedConnectionAsync(
             conn,
-            transaction);
-        cmd.Parameters.AddWithValue("@orderId", orderId);
-        cmd.Parameters.AddWithValue("@detailId", detailId);
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
+            transaction,
+            "DELETE FROM siparis_detay_kapanis WHERE Siparis_UUID = @orderId AND Siparis_Detay_UUID = @detailId AND Miktar <> 0;",
+            cancellationToken,
+            ("orderId", orderId),
+            ("detailId", detailId));
         await DatabaseHelper.TombstoneOrderDetailAsync(conn, transaction, detailId, cancellationToken);
     }
 
@@ -301,7 +287,7 @@ WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
     /// Miktar) of that product shrink by the moved share, so the discount stays with what remains.
     /// Example: discount -3 on a line of 3, moving 1 leaves -2.
     /// </summary>
-    private static async Task TombstonePartialDetailDiscountAsync(
+    private static Task TombstonePartialDetailDiscountAsync(
         MySqlConnection conn,
         MySqlTransaction transaction,
         string orderId,
@@ -309,8 +295,9 @@ WHERE sd.Siparis_UUID = @orderId AND sd.Siparis_Detay_UUID = @detailId;",
         string? menuUuid,
         decimal qty,
         CancellationToken cancellationToken)
-    {
-        await using var cmd = new MySqlCommand(
+        => ExecuteWithSharedConnectionAsync(
+            conn,
+            transaction,
             @"UPDATE siparis_detay_kapanis k
 INNER JOIN siparis_detay sd
     ON sd.Siparis_UUID = k.Siparis_UUID
@@ -323,15 +310,12 @@ WHERE k.Siparis_UUID = @orderId
   AND k.Kaynak = 'DIREKT'
   AND k.Miktar < 0
   AND sd.Miktar > 0;",
-            conn,
-            transaction);
-        cmd.Parameters.AddWithValue("@qty", qty);
-        cmd.Parameters.AddWithValue("@now", DateTime.Now);
-        cmd.Parameters.AddWithValue("@orderId", orderId);
-        cmd.Parameters.AddWithValue("@urunId", urunUuid ?? string.Empty);
-        cmd.Parameters.AddWithValue("@menuId", menuUuid ?? string.Empty);
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
-    }
+            cancellationToken,
+            ("qty", qty),
+            ("now", DateTime.Now),
+            ("orderId", orderId),
+            ("urunId", urunUuid ?? string.Empty),
+            ("menuId", menuUuid ?? string.Empty));
 
     private static async Task<object?> ExecuteScalarWithSharedConnectionAsync(
         MySqlConnection conn,
@@ -340,13 +324,30 @@ WHERE k.Siparis_UUID = @orderId
         CancellationToken cancellationToken,
         params (string Name, object? Value)[] parameters)
     {
-        await using var cmd = new MySqlCommand(sql, conn, transaction);
+        await using var cmd = SharedCommand(conn, transaction, sql, parameters);
+        return await cmd.ExecuteScalarAsync(cancellationToken);
+    }
+
+    private static async Task<int> ExecuteWithSharedConnectionAsync(
+        MySqlConnection conn,
+        MySqlTransaction transaction,
+        string sql,
+        CancellationToken cancellationToken,
+        params (string Name, object? Value)[] parameters)
+    {
+        await using var cmd = SharedCommand(conn, transaction, sql, parameters);
+        return await cmd.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private static MySqlCommand SharedCommand(MySqlConnection conn, MySqlTransaction transaction, string sql, (string Name, object? Value)[] parameters)
+    {
+        var cmd = new MySqlCommand(sql, conn, transaction);
         foreach (var (name, value) in parameters)
         {
             cmd.Parameters.AddWithValue("@" + name, value ?? DBNull.Value);
         }
 
-        return await cmd.ExecuteScalarAsync(cancellationToken);
+        return cmd;
     }
 
     /// <summary>
@@ -367,19 +368,16 @@ WHERE sd.Siparis_UUID = @id",
             "DELETE FROM siparis_detay_kapanis WHERE Siparis_UUID = @id",
             "DELETE FROM siparis_detay WHERE Siparis_UUID = @id",
             "DELETE FROM siparis_odeme_detay WHERE Siparis_UUID = @id",
-            "DELETE FROM siparis_odeme WHERE Siparis_UUID = @id"
+            "DELETE FROM siparis_odeme WHERE Siparis_UUID = @id",
+            "DELETE FROM siparis WHERE Siparis_UUID = @id"
         };
+        var deleted = 0;
         foreach (var sql in deleteSqls)
         {
-            await using var cmd = new MySqlCommand(sql, conn, transaction);
-            cmd.Parameters.AddWithValue("@id", orderId);
-            await cmd.ExecuteNonQueryAsync(cancellationToken);
+            deleted = await ExecuteWithSharedConnectionAsync(conn, transaction, sql, cancellationToken, ("id", orderId));
         }
 
-        await using var deleteOrder = new MySqlCommand("DELETE FROM siparis WHERE Siparis_UUID = @id", conn, transaction);
-        deleteOrder.Parameters.AddWithValue("@id", orderId);
-        var deleted = await deleteOrder.ExecuteNonQueryAsync(cancellationToken) > 0;
         await DatabaseHelper.TombstoneOrderAsync(conn, transaction, orderId, cancellationToken);
-        return deleted;
+        return deleted > 0;
     }
 }
