@@ -3,7 +3,7 @@
 // setup resolve (always refused), dashboard login link, archived reports, dev UI labels, basket
 // session bind, the SelfQR cloud event queue and the Uber Eats event queue. In memory only.
 // Stand-in-only routes under /stub/ let a test or a person feed it and look inside:
-//   GET  /stub/sync/state               what the portal holds (snapshot, registrations, binds, acks)
+//   GET  /stub/sync/state               what the portal holds (snapshot, basket binds, event acks)
 //   POST /stub/sync/{list}              add a row (JSON object) to an export list, e.g. "kategoriler"
 //   POST /stub/selfqr/events            queue a SelfQR cloud event (order / waiter_call)
 //   POST /stub/ubereats/events          queue an Uber Eats event ({event_type, resource_id, ...})
@@ -47,7 +47,6 @@ public static partial class CloudPortal
 
     private static readonly object SyncLock = new();
     private static readonly JsonObject Snapshot = new();
-    private static readonly JsonArray LocalApiRegistrations = new();
     private static readonly JsonArray BasketBinds = new();
     private static readonly JsonArray CloudEventAcks = new();
     private static readonly List<JsonObject> CloudEvents = new();
@@ -57,7 +56,6 @@ public static partial class CloudPortal
     private static JsonNode? waiterPerformance;
     private static bool syncEnabled;
     private static string? deviceKey;
-    private static int pushCount;
     private static long uberEventSeq;
 
     static partial void MapSync(WebApplication app)
@@ -65,7 +63,7 @@ public static partial class CloudPortal
         Endpoints["selmetra_sync_export"] = SyncExport;
         Endpoints["selmetra_sync_push"] = SyncPush;
         Endpoints["selmetra_sync_enable"] = ctx => Locked(ctx, body => { syncEnabled = true; return Ok(new JsonObject { ["aktif"] = 1 }); });
-        Endpoints["selmetra_local_api"] = ctx => Locked(ctx, body => { LocalApiRegistrations.Add(body ?? new JsonObject()); return Ok(null); });
+        Endpoints["selmetra_local_api"] = ctx => Locked(ctx, body => Ok(null));
         Endpoints.TryAdd("selmetra_sync_setup_resolve", SetupResolveRefused);
         Endpoints["admin_login"] = ctx => Locked(ctx, body => Ok(new JsonObject { ["auth_token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() }));
         Endpoints["selmetra_rapor_ozet"] = ctx => Locked(ctx, body => Ok(reportOverview?.DeepClone() ?? new JsonObject()));
@@ -84,14 +82,9 @@ public static partial class CloudPortal
             {
                 return Results.Text(new JsonObject
                 {
-                    ["sync_enabled"] = syncEnabled,
-                    ["cihaz_key"] = deviceKey,
-                    ["push_count"] = pushCount,
                     ["snapshot"] = Snapshot.DeepClone(),
-                    ["local_api"] = LocalApiRegistrations.DeepClone(),
                     ["basket_binds"] = BasketBinds.DeepClone(),
-                    ["cloud_event_acks"] = CloudEventAcks.DeepClone(),
-                    ["dev_labels"] = DevLabels.DeepClone()
+                    ["cloud_event_acks"] = CloudEventAcks.DeepClone()
                 }.ToJsonString(), "application/json");
             }
         });
@@ -166,7 +159,6 @@ public static partial class CloudPortal
             {
                 if (payload.TryGetPropertyValue(pushName, out var value)) Snapshot[exportName] = value?.DeepClone();
             }
-            pushCount++;
             return (200, new JsonObject { ["success"] = true, ["data"] = new JsonObject { ["cihaz_key"] = AdoptDeviceKey(ctx), ["message"] = "Kaydedildi." } });
         });
     }

@@ -2,12 +2,13 @@
 // POST /auth/login, GET /food-orders/active, POST /food-orders/{id}/{verify|prepare|handover|deliver|cancel}
 // and POST /food-orders/{id}/products/{productId}/cancel. Orders come from a test or a person:
 //   POST /stub/getir/orders     add an order in Getir's shape (id and status 325 are filled in when missing)
-//   GET  /stub/getir/orders     the orders as they stand now
 //   GET  /stub/getir/changes    every change the server sent, oldest first
 // Listens on 127.0.0.1:STUB_GETIR_PORT (default 18091). In memory only.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+
+using static Stubs.MarketplaceStubs;
 
 namespace Stubs;
 
@@ -29,10 +30,7 @@ public static class Getir
 
     public static async Task StartAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
-        app.Urls.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("STUB_GETIR_PORT") ?? "18091"}");
+        var app = Create("STUB_GETIR_PORT", "18091");
 
         app.MapPost("/auth/login", async (HttpContext ctx) =>
         {
@@ -123,7 +121,6 @@ public static class Getir
                 return Results.Text(order.ToJsonString(), "application/json", statusCode: 201);
             }
         });
-        app.MapGet("/stub/getir/orders", () => { lock (Gate) return Results.Text(new JsonArray(Orders.Values.Select(o => (JsonNode)o.DeepClone()).ToArray()).ToJsonString(), "application/json"); });
         app.MapGet("/stub/getir/changes", () => { lock (Gate) return Results.Text(Changes.ToJsonString(), "application/json"); });
 
         await app.StartAsync();
@@ -143,14 +140,4 @@ public static class Getir
             ["orderId"] = id, ["action"] = action, ["from"] = from, ["to"] = to,
             ["body"] = body?.DeepClone(), ["at"] = DateTime.UtcNow.ToString("o"),
         });
-
-    // Text of a string or number value; null for anything else.
-    private static string? S(JsonNode? node) =>
-        node is JsonValue value ? (value.TryGetValue<string>(out var text) ? text : value.ToJsonString()) : null;
-
-    private static async Task<JsonNode?> ReadAsync(HttpContext ctx)
-    {
-        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
-        catch (Exception) { return null; }
-    }
 }

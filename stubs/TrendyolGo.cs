@@ -5,10 +5,11 @@
 //   POST /stub/trendyolgo/packages   add a package (id, status Created and times filled in when missing)
 //   POST /stub/trendyolgo/claims     add a claim ({id, items:[{id, ...}]})
 //   POST /stub/trendyolgo/reviews    add a review ({id, score, comment})
-//   GET  /stub/trendyolgo/packages   the packages as they stand now
 //   GET  /stub/trendyolgo/changes    every change the server sent, oldest first
 // Listens on 127.0.0.1:STUB_TRENDYOLGO_PORT (default 18092); the API is under /integrator/. In memory only.
 using System.Text.Json.Nodes;
+
+using static Stubs.MarketplaceStubs;
 
 namespace Stubs;
 
@@ -32,10 +33,7 @@ public static class TrendyolGo
 
     public static async Task StartAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
-        app.Urls.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("STUB_TRENDYOLGO_PORT") ?? "18092"}");
+        var app = Create("STUB_TRENDYOLGO_PORT", "18092");
 
         var api = app.MapGroup("/integrator");
         api.AddEndpointFilter(async (context, next) =>
@@ -268,7 +266,6 @@ public static class TrendyolGo
             lock (Gate) Reviews.Add(body);
             return Json(body);
         });
-        app.MapGet("/stub/trendyolgo/packages", () => { lock (Gate) return Json(new JsonArray(Packages.Values.Select(p => (JsonNode)p.DeepClone()).ToArray())); });
         app.MapGet("/stub/trendyolgo/changes", () => { lock (Gate) return Json(Changes.DeepClone()); });
 
         await app.StartAsync();
@@ -318,18 +315,4 @@ public static class TrendyolGo
 
     private static void Record(string kind, string id, string action, JsonNode? body) =>
         Changes.Add(new JsonObject { ["kind"] = kind, ["id"] = id, ["action"] = action, ["body"] = body?.DeepClone(), ["at"] = DateTime.UtcNow.ToString("o") });
-
-    private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
-
-    private static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
-
-    // Text of a string or number value; null for anything else.
-    private static string? S(JsonNode? node) =>
-        node is JsonValue value ? (value.TryGetValue<string>(out var text) ? text : value.ToJsonString()) : null;
-
-    private static async Task<JsonNode?> ReadAsync(HttpContext ctx)
-    {
-        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
-        catch (Exception) { return null; }
-    }
 }

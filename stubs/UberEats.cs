@@ -5,12 +5,12 @@
 //   POST /stub/ubereats/orders    add an order (id, display_id, current_state CREATED, placed_at filled in when missing)
 //                                 and queue its "orders.notification" event at the cloud portal stand-in
 //                                 (http://127.0.0.1:STUB_CLOUD_PORT/stub/ubereats/events)
-//   GET  /stub/ubereats/orders    the orders as they stand now
 //   GET  /stub/ubereats/changes   every change the server sent, oldest first
 // Listens on 127.0.0.1:STUB_UBEREATS_PORT (default 18094). In memory only.
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+
+using static Stubs.MarketplaceStubs;
 
 namespace Stubs;
 
@@ -24,22 +24,12 @@ public static class UberEats
 
     public static async Task StartAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
-        app.Urls.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("STUB_UBEREATS_PORT") ?? "18094"}");
+        var app = Create("STUB_UBEREATS_PORT", "18094");
 
         app.MapPost("/oauth/v2/token", async (HttpContext ctx) =>
-        {
-            var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
-            if (form is null || form["grant_type"] != "client_credentials" || string.IsNullOrWhiteSpace(form["client_id"]) || string.IsNullOrWhiteSpace(form["client_secret"]))
-            {
-                return Results.Json(new { error = "invalid_client" }, statusCode: 401);
-            }
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-            lock (Gate) Tokens.Add(token);
-            return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 2592000, scope = form["scope"].ToString() });
-        });
+            await IssueTokenAsync(ctx, Gate, Tokens) is { } grant
+                ? Results.Json(new { access_token = grant.Token, token_type = "Bearer", expires_in = 2592000, scope = grant.Scope })
+                : Results.Json(new { error = "invalid_client" }, statusCode: 401));
 
         app.MapGet("/v1/eats/order/{orderId}", (HttpContext ctx, string orderId) =>
         {
@@ -133,34 +123,15 @@ public static class UberEats
             }
             return Results.Text(order.ToJsonString(), "application/json", statusCode: 201);
         });
-        app.MapGet("/stub/ubereats/orders", () => { lock (Gate) return Json(new JsonArray(Orders.Values.Select(o => (JsonNode)o.DeepClone()).ToArray())); });
         app.MapGet("/stub/ubereats/changes", () => { lock (Gate) return Json(Changes.DeepClone()); });
 
         await app.StartAsync();
     }
 
-    private static bool Authorized(HttpContext ctx)
-    {
-        var header = ctx.Request.Headers.Authorization.ToString();
-        lock (Gate) return header.StartsWith("Bearer ", StringComparison.Ordinal) && Tokens.Contains(header[7..]);
-    }
+    private static bool Authorized(HttpContext ctx) => BearerKnown(ctx, Gate, Tokens);
 
     private static IResult Unauthorized() => Results.Json(new { message = "invalid token" }, statusCode: 401);
 
     private static void Record(string id, string action, JsonNode? body) =>
         Changes.Add(new JsonObject { ["id"] = id, ["action"] = action, ["body"] = body?.DeepClone(), ["at"] = DateTime.UtcNow.ToString("o") });
-
-    private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
-
-    private static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
-
-    // Text of a string or number value; null for anything else.
-    private static string? S(JsonNode? node) =>
-        node is JsonValue value ? (value.TryGetValue<string>(out var text) ? text : value.ToJsonString()) : null;
-
-    private static async Task<JsonNode?> ReadAsync(HttpContext ctx)
-    {
-        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
-        catch (Exception) { return null; }
-    }
 }

@@ -5,12 +5,12 @@
 //   POST /stub/yemeksepeti/orders    add an order (order_id, order_code, status RECEIVED and sys.updated_at filled in
 //                                    when missing); when STUB_YEMEKSEPETI_WEBHOOK_URL is set it is also sent there
 //                                    with "Authorization: Bearer STUB_YEMEKSEPETI_WEBHOOK_TOKEN"
-//   GET  /stub/yemeksepeti/orders    the orders as they stand now
 //   GET  /stub/yemeksepeti/changes   every change the server sent, oldest first
 // Listens on 127.0.0.1:STUB_YEMEKSEPETI_PORT (default 18093). In memory only.
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+
+using static Stubs.MarketplaceStubs;
 
 namespace Stubs;
 
@@ -27,30 +27,17 @@ public static class Yemeksepeti
 
     public static async Task StartAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
-        app.Urls.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("STUB_YEMEKSEPETI_PORT") ?? "18093"}");
+        var app = Create("STUB_YEMEKSEPETI_PORT", "18093");
 
         app.MapPost("/v2/oauth/token", async (HttpContext ctx) =>
-        {
-            var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
-            if (form is null || form["grant_type"] != "client_credentials" || string.IsNullOrWhiteSpace(form["client_id"]) || string.IsNullOrWhiteSpace(form["client_secret"]))
-            {
-                return Results.Json(new { error = "invalid_client" }, statusCode: 401);
-            }
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-            lock (Gate) Tokens.Add(token);
-            return Results.Json(new { access_token = token, token_type = "bearer", expires_in = 3600 });
-        });
+            await IssueTokenAsync(ctx, Gate, Tokens) is { } grant
+                ? Results.Json(new { access_token = grant.Token, token_type = "bearer", expires_in = 3600 })
+                : Results.Json(new { error = "invalid_client" }, statusCode: 401));
 
         var api = app.MapGroup("/v2/chains/{chainId}");
         api.AddEndpointFilter(async (context, next) =>
         {
-            var header = context.HttpContext.Request.Headers.Authorization.ToString();
-            bool known;
-            lock (Gate) known = header.StartsWith("Bearer ", StringComparison.Ordinal) && Tokens.Contains(header[7..]);
-            return known ? await next(context) : Results.Json(new { message = "Gecersiz token." }, statusCode: 401);
+            return BearerKnown(context.HttpContext, Gate, Tokens) ? await next(context) : Error(401, "Gecersiz token.");
         });
 
         api.MapGet("/orders/{orderId}", (string chainId, string orderId) =>
@@ -173,7 +160,6 @@ public static class Yemeksepeti
             }
             return Results.Text(payload, "application/json", statusCode: 201);
         });
-        app.MapGet("/stub/yemeksepeti/orders", () => { lock (Gate) return Json(new JsonArray(Orders.Values.Select(o => (JsonNode)o.DeepClone()).ToArray())); });
         app.MapGet("/stub/yemeksepeti/changes", () => { lock (Gate) return Json(Changes.DeepClone()); });
 
         await app.StartAsync();
@@ -206,18 +192,4 @@ public static class Yemeksepeti
 
     private static void Record(string id, string? action, JsonNode? body) =>
         Changes.Add(new JsonObject { ["id"] = id, ["action"] = action, ["body"] = body?.DeepClone(), ["at"] = DateTime.UtcNow.ToString("o") });
-
-    private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
-
-    private static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
-
-    // Text of a string or number value; null for anything else.
-    private static string? S(JsonNode? node) =>
-        node is JsonValue value ? (value.TryGetValue<string>(out var text) ? text : value.ToJsonString()) : null;
-
-    private static async Task<JsonNode?> ReadAsync(HttpContext ctx)
-    {
-        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
-        catch (Exception) { return null; }
-    }
 }
