@@ -184,7 +184,7 @@ internal sealed class MarketplaceSession
 /// </summary>
 internal static class MarketplaceJson
 {
-    public static bool TryProp(JsonElement element, string snakeName, out JsonElement value)
+    private static bool TryProp(JsonElement element, string snakeName, out JsonElement value)
     {
         value = default;
         if (element.ValueKind != JsonValueKind.Object)
