@@ -65,7 +65,7 @@ public static class HuginS1
                 var paid = (command["Payments"] as JsonArray ?? new JsonArray()).Sum(p => p!["Amount"]!.GetValue<decimal>());
                 if (items.Count == 0 || Math.Abs(total - paid) > 0.01m)
                     return Fail($"Odeme toplami ({paid:0.00}) fis toplamina ({total:0.00}) esit degil.");
-                return new JsonObject { ["Success"] = true, ["ReceiptNo"] = Interlocked.Increment(ref _receiptNo), ["Total"] = total };
+                return new JsonObject { ["Success"] = true, ["ReceiptNo"] = Interlocked.Increment(ref _receiptNo) };
             default:
                 return Fail("Bilinmeyen komut.");
         }

@@ -1,7 +1,7 @@
 // Stands in for an Ingenico payment terminal in GMP3 mode over TCP (IngenicoDeviceService, default port 4500).
 // It reads one sale frame (STX, class, command, length, TLV, ETX, LRC), checks the LRC and answers with the
-// result code, the amount and reference it was sent, an auth code and a running RRN. Amounts above its card
-// limit (STUB_INGENICO_CARD_LIMIT kurus, default 500000) are declined with result 0x05.
+// result code and, for an approved sale, an auth code taken from the reference it was sent and a running RRN.
+// Amounts above its card limit (STUB_INGENICO_CARD_LIMIT kurus, default 500000) are declined with result 0x05.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -49,8 +49,6 @@ public static class IngenicoTerminal
 
             var payload = new List<byte>();
             Add(payload, 0x09, new[] { result });
-            Add(payload, 0x04, Encoding.ASCII.GetBytes(amountText));
-            Add(payload, 0x10, reference);
             if (result == 0x00)
             {
                 Add(payload, 0x4F, Encoding.ASCII.GetBytes(Convert.ToHexString(reference)[..6]));

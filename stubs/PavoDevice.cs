@@ -77,7 +77,7 @@ public static class PavoDevice
                     ["serialNumber"] = serial,
                     ["fingerPrint"] = "FP-" + serial,
                     ["networkStatus"] = true,
-                    ["listTerminals"] = new JsonArray(new JsonObject { ["terminalId"] = serial + "-1", ["bank"] = "BKM TechPos" })
+                    ["listTerminals"] = new JsonArray(new JsonObject { ["terminalId"] = serial + "-1" })
                 });
             case "GetPaymentMediators":
                 return Ok(sequence, new JsonObject

@@ -2,9 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
 using RenmeVia.Models;
-using RenmeVia.Services;
 
 namespace RenmeVia.Tests;
 
@@ -36,11 +34,13 @@ public sealed class DevicesTests(ServerFixture server)
         return (orderId, paymentId);
     }
 
-    private Task<PrintOperationResponse> ReceiptAsync(string orderId, string paymentId, string posId)
+    /// <summary>POST api/Print/payment-receipt as the till sends it; a refusal comes back as its problem detail.</summary>
+    private static async Task<PrintOperationResponse> ReceiptAsync(HttpClient root, string orderId, string paymentId, string posId)
     {
-        using var scope = server.Services.CreateScope();
-        var router = scope.ServiceProvider.GetRequiredService<PaymentReceiptDeviceRouterService>();
-        return router.StartReceiptOnlyAsync(orderId, null, CancellationToken.None, [paymentId], null, null, posId, null);
+        var response = await root.PostAsJsonAsync("api/Print/payment-receipt", new { OrderId = orderId, PaymentIds = new[] { paymentId }, PosId = posId });
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
+        return (await response.Content.ReadFromJsonAsync<PrintOperationResponse>())!;
     }
 
     [Fact]
@@ -55,7 +55,7 @@ public sealed class DevicesTests(ServerFixture server)
         var posId = await CreatePosAsync(root, "Pavo", serial);
         var (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
 
-        var result = await ReceiptAsync(orderId, paymentId, posId);
+        var result = await ReceiptAsync(root, orderId, paymentId, posId);
 
         Assert.Equal(6, result.StatusId);
         Assert.Equal(0m, result.RemainingAmount);
@@ -64,14 +64,16 @@ public sealed class DevicesTests(ServerFixture server)
         // The device refused sequence 1, named 3, and the sale went through with it.
         Assert.Equal(4, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT PavoSequence FROM pos WHERE Pos_UUID = @p", ("@p", posId))));
 
-        var pavo = server.Services.GetRequiredService<PavoDeviceService>();
-        var cancelled = await pavo.CancelPersistedSaleAsync(saleId, CancellationToken.None);
-        Assert.Equal(11, cancelled.StatusId);
+        // Deleting the payment cancels its sale on the device.
+        var cancelled = await (await root.DeleteAsync($"api/SiparisOdeme/{paymentId}")).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(11, cancelled.GetProperty("PavoStatusId").GetInt32());
         Assert.Equal(11, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Pavo_StatusId FROM pavo_satis WHERE Pavo_Satis_UUID = @s", ("@s", saleId))));
 
-        var eod = await pavo.RunDeviceMaintenanceAsync(new PavoDeviceMaintenanceRequest { PosId = posId, Action = "performEod" }, CancellationToken.None);
-        Assert.True(eod.Completed);
-        Assert.Contains("Gun sonu alindi", eod.Message);
+        // End of day wants the typed confirmation.
+        Assert.Equal(HttpStatusCode.BadRequest, (await root.PostAsJsonAsync("api/Print/pavo-device/perform-eod", new { PosId = posId })).StatusCode);
+        var eod = await root.PostAsJsonAsync("api/Print/pavo-device/perform-eod", new { PosId = posId, Confirmation = "GUNSONU" });
+        Assert.True(eod.IsSuccessStatusCode, await eod.Content.ReadAsStringAsync());
+        Assert.Contains("Gun sonu alindi", (await eod.Content.ReadFromJsonAsync<PavoDeviceMaintenanceResponse>())!.Message);
     }
 
     [Fact]
@@ -83,7 +85,7 @@ public sealed class DevicesTests(ServerFixture server)
         // The stand-in declines card amounts above its card limit (5000).
         var (orderId, paymentId) = await CreateOrderAsync("Kart", 6000m);
 
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ReceiptAsync(orderId, paymentId, posId));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ReceiptAsync(root, orderId, paymentId, posId));
 
         Assert.Contains("ResponseCode=51", error.Message);
         Assert.Equal(1, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odeme_Kontrol FROM siparis_odeme WHERE Siparis_Odeme_UUID = @p", ("@p", paymentId))));
@@ -98,23 +100,23 @@ public sealed class DevicesTests(ServerFixture server)
 
         // Test receipt printer: the sale is simulated and reported completed.
         var (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
-        var test = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "FisYazici", "T1" + Guid.NewGuid().ToString("N")[..6]));
+        var test = await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "FisYazici", "T1" + Guid.NewGuid().ToString("N")[..6]));
         Assert.Equal(6, test.StatusId);
         Assert.StartsWith("TESTSIM-", (string?)await ServerFixture.ScalarAsync("SELECT Pavo_SaleNumber FROM pavo_satis WHERE Siparis_UUID = @o", ("@o", orderId)));
 
         // PayGo hands back the Android URI payload for the open balance.
         (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
-        var payGo = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "PayGo", "PG1" + Guid.NewGuid().ToString("N")[..6]));
+        var payGo = await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "PayGo", "PG1" + Guid.NewGuid().ToString("N")[..6]));
         Assert.Equal(10000, payGo.PayGoAndroidUri!.AmountCents);
 
         // The Hugin S1 register prints the receipt and the payment is settled.
         (orderId, paymentId) = await CreateOrderAsync("Nakit", 100m);
-        var hugin = await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "HuginS1", "HG" + Guid.NewGuid().ToString("N")[..6], HuginPort));
+        var hugin = await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "HuginS1", "HG" + Guid.NewGuid().ToString("N")[..6], HuginPort));
         Assert.Equal(6, hugin.StatusId);
         Assert.Equal(0m, hugin.RemainingAmount);
 
         // Odeal ends in its own refusal.
-        var odeal = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "Odeal", "OD1" + Guid.NewGuid().ToString("N")[..6])));
+        var odeal = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "Odeal", "OD1" + Guid.NewGuid().ToString("N")[..6])));
         Assert.Contains("Odeal", odeal.Message, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -123,7 +125,7 @@ public sealed class DevicesTests(ServerFixture server)
     {
         var root = await server.ClientAsync();
         var (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
-        var basket = (await ReceiptAsync(orderId, paymentId, await CreatePosAsync(root, "BekoToken", "BK" + Guid.NewGuid().ToString("N")[..6]))).BekoTokenPending!;
+        var basket = (await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "BekoToken", "BK" + Guid.NewGuid().ToString("N")[..6]))).BekoTokenPending!;
         Assert.Equal(100m, basket.Amount);
 
         var cloud = server.CreateClient();

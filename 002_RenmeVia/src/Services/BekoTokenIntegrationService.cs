@@ -126,13 +126,6 @@ namespace RenmeVia.Services
             await using var connection = RenmeVia.Data.DatabaseHelper.GetConnection();
             await connection.OpenAsync(cancellationToken);
 
-            await using (var posCommand = new MySqlCommand("SELECT Pos_Marka FROM pos WHERE Pos_UUID = @id AND isDeleted = 0 LIMIT 1;", connection))
-            {
-                posCommand.Parameters.AddWithValue("@id", (selectedPosId ?? string.Empty).Trim());
-                if (PaymentDeviceProviderCatalog.Normalize((await posCommand.ExecuteScalarAsync(cancellationToken)) as string) != PaymentDeviceProviderCatalog.BekoToken)
-                    throw new InvalidOperationException("Secilen POS Beko Token olarak isaretli degil.");
-            }
-
             // The basket collects the order's pending payments (or the ones chosen); discount rows
             // are settled with them but not collected.
             var ids = (paymentIds ?? Array.Empty<string>()).Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();

@@ -5,7 +5,6 @@ namespace RenmeVia.Services;
 /// fiscal twin of ReceiptPrintTextLabels.
 /// </summary>
 internal sealed record FiscalReceiptTextLabels(
-    string LanguageCode,
     string Payment,
     string Table,
     string Cashier,
@@ -25,7 +24,7 @@ internal sealed record FiscalReceiptTextLabels(
     /// </summary>
     public string PaymentForTableNo(string tableNo) => $"{Payment} - {Table} {tableNo}";
 
-    public static readonly FiscalReceiptTextLabels Turkish = new("TR", "Adisyon Odemesi", "Masa", "Kasa", "Indirim");
+    public static readonly FiscalReceiptTextLabels Turkish = new("Adisyon Odemesi", "Masa", "Kasa", "Indirim");
 
-    public static readonly FiscalReceiptTextLabels Bulgarian = new("BG", "Плащане по сметка", "Маса", "Каса", "Отстъпка");
+    public static readonly FiscalReceiptTextLabels Bulgarian = new("Плащане по сметка", "Маса", "Каса", "Отстъпка");
 }

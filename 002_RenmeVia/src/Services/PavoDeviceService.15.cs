@@ -81,7 +81,9 @@ public sealed partial class PavoDeviceService
     }
 
     /// <summary>
-    /// The receipt as the payment dialog carries it to the device sale.
+    /// The receipt as the payment dialog carries it to the device sale: the sale reloads the POS,
+    /// its sale number and the receipt width itself, so only the payments, the item quantities and
+    /// the invoice flag travel.
     /// </summary>
     private static object BuildReceiptRequest(
         PavoPosConfig pos,
@@ -91,13 +93,7 @@ public sealed partial class PavoDeviceService
         IReadOnlyList<DetailQuantityItem>? detailQuantities,
         bool hasServerInvoice)
     {
-        return new PavoReceiptRequest(
-            payments,
-            saleNumber,
-            NormalizeReceiptWidth(pos.ReceiptWidth),
-            activeCustomer,
-            detailQuantities,
-            hasServerInvoice);
+        return new PavoReceiptRequest(payments, detailQuantities, hasServerInvoice);
     }
 
     /// <summary>
@@ -279,6 +275,10 @@ public sealed partial class PavoDeviceService
         return responseJson;
     }
 
+    /// <summary>
+    /// LastProcessedSale under the sequence rules of the other query loops (QuerySaleResultWithRetryAsync):
+    /// a sequence error retries with the number the device names, at most 3 attempts.
+    /// </summary>
     private async Task<PavoPaymentResult> QueryLastProcessedSaleWithRetryAsync(
         PavoPosConfig pos,
         PavoSequenceCursor sequenceCursor,
@@ -288,31 +288,22 @@ public sealed partial class PavoDeviceService
 
         for (var attempt = 0; attempt < 3; attempt++)
         {
-            var transactionSequence = sequenceCursor.Consume();
+            var transactionSequence = sequenceCursor.NextSequence;
             try
             {
-                var request = new PavoLastProcessedSaleRequest
-                {
-                    TransactionHandle = BuildTransactionHandle(pos.SerialNumber, transactionSequence, pos.Fingerprint)
-                };
-                var result = await PostSaleRequestAsync(pos, "LastProcessedSale", request, pos.Id, cancellationToken);
-                if (result.ResponseTransactionSequence.HasValue)
-                    sequenceCursor.SyncToResponseSequence(result.ResponseTransactionSequence.Value);
-                return result;
-            }
-            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-            {
-                sequenceCursor.Rewind(transactionSequence);
-                throw;
-            }
-            catch (HttpRequestException)
-            {
-                sequenceCursor.Rewind(transactionSequence);
-                throw;
+                return await SendWithSequenceAsync(
+                    sequenceCursor,
+                    sequence => PostSaleRequestAsync(
+                        pos,
+                        "LastProcessedSale",
+                        new PavoLastProcessedSaleRequest { TransactionHandle = BuildTransactionHandle(pos.SerialNumber, sequence, pos.Fingerprint) },
+                        pos.Id,
+                        cancellationToken),
+                    result => result.ResponseTransactionSequence,
+                    cancellationToken);
             }
             catch (InvalidOperationException ex) when (IsTransactionSequenceError(ex.Message))
             {
-                sequenceCursor.Rewind(transactionSequence);
                 if (TryExtractSuggestedTransactionSequence(ex.Message, out var suggestedSequence)
                     && TrySelectSequenceRetryCandidate(transactionSequence, suggestedSequence, attemptedSequenceResyncs, out var retrySequence))
                 {
@@ -334,6 +325,34 @@ public sealed partial class PavoDeviceService
         }
 
         throw new InvalidOperationException("Pavo son islenen satis sorgulanamadi.");
+    }
+
+    /// <summary>
+    /// One request under the cursor's next number, as the device calls of SendPerformEodMaintenanceCommandAsync
+    /// treat theirs: the sequence the device answers with is taken over; a lost reply or a sequence error
+    /// gives the number back before the error goes on.
+    /// </summary>
+    private static async Task<T> SendWithSequenceAsync<T>(
+        PavoSequenceCursor sequenceCursor,
+        Func<int, Task<T>> send,
+        Func<T, int?> responseSequence,
+        CancellationToken cancellationToken)
+    {
+        var transactionSequence = sequenceCursor.Consume();
+        try
+        {
+            var result = await send(transactionSequence);
+            if (responseSequence(result) is int deviceSequence)
+                sequenceCursor.SyncToResponseSequence(deviceSequence);
+            return result;
+        }
+        catch (Exception ex) when ((ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
+            || ex is HttpRequestException
+            || (ex is InvalidOperationException && IsTransactionSequenceError(ex.Message)))
+        {
+            sequenceCursor.Rewind(transactionSequence);
+            throw;
+        }
     }
 
     /// <summary>
@@ -383,40 +402,21 @@ public sealed partial class PavoDeviceService
     /// A maintenance command that carries only the transaction handle; sequence rules as the
     /// end-of-day command.
     /// </summary>
-    private async Task<PavoDeviceMaintenanceResponse> SendHandleOnlyMaintenanceCommandAsync(
+    private Task<PavoDeviceMaintenanceResponse> SendHandleOnlyMaintenanceCommandAsync(
         PavoPosConfig pos,
         string endpointName,
         string action,
         PavoSequenceCursor sequenceCursor,
         CancellationToken cancellationToken)
     {
-        var sequenceNumber = sequenceCursor.Consume();
-        try
-        {
-            var request = new PavoPairingRequest
-            {
-                TransactionHandle = BuildTransactionHandle(pos.SerialNumber, sequenceNumber, pos.Fingerprint)
-            };
-            var response = ParseMaintenanceResponse(pos, action, await PostAsync(pos.Endpoint, endpointName, request, pos.Id, cancellationToken));
-            if (response.ResponseTransactionSequence.HasValue)
-                sequenceCursor.SyncToResponseSequence(response.ResponseTransactionSequence.Value);
-            return response;
-        }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            sequenceCursor.Rewind(sequenceNumber);
-            throw;
-        }
-        catch (HttpRequestException)
-        {
-            sequenceCursor.Rewind(sequenceNumber);
-            throw;
-        }
-        catch (InvalidOperationException ex) when (IsTransactionSequenceError(ex.Message))
-        {
-            sequenceCursor.Rewind(sequenceNumber);
-            throw;
-        }
+        return SendWithSequenceAsync(
+            sequenceCursor,
+            async sequence => ParseMaintenanceResponse(
+                pos,
+                action,
+                await PostAsync(pos.Endpoint, endpointName, new PavoPairingRequest { TransactionHandle = BuildTransactionHandle(pos.SerialNumber, sequence, pos.Fingerprint) }, pos.Id, cancellationToken)),
+            response => response.ResponseTransactionSequence,
+            cancellationToken);
     }
 
     private async Task<PavoDeviceMaintenanceResponse> SendMaintenanceRequestAsync(
