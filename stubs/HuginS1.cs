@@ -2,7 +2,6 @@
 // command per line, one JSON answer per line. Pairing needs a licence reference and answers the register's
 // identity; a sale totals the lines it is sent (quantity x unit price, less the discount), refuses payments that do
 // not match that total, and prints the receipt under a running receipt number.
-using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
@@ -13,19 +12,7 @@ public static class HuginS1
     private const string SerialNo = "HGN-S1-000417";
     private static int _receiptNo;
 
-    public static void Start(string port)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, int.Parse(port));
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(() => ServeAsync(client));
-            }
-        });
-    }
+    public static void Start(string port) => IngenicoTerminal.Listen(port, ServeAsync);
 
     private static async Task ServeAsync(TcpClient client)
     {

@@ -12,7 +12,10 @@ public static class IngenicoTerminal
 {
     private static int _rrn;
 
-    public static void Start(string port)
+    public static void Start(string port) => Listen(port, ServeAsync);
+
+    /// <summary>Accepts TCP clients on the loopback port and serves each on its own task (the Hugin S1 stand-in too).</summary>
+    internal static void Listen(string port, Func<TcpClient, Task> serve)
     {
         var listener = new TcpListener(IPAddress.Loopback, int.Parse(port));
         listener.Start();
@@ -21,7 +24,7 @@ public static class IngenicoTerminal
             while (true)
             {
                 var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(() => ServeAsync(client));
+                _ = Task.Run(() => serve(client));
             }
         });
     }
