@@ -1,7 +1,7 @@
 // Stands in for an Ingenico payment terminal in GMP3 mode over TCP (IngenicoDeviceService, default port 4500).
 // It reads one sale frame (STX, class, command, length, TLV, ETX, LRC), checks the LRC and answers with the
-// result code, the amount and reference it was sent, an auth code and a running RRN. Amounts above its card
-// limit (STUB_INGENICO_CARD_LIMIT kurus, default 500000) are declined with result 0x05.
+// result code and, for an approved sale, an auth code taken from the reference it was sent and a running RRN.
+// Amounts above its card limit (STUB_INGENICO_CARD_LIMIT kurus, default 500000) are declined with result 0x05.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -12,7 +12,10 @@ public static class IngenicoTerminal
 {
     private static int _rrn;
 
-    public static void Start(string port)
+    public static void Start(string port) => Listen(port, ServeAsync);
+
+    /// <summary>Accepts TCP clients on the loopback port and serves each on its own task (the Hugin S1 stand-in too).</summary>
+    internal static void Listen(string port, Func<TcpClient, Task> serve)
     {
         var listener = new TcpListener(IPAddress.Loopback, int.Parse(port));
         listener.Start();
@@ -21,7 +24,7 @@ public static class IngenicoTerminal
             while (true)
             {
                 var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(() => ServeAsync(client));
+                _ = Task.Run(() => serve(client));
             }
         });
     }
@@ -49,8 +52,6 @@ public static class IngenicoTerminal
 
             var payload = new List<byte>();
             Add(payload, 0x09, new[] { result });
-            Add(payload, 0x04, Encoding.ASCII.GetBytes(amountText));
-            Add(payload, 0x10, reference);
             if (result == 0x00)
             {
                 Add(payload, 0x4F, Encoding.ASCII.GetBytes(Convert.ToHexString(reference)[..6]));
