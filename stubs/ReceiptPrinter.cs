@@ -11,9 +11,8 @@ namespace Stubs;
 public static class ReceiptPrinter
 {
     private static readonly ConcurrentQueue<PrintJob> Jobs = new();
-    private static int _nextId;
 
-    public sealed record PrintJob(int Id, int Port, DateTime ReceivedAt, int Length, string Text, string Base64);
+    public sealed record PrintJob(int Port, string Text);
 
     public static void Start(WebApplication app)
     {
@@ -55,8 +54,7 @@ public static class ReceiptPrinter
             {
             }
             if (buffer.Length == 0) return;
-            var bytes = buffer.ToArray();
-            Jobs.Enqueue(new PrintJob(Interlocked.Increment(ref _nextId), port, DateTime.Now, bytes.Length, Render(bytes), Convert.ToBase64String(bytes)));
+            Jobs.Enqueue(new PrintJob(port, Render(buffer.ToArray())));
         }
     }
 

@@ -108,7 +108,7 @@ WHERE Print_Settings_UUID = @uuid;";
     private static string? NormalizeId(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    private static async Task<PrintSettings?> ReadSettingsAsync(MySqlConnection conn)
+    internal static async Task<PrintSettings?> ReadSettingsAsync(MySqlConnection conn)
     {
         // Only the newest row by atTime counts as the settings; older rows stay in the table but
         // are never read, so every caller sees the same single record.
