@@ -244,11 +244,9 @@ INSERT INTO `w_doviz` (`Doviz`, `Doviz_Simge`) VALUES
 
 -- ---------------------------------------------------------------------------------------
 -- Orders: the other order dialect. SiparisController.DiscountItem.cs (transfer) writes
--- these columns, which the rest of the code names otherwise (KDV_Orani / Kdv_Oran ...);
--- its INSERT INTO siparis leaves Siparis_Tarih out, so that gets a default.
+-- these columns; its INSERT INTO siparis leaves Siparis_Tarih out, so that gets a default.
 ALTER TABLE `siparis`
   MODIFY `Siparis_Tarih` datetime NOT NULL DEFAULT current_timestamp(),
-  ADD COLUMN `Garson_UUID` char(36) DEFAULT NULL,
   ADD COLUMN `Musteri_UUID` char(36) DEFAULT NULL,
   ADD COLUMN `Servisci_UUID` char(36) DEFAULT NULL,
   ADD COLUMN `Adisyon_No` varchar(50) DEFAULT NULL,
@@ -265,7 +263,6 @@ ALTER TABLE `siparis_detay`
   ADD COLUMN `Masa_UUID` char(36) DEFAULT NULL,
   ADD COLUMN `Garson_UUID` char(36) DEFAULT NULL,
   ADD COLUMN `Fiyat_ID` char(36) DEFAULT NULL,
-  ADD COLUMN `KDV_Orani` decimal(20,6) NOT NULL DEFAULT 0.000000,
   ADD COLUMN `Kaynak_Tipi` varchar(64) DEFAULT NULL,
   ADD COLUMN `Hazirlanma_Durumu` varchar(30) DEFAULT NULL,
   ADD COLUMN `Adet_Serbest` tinyint(1) NOT NULL DEFAULT 0,

@@ -109,6 +109,10 @@ public sealed class OrdersTests(ServerFixture server)
         Assert.Equal("20.00", await RemainingAsync(order));
         Assert.Equal("20.00", await RemainingAsync(newOrder));
         Assert.Equal("1.000000", await ColumnAsync("SELECT Miktar FROM siparis_detay WHERE Siparis_Detay_UUID = @id", cay));
+        // Cancelling one moved unit cancels its price and leaves the other's on the line.
+        var movedLine = (await ColumnAsync("SELECT Siparis_Detay_UUID FROM siparis_detay WHERE Siparis_UUID = @id", newOrder))!;
+        await OkAsync(HttpMethod.Post, "api/SiparisDetay/cancel", new { Siparis_UUID = newOrder, Siparis_Detay_UUID = movedLine, Miktar = 1 });
+        Assert.Equal("10.00|10.00", await ColumnAsync("SELECT CONCAT(ROUND(k.Iptal_Tutar, 2), '|', ROUND(d.Tutar, 2)) FROM siparis_detay_kapanis k JOIN siparis_detay d ON d.Siparis_Detay_UUID = k.Siparis_Detay_UUID WHERE k.Siparis_Detay_UUID = @id", movedLine));
 
         // A bill that already took a payment receives nothing.
         await PayAsync(newOrder, 5m);

@@ -270,7 +270,7 @@ WHERE Siparis_UUID = @orderId
 
                 await using var insertOrder = new MySqlCommand(
                     @"INSERT INTO siparis(
-    Siparis_UUID, Masa_UUID, Garson_UUID, Musteri_UUID,
+    Siparis_UUID, Masa_UUID, Local_Kullanici_UUID, Musteri_UUID,
     Servisci_UUID, Adisyon_No, Siparis_Turu,
     SiparisDurumu, Kapali, Odendi,
     Toplam_Tutar, Kdv_Tutari, Olusturma_Zamani, Guncelleme_Zamani)
@@ -381,7 +381,7 @@ VALUES(
                     var createSql = IsMenuLine(detail)
                         ? @"INSERT INTO siparis_detay(
     Siparis_Detay_UUID, Siparis_UUID, Urun_UUID, Menu_UUID, Masa_UUID, Garson_UUID,
-    Urun_Adi, Miktar, Fiyat_ID, Tutar, KDV_Orani,
+    Urun_Adi, Miktar, Fiyat_ID, Tutar, Birim_Fiyat, Kdv_Oran,
     Kaynak_Tipi, Hazirlanma_Durumu, Adet_Serbest, Olusturma_Zamani)
 SELECT
     @newId,
@@ -394,7 +394,8 @@ SELECT
     @qty,
     Fiyat_ID,
     @newAmount,
-    KDV_Orani,
+    @perUnit,
+    Kdv_Oran,
     Kaynak_Tipi,
     Hazirlanma_Durumu,
     Adet_Serbest,
@@ -403,7 +404,7 @@ FROM siparis_detay
 WHERE Siparis_Detay_UUID = @sourceId;"
                         : @"INSERT INTO siparis_detay(
     Siparis_Detay_UUID, Siparis_UUID, Urun_UUID, Menu_UUID, Masa_UUID, Garson_UUID,
-    Urun_Adi, Miktar, Fiyat_ID, Tutar, KDV_Orani,
+    Urun_Adi, Miktar, Fiyat_ID, Tutar, Birim_Fiyat, Kdv_Oran,
     Kaynak_Tipi, Hazirlanma_Durumu, Adet_Serbest, Olusturma_Zamani)
 SELECT
     @newId,
@@ -416,7 +417,8 @@ SELECT
     @qty,
     Fiyat_ID,
     @newAmount,
-    KDV_Orani,
+    @perUnit,
+    Kdv_Oran,
     Kaynak_Tipi,
     Hazirlanma_Durumu,
     Adet_Serbest,
@@ -432,6 +434,7 @@ WHERE Siparis_Detay_UUID = @sourceId;";
                     insert.Parameters.AddWithValue("@sourceId", detail.Siparis_Detay_UUID);
                     insert.Parameters.AddWithValue("@qty", missingQty);
                     insert.Parameters.AddWithValue("@newAmount", newAmount);
+                    insert.Parameters.AddWithValue("@perUnit", perUnit);
                     await insert.ExecuteNonQueryAsync(cancellationToken);
                 }
                 else
