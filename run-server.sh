@@ -20,6 +20,8 @@ export STUB_CLOUD_PORT
 hook_token="${RUN_WEBHOOK_TOKEN:-yerel-webhook}"
 export STUB_YEMEKSEPETI_WEBHOOK_URL="${STUB_YEMEKSEPETI_WEBHOOK_URL:-http://127.0.0.1:5000/api/yemeksepeti/webhook}"
 export STUB_YEMEKSEPETI_WEBHOOK_TOKEN="$hook_token"
+# The cloud portal stand-in keeps each web account's sync snapshot across restarts in this file.
+export STUB_CLOUD_STATE="${STUB_CLOUD_STATE:-$PWD/.data/cloud-state.json}"
 if ! port_open "$STUB_CLOUD_PORT"; then
   dotnet stubs/bin/Release/net10.0/Stubs.dll >/tmp/renmevia-stubs.log 2>&1 &
   pids+=($!)

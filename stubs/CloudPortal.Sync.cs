@@ -1,15 +1,18 @@
 // Stands in for the SelfQR cloud portal's sync side, the admin.php/api.php endpoints that
 // RenmeVia's SelfQrMenuClient calls: catalogue export/push, enable sync, local API registration,
-// setup resolve (always refused), dashboard login link, archived reports, dev UI labels, basket
-// session bind, the SelfQR cloud event queue and the Uber Eats event queue. In memory only.
+// dashboard login link, archived reports, basket session bind, the SelfQR cloud event queue and the
+// Uber Eats event queue. In memory; the sync snapshot is kept per web account (the user name of the
+// call's Basic credentials) and, where STUB_CLOUD_STATE names a file, loaded from it at start and
+// written to it after each push.
 // Stand-in-only routes under /stub/ let a test or a person feed it and look inside:
-//   GET  /stub/sync/state               what the portal holds (snapshot, basket binds, event acks)
-//   POST /stub/sync/{list}              add a row (JSON object) to an export list, e.g. "kategoriler"
+//   GET  /stub/sync/state               what the portal holds (the caller's snapshot, basket binds, event acks)
+//   POST /stub/sync/{list}              add a row (JSON object) to the caller's export list, e.g. "kategoriler"
 //   POST /stub/selfqr/events            queue a SelfQR cloud event (order / waiter_call)
 //   POST /stub/ubereats/events          queue an Uber Eats event ({event_type, resource_id, ...})
 //   POST /stub/reports/overview         archived report overview answered for any range
 //   POST /stub/reports/waiters          archived waiter performance ({users:[...]})
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -46,12 +49,15 @@ public static partial class CloudPortal
     };
 
     private static readonly object SyncLock = new();
-    private static readonly JsonObject Snapshot = new();
+    private static readonly string? StateFile = Environment.GetEnvironmentVariable("STUB_CLOUD_STATE") is { Length: > 0 } file ? file : null;
+    // Web account -> its snapshot.
+    private static readonly JsonObject Snapshots = StateFile != null && File.Exists(StateFile)
+        ? (JsonObject)JsonNode.Parse(File.ReadAllText(StateFile))!
+        : new JsonObject();
     private static readonly JsonArray BasketBinds = new();
     private static readonly JsonArray CloudEventAcks = new();
     private static readonly List<JsonObject> CloudEvents = new();
     private static readonly List<JsonObject> UberEvents = new();
-    private static readonly JsonArray DevLabels = new();
     private static JsonNode? reportOverview;
     private static JsonNode? waiterPerformance;
     private static bool syncEnabled;
@@ -64,25 +70,21 @@ public static partial class CloudPortal
         Endpoints["selmetra_sync_push"] = SyncPush;
         Endpoints["selmetra_sync_enable"] = ctx => Locked(ctx, body => { syncEnabled = true; return Ok(new JsonObject { ["aktif"] = 1 }); });
         Endpoints["selmetra_local_api"] = ctx => Locked(ctx, body => Ok(null));
-        Endpoints.TryAdd("selmetra_sync_setup_resolve", SetupResolveRefused);
         Endpoints["admin_login"] = ctx => Locked(ctx, body => Ok(new JsonObject { ["auth_token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() }));
         Endpoints["selmetra_rapor_ozet"] = ctx => Locked(ctx, body => Ok(reportOverview?.DeepClone() ?? new JsonObject()));
         Endpoints["selmetra_kullanici_performans"] = ctx => Locked(ctx, body => Ok(waiterPerformance?.DeepClone() ?? new JsonObject { ["users"] = new JsonArray() }));
-        Endpoints["ui_labels_dev"] = ctx => Locked(ctx, body => Ok(new JsonObject { ["labellar"] = DevLabels.DeepClone() }));
-        Endpoints["ui_labels_dev_save"] = ctx => Locked(ctx, SaveDevLabels);
-        Endpoints["ui_labels_dev_translate"] = ctx => Locked(ctx, body => Ok(body?.DeepClone() ?? new JsonObject()));
         Endpoints["selfqr_session_bind"] = ctx => Locked(ctx, body => { BasketBinds.Add(body ?? new JsonObject()); return Ok(null); }, requireBasic: false);
         Endpoints["selfqr_cloud_events_pull"] = ctx => Locked(ctx, PullCloudEvents);
         Endpoints["selfqr_cloud_events_ack"] = ctx => Locked(ctx, AckCloudEvents);
         Endpoints["ubereats_events_pull"] = ctx => Locked(ctx, PullUberEvents);
 
-        app.MapGet("/stub/sync/state", () =>
+        app.MapGet("/stub/sync/state", (HttpContext ctx) =>
         {
             lock (SyncLock)
             {
                 return Results.Text(new JsonObject
                 {
-                    ["snapshot"] = Snapshot.DeepClone(),
+                    ["snapshot"] = SnapshotOf(ctx).DeepClone(),
                     ["basket_binds"] = BasketBinds.DeepClone(),
                     ["cloud_event_acks"] = CloudEventAcks.DeepClone()
                 }.ToJsonString(), "application/json");
@@ -94,7 +96,8 @@ public static partial class CloudPortal
             if (row is null) return Results.BadRequest();
             lock (SyncLock)
             {
-                if (Snapshot[list] is not JsonArray rows) Snapshot[list] = rows = new JsonArray();
+                var snapshot = SnapshotOf(ctx);
+                if (snapshot[list] is not JsonArray rows) snapshot[list] = rows = new JsonArray();
                 rows.Add(row);
             }
             return Results.Ok();
@@ -140,7 +143,7 @@ public static partial class CloudPortal
         await Locked(ctx, body =>
         {
             if (!syncEnabled) return SyncDisabled();
-            var data = (JsonObject)Snapshot.DeepClone();
+            var data = (JsonObject)SnapshotOf(ctx).DeepClone();
             data["olusturulma_tarihi"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             data["cihaz_key"] = AdoptDeviceKey(ctx);
             data["ayar"] ??= new JsonObject();
@@ -155,30 +158,14 @@ public static partial class CloudPortal
         {
             if (!syncEnabled) return SyncDisabled();
             if (body is not JsonObject payload) return (400, new JsonObject { ["success"] = false, ["message"] = "Gecersiz push govdesi." });
+            var snapshot = SnapshotOf(ctx);
             foreach (var (pushName, exportName) in PushToExport)
             {
-                if (payload.TryGetPropertyValue(pushName, out var value)) Snapshot[exportName] = value?.DeepClone();
+                if (payload.TryGetPropertyValue(pushName, out var value)) snapshot[exportName] = value?.DeepClone();
             }
+            if (StateFile != null) File.WriteAllText(StateFile, Snapshots.ToJsonString());
             return (200, new JsonObject { ["success"] = true, ["data"] = new JsonObject { ["cihaz_key"] = AdoptDeviceKey(ctx), ["message"] = "Kaydedildi." } });
         });
-    }
-
-    private static Task SetupResolveRefused(HttpContext ctx)
-    {
-        ctx.Response.StatusCode = 404;
-        return ctx.Response.WriteAsJsonAsync(new { success = false, message = "Kurulum cozumlemesi bulunamadi." });
-    }
-
-    private static (int, JsonObject) SaveDevLabels(JsonNode? body)
-    {
-        foreach (var label in (body?["labellar"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
-        {
-            var key = label["label_key"]?.ToString();
-            var existing = DevLabels.OfType<JsonObject>().FirstOrDefault(row => row["label_key"]?.ToString() == key);
-            if (existing is not null) DevLabels.Remove(existing);
-            DevLabels.Add(label.DeepClone());
-        }
-        return Ok(new JsonObject { ["count"] = DevLabels.Count });
     }
 
     // Hands out the queued events not yet acked, oldest first, counting each hand-out.
@@ -222,6 +209,20 @@ public static partial class CloudPortal
             ? sent
             : Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         return deviceKey;
+    }
+
+    // The snapshot of the call's web account: the user name of its Basic credentials.
+    private static JsonObject SnapshotOf(HttpContext ctx)
+    {
+        var authorization = ctx.Request.Headers.Authorization.ToString();
+        var user = "";
+        if (authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+        {
+            try { user = Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..].Trim())).Split(':')[0]; }
+            catch (FormatException) { }
+        }
+        if (Snapshots[user] is not JsonObject snapshot) Snapshots[user] = snapshot = new JsonObject();
+        return snapshot;
     }
 
     private static (int, JsonObject) SyncDisabled() =>

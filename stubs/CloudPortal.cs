@@ -46,7 +46,7 @@ public static partial class CloudPortal
     private static Task DispatchAsync(HttpContext context)
     {
         var endpoint = context.Request.Query["endpoint"].ToString();
-        return Endpoints.TryGetValue(endpoint, out var handler) || Endpoints.TryGetValue(endpoint, out handler)
+        return Endpoints.TryGetValue(endpoint, out var handler)
             ? handler(context)
             : Reply(context, 404, new { success = false, error = $"Bilinmeyen endpoint: {endpoint}" });
     }

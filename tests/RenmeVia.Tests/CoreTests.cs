@@ -34,9 +34,12 @@ public sealed class CoreTests(ServerFixture server)
         var programs = await root.GetFromJsonAsync<JsonElement>("api/Program");
         Assert.Equal("Test Lokanta", programs[0].GetProperty("Firma_Adi").GetString());
 
+        var printer = Guid.NewGuid().ToString();
+        await ServerFixture.ExecAsync("INSERT INTO yazici (Yazici_UUID, Yazici_Adi, Yazici_Tipi, IP_Adresi, Baglanti_Port, Aktif) VALUES (@id, 'Kasa', 'IP', '127.0.0.1', 19100, 1)", ("@id", printer));
         var settings = await root.GetFromJsonAsync<JsonElement>("api/PrintSettings");
-        var saved = await root.PutAsJsonAsync("api/PrintSettings", new { Print_Settings_UUID = settings.GetProperty("Print_Settings_UUID").GetString() });
+        var saved = await root.PutAsJsonAsync("api/PrintSettings", new { Print_Settings_UUID = settings.GetProperty("Print_Settings_UUID").GetString(), Hesap_Yazici_UUID = printer });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        Assert.Equal(printer, (await root.GetFromJsonAsync<JsonElement>("api/PrintSettings")).GetProperty("Hesap_Yazici_UUID").GetString());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace RenmeVia.Tests;
@@ -6,7 +7,12 @@ namespace RenmeVia.Tests;
 [Collection("server")]
 public sealed class SyncTests(ServerFixture server)
 {
-    private static readonly HttpClient Cloud = new() { BaseAddress = new Uri(ServerFixture.CloudUrl) };
+    // The stand-in keeps a snapshot per web account: the server's, ServerFixture's SelfQrMenu user.
+    private static readonly HttpClient Cloud = new()
+    {
+        BaseAddress = new Uri(ServerFixture.CloudUrl),
+        DefaultRequestHeaders = { Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("testweb:testweb-parola"))) }
+    };
 
     [Fact]
     public async Task Sync_run_pushes_the_local_catalogue_and_pulls_the_cloud_export()

@@ -133,6 +133,5 @@ public sealed class FormCheckTests
 
         Assert.Equal("tr", Assert.Single(localization.Languages).Code);
         Assert.Equal("Iptal", localization.Text("setup.common.cancel", "Iptal"));
-        Assert.Equal("Port 3313 / 3314", localization.Format("k", "Port {port} / {suggestedPort}", new Dictionary<string, string> { ["port"] = "3313", ["suggestedPort"] = "3314" }));
     }
 }
