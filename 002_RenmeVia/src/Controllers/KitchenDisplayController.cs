@@ -23,8 +23,8 @@ public class KitchenDisplayController : ControllerBase
     /// <summary>
     /// Resolves the caller from an HTTP Basic header on every request; no session is kept. Returns
     /// the user UUID only when the user exists, is not deleted and the password verifies. Returns
-    /// null for a missing or malformed header, an unknown user, a wrong password or any database
-    /// error.
+    /// null for a missing or malformed header, an unknown user or a wrong password. Database
+    /// errors are thrown to the caller.
     /// </summary>
     private async Task<string?> ResolveUserIdAsync(CancellationToken ct)
     {
@@ -57,7 +57,7 @@ public class KitchenDisplayController : ControllerBase
             var storedHash = reader.GetString(1);
             return PasswordHasher.Verify(storedHash, password) ? userId : null;
         }
-        catch { return null; }
+        catch (Exception ex) when (ex is not DbException) { return null; }
     }
 
     [HttpGet("auth")]
@@ -492,7 +492,7 @@ var kds = window.kds = {
     var btn = document.getElementById('login-btn');
     btn.disabled = true; btn.textContent = 'Dogrulaniyor...';
     kds._err('');
-    var creds = btoa(u + ':' + p);
+    var creds = btoa(unescape(encodeURIComponent(u + ':' + p)));
     fetch(BASE_URL + '/api/KitchenDisplay/auth', { method: 'GET', headers: { 'Authorization': 'Basic ' + creds } })
     .then(function(r) {
       if (r.status === 401) throw new Error('Kullanici adi veya parola yanlis.');
