@@ -976,9 +976,9 @@ public class ReportsController : ControllerBase
     }
 
     /// <summary>
-    /// Builds the Z figures for an inclusive period from live tables. The payment, per-user and
-    /// open-table queries swallow MySqlException and leave their fields at zero or empty, so a
-    /// summary always comes back.
+    /// Builds the Z figures for an inclusive period from live tables. The payment queries swallow
+    /// only a missing-table MySqlException; the per-user and open-table queries swallow any
+    /// MySqlException. Swallowed queries leave their fields at zero or empty.
     /// </summary>
     private async Task<ZReportSummary> ComputeZSummaryAsync(MySqlConnection conn, DateTime periodStart, DateTime periodEnd, CancellationToken cancellationToken)
     {
@@ -1034,7 +1034,7 @@ public class ReportsController : ControllerBase
                     summary.DiscountAmount = SafeDecimal(rdr["DiscountAmount"]);
                 }
             }
-            catch (MySqlException)
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.NoSuchTable)
             {
             }
         }
@@ -1082,7 +1082,7 @@ public class ReportsController : ControllerBase
                     else summary.Other += total;
                 }
             }
-            catch (MySqlException)
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.NoSuchTable)
             {
             }
         }
