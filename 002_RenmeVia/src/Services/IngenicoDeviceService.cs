@@ -380,17 +380,25 @@ public sealed class IngenicoDeviceService
 
         using var ms = new MemoryStream();
         var buffer = new byte[4096];
-        // Reading stops after the first read that leaves no more data immediately available, so a
-        // response arriving in several TCP segments with a pause between them may be returned
-        // incomplete.
+        // Reading continues until the length announced in the response header has been received,
+        // or the terminal closes the connection.
         do
         {
             var read = await stream.ReadAsync(buffer, cancellationToken);
             if (read == 0) break;
             ms.Write(buffer, 0, read);
-        } while (stream.DataAvailable);
+        } while (!IsResponseComplete(requestFrame, ms.ToArray()));
 
         return ms.ToArray();
+    }
+
+    private static bool IsResponseComplete(byte[] requestFrame, byte[] received)
+    {
+        if (requestFrame.Length > 0 && requestFrame[0] == Stx)
+        {
+            return received.Length >= 5 && received.Length >= 5 + ((received[3] << 8) | received[4]) + 2;
+        }
+        return received.Length >= 4 && received.Length >= 4L + BinaryPrimitives.ReadInt32BigEndian(received);
     }
 
     private static byte[] EncodeTlv(byte tag, byte[] value)
