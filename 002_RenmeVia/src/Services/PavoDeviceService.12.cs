@@ -55,8 +55,14 @@ namespace RenmeVia.Services
                 // The sequence is saved even when the command fails, and with
                 // CancellationToken.None, so a cancelled request still stores the value the cursor
                 // rewound to or synced from the device response.
-                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
-                dedupeLock.Release();
+                try
+                {
+                    await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+                }
+                finally
+                {
+                    dedupeLock.Release();
+                }
             }
         }
 
