@@ -484,8 +484,14 @@ public sealed partial class PavoDeviceService
                 // The sequence is written back in finally, so numbers already sent to the device
                 // are never reused even when a query throws; CancellationToken.None keeps this
                 // write from being skipped by a cancelled request.
-                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
-                deviceLock.Release();
+                try
+                {
+                    await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+                }
+                finally
+                {
+                    deviceLock.Release();
+                }
             }
         }
 
@@ -599,14 +605,19 @@ public sealed partial class PavoDeviceService
         }
         finally
         {
-            if (sequenceCursor is not null)
+            try
             {
-                // The cursor is null only when creating it failed, in which case no sequence was
-                // consumed and nothing is written back.
-                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+                if (sequenceCursor is not null)
+                {
+                    // The cursor is null only when creating it failed, in which case no sequence was
+                    // consumed and nothing is written back.
+                    await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+                }
             }
-
-            deviceLock.Release();
+            finally
+            {
+                deviceLock.Release();
+            }
         }
     }
 
