@@ -91,9 +91,10 @@ public sealed class SelfQrCloudEventService
         if (eventId is null)
             return;
 
+        object? result = null;
         try
         {
-            var result = await ApplyEventAsync(cloudEvent, cancellationToken);
+            result = await ApplyEventAsync(cloudEvent, cancellationToken);
             await _selfQrMenuClient.AckCloudEventsAsync(options, deviceKey, [new RemoteCloudEventAck
             {
                 CloudEventUuid = eventId,
@@ -103,6 +104,14 @@ public sealed class SelfQrCloudEventService
         }
         catch (Exception ex)
         {
+            // The event is already committed locally, so only the acknowledgement failed. The
+            // cloud redelivers it later and the already-applied path acknowledges it again.
+            if (result is not null)
+            {
+                _logger.LogWarning(ex, "SelfQR bulut olayi basari onayi gonderilemedi. EventId={EventId}", eventId);
+                return;
+            }
+
             _logger.LogWarning(ex, "SelfQR bulut olayi yerelde uygulanamadi. EventId={EventId}", eventId);
             // A failed event is reported as "failed" along with the exception message. If that
             // report also fails, the error is only logged, so one event cannot break the loop.
