@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using RenmeVia.Models;
 
@@ -130,12 +131,17 @@ public sealed partial class SelfQrMenuClient
         string? deviceKeyOverride = null,
         bool forcePasswordAuth = false
         , RemoteApiAuthProfile? authProfile = null
+        , object? body = null
     )
     {
         // An explicit profile wins. Otherwise forcePasswordAuth maps to None, which makes
         // BuildRequest return before adding any auth header.
         var resolvedAuthProfile = authProfile ?? ((forcePasswordAuth) ? RemoteApiAuthProfile.None : RemoteApiAuthProfile.Auto);
         using var request = BuildRequest(settings, method, path, deviceKeyOverride, forcePasswordAuth, resolvedAuthProfile);
+        if (body is not null)
+        {
+            request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        }
         using var response = await _httpClient.SendAsync(request);
         var raw = await response.Content.ReadAsStringAsync();
 
@@ -264,8 +270,8 @@ public sealed partial class SelfQrMenuClient
     }
 
     /// <summary>
-    /// Order UUIDs are passed to SendAsync nowhere, so the request body is empty and the server
-    /// only gets the path and headers. The None profile also means no auth headers are sent.
+    /// Order UUIDs are sent as the JSON request body, and the device key is used for the auth
+    /// headers.
     /// </summary>
     public async Task MarkOrdersTransferredAsync(SelfQrRemoteSettings settings, string? deviceKey, IReadOnlyList<string> orderUuids)
     {
@@ -278,8 +284,8 @@ public sealed partial class SelfQrMenuClient
     }
 
     /// <summary>
-    /// The device key goes both in the query string and, through the override, to SendAsync, where
-    /// profile None drops it from the headers again.
+    /// The device key goes both in the query string and, through the override, into the auth
+    /// headers.
     /// </summary>
     public async Task MarkOrdersTransferredByOrderNoAsync(SelfQrRemoteSettings settings, string? deviceKey, IReadOnlyList<long> orderNos)
     {
@@ -304,8 +310,8 @@ public sealed partial class SelfQrMenuClient
     }
 
     /// <summary>
-    /// Send a POST whose payload is ignored by callers. The data list is not forwarded to
-    /// SendAsync, so the request has no body.
+    /// Send a POST whose payload is ignored by callers. The data list is sent as the JSON
+    /// request body.
     /// </summary>
     private async Task PerformPostAsync<T>(SelfQrRemoteSettings settings, string path, string? deviceKeyOverride, IReadOnlyList<object> data)
     {
@@ -316,12 +322,12 @@ public sealed partial class SelfQrMenuClient
             response => response.Payload,
             isJson: true,
             deviceKeyOverride: deviceKeyOverride,
-            authProfile: RemoteApiAuthProfile.None
+            body: data
         );
     }
 
     /// <summary>
-    /// This overload matches long order numbers and behaves like the object overload: no body, no
+    /// This overload matches long order numbers and behaves like the object overload: JSON body,
     /// auth headers.
     /// </summary>
     private async Task PerformPostAsync<T>(SelfQrRemoteSettings settings, string path, string? deviceKeyOverride, IReadOnlyList<long> orderNos)
@@ -333,7 +339,7 @@ public sealed partial class SelfQrMenuClient
             response => response.Payload,
             isJson: true,
             deviceKeyOverride: deviceKeyOverride,
-            authProfile: RemoteApiAuthProfile.None
+            body: orderNos
         );
     }
 }
