@@ -578,12 +578,12 @@ public sealed class UberEatsIntegrationService
                 {
                     if (amount.ValueKind == JsonValueKind.Number && amount.TryGetDecimal(out var numberAmount))
                     {
-                        // Tutar kurus cinsinden gelebilir.
-                        summary.Total = numberAmount >= 1000m ? numberAmount / 100m : numberAmount;
+                        // Tutar kurus cinsinden gelir.
+                        summary.Total = numberAmount / 100m;
                     }
-                    else if (amount.ValueKind == JsonValueKind.String && decimal.TryParse(amount.GetString(), out var textAmount))
+                    else if (amount.ValueKind == JsonValueKind.String && decimal.TryParse(amount.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var textAmount))
                     {
-                        summary.Total = textAmount;
+                        summary.Total = textAmount / 100m;
                     }
                 }
                 summary.Currency = FirstString(total, "currency_code", "currencyCode");
