@@ -74,9 +74,15 @@ public sealed partial class PavoDeviceService
         }
         finally
         {
-            if (pos is not null && sequenceCursor is not null)
-                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
-            deviceLock.Release();
+            try
+            {
+                if (pos is not null && sequenceCursor is not null)
+                    await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+            }
+            finally
+            {
+                deviceLock.Release();
+            }
         }
     }
 
@@ -452,10 +458,16 @@ public sealed partial class PavoDeviceService
         }
         finally
         {
-            await using var connection = DatabaseHelper.GetConnection();
-            await connection.OpenAsync(CancellationToken.None);
-            await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
-            deviceLock.Release();
+            try
+            {
+                await using var connection = DatabaseHelper.GetConnection();
+                await connection.OpenAsync(CancellationToken.None);
+                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+            }
+            finally
+            {
+                deviceLock.Release();
+            }
         }
     }
 

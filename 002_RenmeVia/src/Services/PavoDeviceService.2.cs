@@ -212,9 +212,15 @@ WHERE o.Siparis_UUID = @orderId
             // The sequence cursor is written back even when the device query throws, because any
             // request sent may have consumed sequence numbers; CancellationToken.None keeps a
             // cancelled request from skipping this write.
-            if (pos is not null && sequenceCursor is not null)
-                await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
-            deviceLock.Release();
+            try
+            {
+                if (pos is not null && sequenceCursor is not null)
+                    await AdvanceSequenceAsync(connection, pos.Id, sequenceCursor.NextSequence, CancellationToken.None);
+            }
+            finally
+            {
+                deviceLock.Release();
+            }
         }
     }
 
