@@ -198,6 +198,7 @@ public sealed class MarketplaceTests(ServerFixture server)
         {
             id, type = "DELIVERY_BY_UBER", eater = new { first_name = "Can" },
             cart = new { items = new[] { new { instance_id = "x1", title = "Burger", quantity = 1 } } },
+            payment = new { charges = new { total = new { amount = 850, currency_code = "TRY" } } },
         });
         Assert.True(order.GetProperty("event_queued").GetBoolean());
 
@@ -205,7 +206,10 @@ public sealed class MarketplaceTests(ServerFixture server)
         HttpResponseMessage detail = null!;
         for (var i = 0; i < 100 && (detail = await client.GetAsync($"api/marketplace/orders/ubereats/{id}")).StatusCode == HttpStatusCode.NotFound; i++)
             await Task.Delay(200);
-        Assert.Equal("Can", (await detail.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("CustomerName").GetString());
+        var body = await detail.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Can", body.GetProperty("CustomerName").GetString());
+        // The total comes in minor units: 850 is 8.50.
+        Assert.Equal(8.50m, body.GetProperty("Total").GetDecimal());
 
         Assert.Equal(HttpStatusCode.OK, await ActAsync(client, $"ubereats/{id}/approve"));
         Assert.Equal("accept_pos_order", (await ChangesAsync(UberEats + "/stub/ubereats/changes", "id", id)).Single().GetProperty("action").GetString());
