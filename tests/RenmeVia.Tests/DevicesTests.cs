@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using RenmeVia.Models;
 
@@ -93,6 +94,21 @@ public sealed class DevicesTests(ServerFixture server)
         Assert.Equal(0, Convert.ToInt32(await ServerFixture.ScalarAsync("SELECT Odendi FROM siparis WHERE Siparis_UUID = @o", ("@o", orderId))));
     }
 
+    /// <summary>Approves one GMP3 sale (result tag 09 = 00) and sends the answer frame in two parts.</summary>
+    private static async Task ApproveInTwoSegmentsAsync(TcpListener terminal)
+    {
+        using var client = await terminal.AcceptTcpClientAsync();
+        terminal.Stop();
+        var stream = client.GetStream();
+        var request = new byte[4096];
+        await stream.ReadAsync(request);
+        byte[] answer = [0x02, request[1], request[2], 0, 3, 0x09, 1, 0x00, 0x03, 0];
+        for (var i = 1; i < answer.Length - 1; i++) answer[^1] ^= answer[i];
+        await stream.WriteAsync(answer.AsMemory(0, 4));
+        await Task.Delay(300);
+        await stream.WriteAsync(answer.AsMemory(4));
+    }
+
     [Fact]
     public async Task The_router_picks_the_device_by_the_pos_brand()
     {
@@ -114,6 +130,15 @@ public sealed class DevicesTests(ServerFixture server)
         var hugin = await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "HuginS1", "HG" + Guid.NewGuid().ToString("N")[..6], HuginPort));
         Assert.Equal(6, hugin.StatusId);
         Assert.Equal(0m, hugin.RemainingAmount);
+
+        // An Ingenico terminal whose approval arrives in two TCP segments: the answer is read whole.
+        var terminal = new TcpListener(IPAddress.Loopback, 0);
+        terminal.Start();
+        var answered = ApproveInTwoSegmentsAsync(terminal);
+        (orderId, paymentId) = await CreateOrderAsync("Kart", 100m);
+        var ingenico = await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "Ingenico", "IN" + Guid.NewGuid().ToString("N")[..6], ((IPEndPoint)terminal.LocalEndpoint).Port));
+        await answered;
+        Assert.Equal(6, ingenico.StatusId);
 
         // Odeal ends in its own refusal.
         var odeal = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ReceiptAsync(root, orderId, paymentId, await CreatePosAsync(root, "Odeal", "OD1" + Guid.NewGuid().ToString("N")[..6])));
