@@ -243,7 +243,7 @@ INSERT INTO `w_doviz` (`Doviz`, `Doviz_Simge`) VALUES
   ('GBP', '£');
 
 -- ---------------------------------------------------------------------------------------
--- Orders: the other order dialect. SiparisController.DiscountItem.cs (transfer) writes
+-- Orders: the other order dialect. SiparisController.TransferAndDelete.cs (transfer) writes
 -- these columns; its INSERT INTO siparis leaves Siparis_Tarih out, so that gets a default.
 ALTER TABLE `siparis`
   MODIFY `Siparis_Tarih` datetime NOT NULL DEFAULT current_timestamp(),
@@ -291,7 +291,7 @@ CREATE TABLE `siparis_detay_kapanis` (
   KEY `IX_siparis_detay_kapanis_detay` (`Siparis_Detay_UUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8 COLLATE=utf8_bin;
 
--- POST api/Siparis/kasa (SiparisController.5.cs): confirms an open bill at the cash desk.
+-- POST api/Siparis/kasa (SiparisController.KasaTransfer.cs): confirms an open bill at the cash desk.
 -- One row: Status 'OK' with the bill's number in FatNo (text), or an error code.
 DELIMITER //
 CREATE PROCEDURE `sp_KasaTransferAL`(

@@ -5,8 +5,8 @@ using RenmeVia.Data;
 namespace RenmeVia.Controllers;
 
 /// <summary>
-/// Lookups and writes used by Transfer (SiparisController.DiscountItem.cs) and MasaDegistir
-/// (SiparisController.4.cs).
+/// Lookups and writes used by Transfer (SiparisController.TransferAndDelete.cs) and MasaDegistir
+/// (SiparisController.MasaDegistir.cs).
 /// </summary>
 public partial class SiparisController
 {
