@@ -1,5 +1,5 @@
 using System.Data;
-using m = MySqlConnector;
+using MySqlConnector;
 using System.Globalization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -28,7 +28,7 @@ namespace RenmeVia.Controllers
             var list = new List<SiparisOdeme>();
             using var conn = DatabaseHelper.GetConnection();
             await conn.OpenAsync();
-            using var cmd = new m.MySqlCommand(@"SELECT Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar, Pos_UUID, Pavo_Satis_UUID, Odeme_Kontrol, Fis_Yazildi, Aciklama, Ikram_Aciklama FROM siparis_odeme", conn);
+            using var cmd = new MySqlCommand(@"SELECT Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar, Pos_UUID, Pavo_Satis_UUID, Odeme_Kontrol, Fis_Yazildi, Aciklama, Ikram_Aciklama FROM siparis_odeme", conn);
             using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync()) { list.Add(new SiparisOdeme { Siparis_Odeme_UUID = reader.GetString("Siparis_Odeme_UUID"), Siparis_UUID = reader.GetString("Siparis_UUID"), Odeme_Tarih = reader.GetDateTime("Odeme_Tarih"), Odeme_Tipi = reader.GetString("Odeme_Tipi"), Tutar = reader.GetDecimal("Tutar"), Pos_UUID = reader.IsDBNull(reader.GetOrdinal("Pos_UUID")) ? null : reader.GetString("Pos_UUID"), Pavo_Satis_UUID = reader.IsDBNull(reader.GetOrdinal("Pavo_Satis_UUID")) ? null : reader.GetString("Pavo_Satis_UUID"), Odeme_Kontrol = reader.GetBoolean("Odeme_Kontrol"), Fis_Yazildi = reader.GetBoolean("Fis_Yazildi"), Aciklama = reader.IsDBNull(reader.GetOrdinal("Aciklama")) ? null : reader.GetString("Aciklama"), Ikram_Aciklama = reader.IsDBNull(reader.GetOrdinal("Ikram_Aciklama")) ? null : reader.GetString("Ikram_Aciklama") }); }
             return Ok(list);
@@ -54,7 +54,7 @@ namespace RenmeVia.Controllers
             {
                 // With the LEFT JOIN, a missing order item still yields a row, with an empty name
                 // and unit price 0, so its Tutar is 0.
-                using var cmd = new m.MySqlCommand(@"SELECT sod.Siparis_Detay_UUID, sod.Miktar,
+                using var cmd = new MySqlCommand(@"SELECT sod.Siparis_Detay_UUID, sod.Miktar,
        COALESCE(sd.Urun_Adi, '') AS Urun_Adi,
        COALESCE(sd.Birim_Fiyat, 0) AS Birim_Fiyat
 FROM siparis_odeme_detay sod
@@ -77,7 +77,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
                     });
                 }
             }
-            catch (m.MySqlException)
+            catch (MySqlException)
             {
                 // Tablo henuz uygulanmamis. Geriye bos liste doneriz;
                 // istemci hata vermez, ayrintiyi gostermez.
@@ -101,7 +101,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
                 item.Siparis_UUID = item.Siparis_UUID.Trim();
                 var posId = await ResolvePosIdForPaymentAsync(conn, normalized.DbPaymentType, item.Pos_UUID, cancellationToken);
                 item.Siparis_Odeme_UUID = string.IsNullOrWhiteSpace(item.Siparis_Odeme_UUID) ? Guid.NewGuid().ToString() : item.Siparis_Odeme_UUID;
-                using var cmd = new m.MySqlCommand(@"INSERT INTO siparis_odeme (Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar, Pos_UUID, Odeme_Kontrol, Aciklama, Ikram_Aciklama) 
+                using var cmd = new MySqlCommand(@"INSERT INTO siparis_odeme (Siparis_Odeme_UUID, Siparis_UUID, Odeme_Tarih, Odeme_Tipi, Tutar, Pos_UUID, Odeme_Kontrol, Aciklama, Ikram_Aciklama) 
                                     VALUES (@Siparis_Odeme_UUID, @Siparis_UUID, @Odeme_Tarih, @Odeme_Tipi, @Tutar, @Pos_UUID, @Odeme_Kontrol, @Aciklama, @Ikram_Aciklama)", conn);
                 cmd.Parameters.AddWithValue("@Siparis_Odeme_UUID", item.Siparis_Odeme_UUID);
                 cmd.Parameters.AddWithValue("@Siparis_UUID", item.Siparis_UUID);
@@ -157,7 +157,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
                 var normalized = await NormalizePaymentAsync(conn, item, item.Siparis_Odeme_UUID, cancellationToken);
                 item.Siparis_UUID = item.Siparis_UUID.Trim();
                 var posId = await ResolvePosIdForPaymentAsync(conn, normalized.DbPaymentType, item.Pos_UUID, cancellationToken);
-                using var cmd = new m.MySqlCommand(@"UPDATE siparis_odeme SET Siparis_UUID=@Siparis_UUID, Odeme_Tarih=@Odeme_Tarih, 
+                using var cmd = new MySqlCommand(@"UPDATE siparis_odeme SET Siparis_UUID=@Siparis_UUID, Odeme_Tarih=@Odeme_Tarih, 
                                 Odeme_Tipi=@Odeme_Tipi, Tutar=@Tutar, Pos_UUID=@Pos_UUID, Odeme_Kontrol=@Odeme_Kontrol, Aciklama=@Aciklama, Ikram_Aciklama=@Ikram_Aciklama 
                   WHERE Siparis_Odeme_UUID=@Siparis_Odeme_UUID", conn);
                 cmd.Parameters.AddWithValue("@Siparis_Odeme_UUID", item.Siparis_Odeme_UUID);
@@ -247,15 +247,15 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
                 // (eski sunucu) hata vermez; sadece cek silinir.
                 try
                 {
-                    using var detayCmd = new m.MySqlCommand("DELETE FROM siparis_odeme_detay WHERE Siparis_Odeme_UUID=@Siparis_Odeme_UUID", conn);
+                    using var detayCmd = new MySqlCommand("DELETE FROM siparis_odeme_detay WHERE Siparis_Odeme_UUID=@Siparis_Odeme_UUID", conn);
                     detayCmd.Parameters.AddWithValue("@Siparis_Odeme_UUID", uuid);
                     await detayCmd.ExecuteNonQueryAsync(cancellationToken);
                 }
-                catch (m.MySqlException)
+                catch (MySqlException)
                 {
                 }
 
-                using var cmd = new m.MySqlCommand("DELETE FROM siparis_odeme WHERE Siparis_Odeme_UUID=@Siparis_Odeme_UUID", conn);
+                using var cmd = new MySqlCommand("DELETE FROM siparis_odeme WHERE Siparis_Odeme_UUID=@Siparis_Odeme_UUID", conn);
                 cmd.Parameters.AddWithValue("@Siparis_Odeme_UUID", uuid);
                 await cmd.ExecuteNonQueryAsync(cancellationToken);
 
@@ -313,7 +313,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
             });
         }
 
-        private static async Task<NormalizedPayment> NormalizePaymentAsync(m.MySqlConnection conn, SiparisOdeme item, string? excludePaymentId, CancellationToken cancellationToken)
+        private static async Task<NormalizedPayment> NormalizePaymentAsync(MySqlConnection conn, SiparisOdeme item, string? excludePaymentId, CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(item.Siparis_UUID))
                 throw new InvalidOperationException("Siparis_UUID zorunludur.");
@@ -362,7 +362,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
             return string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
         }
 
-        private static async Task RefreshOrderPaymentStateAsync(m.MySqlConnection conn, string orderId, CancellationToken cancellationToken)
+        private static async Task RefreshOrderPaymentStateAsync(MySqlConnection conn, string orderId, CancellationToken cancellationToken)
         {
             var financials = await LoadOrderFinancialsAsync(conn, orderId, null, cancellationToken);
             if (!financials.Exists)
@@ -377,10 +377,10 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
             if (financials.PlannedAmount + 0.01m >= financials.OrderTotal && financials.OrderTotal > 0)
             {
                 try { await TimedItemService.FreezeAsync(conn, orderId, null, null, cancellationToken); }
-                catch (m.MySqlException) { }
+                catch (MySqlException) { }
             }
 
-            using var cmd = new m.MySqlCommand(@"UPDATE siparis
+            using var cmd = new MySqlCommand(@"UPDATE siparis
 SET Odendi = @odendi,
     Odeme_Zamani = @odemeZamani
 WHERE Siparis_UUID = @id", conn);
@@ -390,30 +390,30 @@ WHERE Siparis_UUID = @id", conn);
             await cmd.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        private static async Task<int> DeletePaymentsByPavoSaleAsync(m.MySqlConnection conn, string pavoSaleId, CancellationToken cancellationToken)
+        private static async Task<int> DeletePaymentsByPavoSaleAsync(MySqlConnection conn, string pavoSaleId, CancellationToken cancellationToken)
         {
             // Urun dagilim satirlari cekten once silinir.
             try
             {
                 // Detail rows are found through the sale's payment ids, so they must be deleted
                 // before the payment rows that the subquery reads.
-                using var detayCmd = new m.MySqlCommand(@"DELETE FROM siparis_odeme_detay
+                using var detayCmd = new MySqlCommand(@"DELETE FROM siparis_odeme_detay
 WHERE Siparis_Odeme_UUID IN (SELECT Siparis_Odeme_UUID FROM siparis_odeme WHERE Pavo_Satis_UUID = @id);", conn);
                 detayCmd.Parameters.AddWithValue("@id", pavoSaleId);
                 await detayCmd.ExecuteNonQueryAsync(cancellationToken);
             }
-            catch (m.MySqlException)
+            catch (MySqlException)
             {
             }
 
-            using var cmd = new m.MySqlCommand(@"DELETE FROM siparis_odeme
+            using var cmd = new MySqlCommand(@"DELETE FROM siparis_odeme
 WHERE Pavo_Satis_UUID = @id;", conn);
             cmd.Parameters.AddWithValue("@id", pavoSaleId);
             return await cmd.ExecuteNonQueryAsync(cancellationToken);
         }
 
         private static async Task InsertPaymentDetailsAsync(
-            m.MySqlConnection conn,
+            MySqlConnection conn,
             string paymentUuid,
             string orderId,
             List<SiparisOdemeDetayGiris>? kalemler,
@@ -437,7 +437,7 @@ WHERE Pavo_Satis_UUID = @id;", conn);
                 foreach (var kv in merged)
                 {
                     // On a duplicate key the quantity is overwritten, not added.
-                    using var cmd = new m.MySqlCommand(@"INSERT INTO siparis_odeme_detay
+                    using var cmd = new MySqlCommand(@"INSERT INTO siparis_odeme_detay
 (Siparis_Odeme_UUID, Siparis_UUID, Siparis_Detay_UUID, Miktar, Olusturma_Zamani, Guncelleme_Zamani)
 VALUES (@odeme, @siparis, @detay, @miktar, @olusturma, @guncelleme)
 ON DUPLICATE KEY UPDATE Miktar = VALUES(Miktar), Guncelleme_Zamani = VALUES(Guncelleme_Zamani);", conn);
@@ -450,7 +450,7 @@ ON DUPLICATE KEY UPDATE Miktar = VALUES(Miktar), Guncelleme_Zamani = VALUES(Gunc
                     await cmd.ExecuteNonQueryAsync(cancellationToken);
                 }
             }
-            catch (m.MySqlException)
+            catch (MySqlException)
             {
                 // Tablo henuz uygulanmamis: dagilim kaydedilmez;
                 // cek normal sekilde alinir.
@@ -458,19 +458,19 @@ ON DUPLICATE KEY UPDATE Miktar = VALUES(Miktar), Guncelleme_Zamani = VALUES(Gunc
 
             // Odenen zamanli urunler dondurulur.
             try { await TimedItemService.FreezeAsync(conn, orderId, merged.Keys.ToList(), null, cancellationToken); }
-            catch (m.MySqlException) { }
+            catch (MySqlException) { }
         }
 
         /// <summary>
         /// Returns Missing when no order row matches. The order total is the sum of
         /// siparis_detay.Tutar, or 0 when there are no lines.
         /// </summary>
-        private static async Task<OrderFinancials> LoadOrderFinancialsAsync(m.MySqlConnection conn, string orderId, string? excludePaymentId, CancellationToken cancellationToken)
+        private static async Task<OrderFinancials> LoadOrderFinancialsAsync(MySqlConnection conn, string orderId, string? excludePaymentId, CancellationToken cancellationToken)
         {
             var orderTotal = 0m;
             var manualClosedAmount = 0m;
             var manualClosedSql = OrderPaymentState.ManualClosedAmountSql("@id");
-            using var orderCmd = new m.MySqlCommand($@"SELECT COUNT(*) AS Cnt,
+            using var orderCmd = new MySqlCommand($@"SELECT COUNT(*) AS Cnt,
            COALESCE((SELECT SUM(Tutar) FROM siparis_detay WHERE Siparis_UUID = @id), 0) AS OrderTotal,
            {manualClosedSql} AS ManualClosedAmount
 FROM siparis
@@ -507,7 +507,7 @@ FROM siparis_odeme
 WHERE Siparis_UUID = @id";
             var financeSqlWithExclusion = financeSql + " AND Siparis_Odeme_UUID <> @exclude";
 
-            using (var financeCmd = new m.MySqlCommand(!string.IsNullOrWhiteSpace(excludePaymentId) ? financeSqlWithExclusion : financeSql, conn))
+            using (var financeCmd = new MySqlCommand(!string.IsNullOrWhiteSpace(excludePaymentId) ? financeSqlWithExclusion : financeSql, conn))
             {
                 financeCmd.Parameters.AddWithValue("@id", orderId);
                 if (!string.IsNullOrWhiteSpace(excludePaymentId))
@@ -530,7 +530,7 @@ WHERE Siparis_UUID = @id";
             return new OrderFinancials(true, orderTotal, Math.Max(plannedAmount, manualClosedAmount), Math.Max(settledAmount, manualClosedAmount), lastSettlementAt);
         }
 
-        private static async Task<StalePendingCleanupResult> CleanupStalePendingPaymentsAsync(m.MySqlConnection conn, string orderId, CancellationToken cancellationToken)
+        private static async Task<StalePendingCleanupResult> CleanupStalePendingPaymentsAsync(MySqlConnection conn, string orderId, CancellationToken cancellationToken)
         {
             // Pending rows whose Pavo sale succeeded are confirmed first, so the stale query below
             // no longer picks them up and they are kept.
@@ -538,7 +538,7 @@ WHERE Siparis_UUID = @id";
             var paymentIds = new List<string>();
             var pavoSaleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            using (var selectCmd = new m.MySqlCommand(@"SELECT o.Siparis_Odeme_UUID,
+            using (var selectCmd = new MySqlCommand(@"SELECT o.Siparis_Odeme_UUID,
        o.Pavo_Satis_UUID
 FROM siparis_odeme o
 LEFT JOIN pavo_satis p ON p.Pavo_Satis_UUID = o.Pavo_Satis_UUID
@@ -601,7 +601,7 @@ ORDER BY o.Odeme_Tarih ASC, o.Siparis_Odeme_UUID ASC;", conn))
             }
             sql += ");";
 
-            using var deleteCmd = new m.MySqlCommand(sql, conn);
+            using var deleteCmd = new MySqlCommand(sql, conn);
             for (var i = 0; i < paymentIds.Count; i++)
                 deleteCmd.Parameters.AddWithValue($"@pid{i}", paymentIds[i]);
 
@@ -609,9 +609,9 @@ ORDER BY o.Odeme_Tarih ASC, o.Siparis_Odeme_UUID ASC;", conn))
             return new StalePendingCleanupResult(deletedPaymentCount, confirmedPaymentCount, pavoSaleIds.Count);
         }
 
-        private static async Task<int> ConfirmSuccessfulPendingPaymentsAsync(m.MySqlConnection conn, string orderId, CancellationToken cancellationToken)
+        private static async Task<int> ConfirmSuccessfulPendingPaymentsAsync(MySqlConnection conn, string orderId, CancellationToken cancellationToken)
         {
-            using var cmd = new m.MySqlCommand(@"UPDATE siparis_odeme o
+            using var cmd = new MySqlCommand(@"UPDATE siparis_odeme o
 INNER JOIN pavo_satis p ON p.Pavo_Satis_UUID = o.Pavo_Satis_UUID
 SET o.Odeme_Kontrol = 0
 WHERE o.Siparis_UUID = @orderId
@@ -663,7 +663,7 @@ WHERE o.Siparis_UUID = @orderId
         /// payments fall back to the latest default POS, and that POS must exist, not be deleted,
         /// and be active.
         /// </summary>
-        private static async Task<string?> ResolvePosIdForPaymentAsync(m.MySqlConnection conn, string dbPaymentType, string? requestedPosId, CancellationToken cancellationToken)
+        private static async Task<string?> ResolvePosIdForPaymentAsync(MySqlConnection conn, string dbPaymentType, string? requestedPosId, CancellationToken cancellationToken)
         {
             var normalizedPosId = NormalizeId(requestedPosId);
             if (!string.Equals(dbPaymentType, "Kart", StringComparison.OrdinalIgnoreCase))
@@ -683,11 +683,11 @@ WHERE o.Siparis_UUID = @orderId
             return pos.Value.Id;
         }
 
-        private static async Task<string?> LoadDefaultPosIdAsync(m.MySqlConnection conn, CancellationToken cancellationToken)
+        private static async Task<string?> LoadDefaultPosIdAsync(MySqlConnection conn, CancellationToken cancellationToken)
         {
             // Only the newest print_settings row by atTime is used. If there is no row or the
             // value is blank, the result is null.
-            using var cmd = new m.MySqlCommand(@"SELECT Varsayilan_Pos_UUID
+            using var cmd = new MySqlCommand(@"SELECT Varsayilan_Pos_UUID
 FROM print_settings
 ORDER BY atTime DESC
 LIMIT 1;", conn);
@@ -695,9 +695,9 @@ LIMIT 1;", conn);
             return NormalizeId(result?.ToString());
         }
 
-        private static async Task<PosLookup?> LoadPosAsync(m.MySqlConnection conn, string posId, CancellationToken cancellationToken)
+        private static async Task<PosLookup?> LoadPosAsync(MySqlConnection conn, string posId, CancellationToken cancellationToken)
         {
-            using var cmd = new m.MySqlCommand(@"SELECT Pos_UUID, Aktif
+            using var cmd = new MySqlCommand(@"SELECT Pos_UUID, Aktif
 FROM pos
 WHERE Pos_UUID = @id AND isDeleted = 0
 LIMIT 1;", conn);
@@ -710,10 +710,10 @@ LIMIT 1;", conn);
             return new PosLookup(reader.GetString("Pos_UUID"), reader.GetBoolean("Aktif"));
         }
 
-        private static async Task<StoredPayment?> LoadStoredPaymentAsync(m.MySqlConnection conn, string paymentId, CancellationToken cancellationToken)
+        private static async Task<StoredPayment?> LoadStoredPaymentAsync(MySqlConnection conn, string paymentId, CancellationToken cancellationToken)
         {
             // OrderClosed defaults to false when the order row is missing.
-            using var cmd = new m.MySqlCommand(@"SELECT o.Siparis_UUID, o.Odeme_Tipi, o.Pos_UUID, o.Pavo_Satis_UUID, o.Odeme_Kontrol,
+            using var cmd = new MySqlCommand(@"SELECT o.Siparis_UUID, o.Odeme_Tipi, o.Pos_UUID, o.Pavo_Satis_UUID, o.Odeme_Kontrol,
        COALESCE(s.Odendi, 0) AS OrderClosed
 FROM siparis_odeme o
 LEFT JOIN siparis s ON s.Siparis_UUID = o.Siparis_UUID

@@ -23,8 +23,8 @@ namespace RenmeVia.Services
             // One semaphore per terminal id, shared across requests, so only one maintenance
             // command runs against a terminal at a time; the semaphore is never removed from the
             // dictionary.
-            var dedupeLock = DeviceLocks.GetOrAdd(pos.Id, _ => new SemaphoreSlim(1, 1));
-            await dedupeLock.WaitAsync(cancellationToken);
+            var deviceLock = DeviceLocks.GetOrAdd(pos.Id, _ => new SemaphoreSlim(1, 1));
+            await deviceLock.WaitAsync(cancellationToken);
             // The cursor starts from the sequence loaded with the terminal and is read only inside
             // the lock, so concurrent commands cannot consume the same number.
             var sequenceCursor = new PavoSequenceCursor(pos.Sequence);
@@ -61,7 +61,7 @@ namespace RenmeVia.Services
                 }
                 finally
                 {
-                    dedupeLock.Release();
+                    deviceLock.Release();
                 }
             }
         }

@@ -62,9 +62,9 @@ public sealed partial class PavoDeviceService
                     detailQuantities,
                     invoiceCustomer,
                     cancellationToken);
-                // The mediator amount is resolved only for card payments and feeds both the first
-                // attempt and the retry.
-                int? mediatorAppSaleDefinedAmount = saleContext.HasCardPayment
+                // The card payment mediator is resolved only for card payments and feeds both the
+                // first attempt and the retry.
+                int? cardPaymentMediator = saleContext.HasCardPayment
                     ? await ResolveCardPaymentMediatorAsync(pos, paymentId, sequenceCursor, cancellationToken)
                     : null;
                 // Each device attempt gets its own id, separate from the local payment id, so the
@@ -76,7 +76,7 @@ public sealed partial class PavoDeviceService
                     pavoSaleAttemptId,
                     pavoSaleContext,
                     sequenceCursor,
-                    mediatorAppSaleDefinedAmount,
+                    cardPaymentMediator,
                     cancellationToken);
                 var firstFailureReason = BuildPavoPaymentRejectedMessage(paymentResult, saleContext.HasCardPayment);
                 // The attempt is persisted before the failure is checked, so a rejected attempt
@@ -137,7 +137,7 @@ public sealed partial class PavoDeviceService
                             retryPavoSaleAttemptId,
                             retrySaleContext,
                             sequenceCursor,
-                            mediatorAppSaleDefinedAmount,
+                            cardPaymentMediator,
                             cancellationToken);
 
                         var retryFailureReason = BuildPavoPaymentRejectedMessage(retryPaymentResult, saleContext.HasCardPayment);

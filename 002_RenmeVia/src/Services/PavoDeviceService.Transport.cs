@@ -147,7 +147,7 @@ public sealed partial class PavoDeviceService
         string pavoSaleAttemptId,
         PavoSaleContext saleContext,
         PavoSequenceCursor sequenceCursor,
-        int? mediatorAppSaleDefinedAmount,
+        int? cardPaymentMediator,
         CancellationToken cancellationToken)
     {
         var saleResult = await SendRestaurantSaleWithTransportRecoveryAsync(
@@ -155,7 +155,7 @@ public sealed partial class PavoDeviceService
             pavoSaleAttemptId,
             saleContext,
             sequenceCursor,
-            mediatorAppSaleDefinedAmount,
+            cardPaymentMediator,
             cancellationToken);
         return await WaitForSaleCompletionAsync(pos, pavoSaleAttemptId, saleResult, sequenceCursor, cancellationToken);
     }

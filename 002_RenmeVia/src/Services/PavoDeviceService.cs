@@ -280,11 +280,11 @@ public sealed partial class PavoDeviceService
                 cancellationToken);
         }
 
-        var saleGroupId = Guid.NewGuid().ToString();
+        var paymentId = Guid.NewGuid().ToString();
         var pavoResult = await StartReceiptPaymentAsync(
             connection,
             normalizedOrderId,
-            saleGroupId,
+            paymentId,
             localPayments,
             receiptPlan.Payments,
             receiptCompletionPos,
