@@ -211,7 +211,7 @@ LIMIT 1";
         }
 
         var hasSessionCloseTime = !reader.IsDBNull(reader.GetOrdinal("Session_Kapanis_Zamani"));
-        var maskedDeleted = reader.GetBoolean("Masa_Silindi");
+        var tableDeleted = reader.GetBoolean("Masa_Silindi");
         var hasOrderLine = !reader.IsDBNull(reader.GetOrdinal("Siparis_Satir_UUID"));
         // Odendi is read only when the order row exists, because the LEFT JOIN leaves it NULL
         // otherwise.
@@ -228,7 +228,7 @@ LIMIT 1";
             MasaUuid: reader.GetString("Masa_UUID"),
             TableNo: reader.GetString("Masa_No"),
             OrderId: reader.GetString("Siparis_UUID"),
-            SessionActive: !hasSessionCloseTime && !maskedDeleted && hasOrderLine && !isPaid,
+            SessionActive: !hasSessionCloseTime && !tableDeleted && hasOrderLine && !isPaid,
             CustomerOrderingEnabled: customerOrderingEnabled,
             WaiterCallEnabled: waiterCallEnabled,
             WaiterCallId: waiterCallId,

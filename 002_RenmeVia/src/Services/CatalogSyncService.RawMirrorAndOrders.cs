@@ -190,7 +190,7 @@ ORDER BY c.TABLE_NAME, c.ORDINAL_POSITION
                 // and the manually closed amount covers that total within 0.01. Example: lines
                 // total 100.00 and qualifying payments are 99.995, so 99.995 + 0.01 >= 100.00
                 // holds.
-                var zeroPaymentOrderSql =
+                var paidOrderSql =
                     "(" +
                     "(SELECT COALESCE(SUM(sd.Tutar), 0) FROM siparis_detay sd WHERE sd.Siparis_UUID = @id) > 0" +
                     " AND GREATEST(" +
@@ -216,8 +216,8 @@ ORDER BY c.TABLE_NAME, c.ORDINAL_POSITION
                     $@"INSERT INTO siparis (Siparis_UUID, Masa_UUID, Siparis_Tarih, Aciklama, Local_Kullanici_UUID, Kullanici_Adi, Odendi, Odeme_Zamani)
                                             VALUES (@id, @masa, @tarih, @aciklama, @localUserId, @kullanici, @odendi, @ozaman)
                                             ON DUPLICATE KEY UPDATE Masa_UUID = VALUES(Masa_UUID), Siparis_Tarih = VALUES(Siparis_Tarih), Aciklama = VALUES(Aciklama), Local_Kullanici_UUID = COALESCE(VALUES(Local_Kullanici_UUID), Local_Kullanici_UUID), Kullanici_Adi = VALUES(Kullanici_Adi),
-                                            Odendi = CASE WHEN VALUES(Odendi) = 0 AND Odendi = 1 AND {zeroPaymentOrderSql} THEN 1 ELSE VALUES(Odendi) END,
-                                            Odeme_Zamani = CASE WHEN VALUES(Odendi) = 0 AND Odendi = 1 AND {zeroPaymentOrderSql} THEN Odeme_Zamani ELSE VALUES(Odeme_Zamani) END",
+                                            Odendi = CASE WHEN VALUES(Odendi) = 0 AND Odendi = 1 AND {paidOrderSql} THEN 1 ELSE VALUES(Odendi) END,
+                                            Odeme_Zamani = CASE WHEN VALUES(Odendi) = 0 AND Odendi = 1 AND {paidOrderSql} THEN Odeme_Zamani ELSE VALUES(Odeme_Zamani) END",
                     connection,
                     transaction);
                 cmd.Parameters.AddWithValue("@id", siparisUuid);

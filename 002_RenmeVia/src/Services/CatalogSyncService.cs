@@ -547,9 +547,7 @@ public partial class CatalogSyncService
             var masaMekanlar = await LoadMasaMekanPayloadAsync(connection, cancellationToken);
             var masalar = await LoadMasaPayloadAsync(connection, cancellationToken);
             var optionGroups = await LoadOptionGroupPayloadAsync(connection, cancellationToken);
-            // The variable is named options2 because options already holds the configuration. The
-            // payload still sends it under the JSON name "options".
-            var options2 = await LoadOptionPayloadAsync(connection, cancellationToken);
+            var optionRows = await LoadOptionPayloadAsync(connection, cancellationToken);
             var poslar = await LoadPosPayloadAsync(connection, cancellationToken);
             var yazicilar = await LoadYaziciPayloadAsync(connection, cancellationToken);
             var urunYazicilar = await LoadUrunYaziciPayloadAsync(connection, cancellationToken);
@@ -580,7 +578,7 @@ public partial class CatalogSyncService
                 masaMekanlar,
                 masalar,
                 optionGroups,
-                options = options2,
+                options = optionRows,
                 poslar,
                 yazicilar,
                 urunYazicilar,

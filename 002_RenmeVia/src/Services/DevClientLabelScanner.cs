@@ -83,7 +83,7 @@ public sealed class DevClientLabelScanner
             try { content = File.ReadAllText(file); }
             catch { continue; }
 
-            var (area, group) = DeriveMeta(root, file);
+            var (group, component) = DeriveMeta(root, file);
             foreach (Match match in LabelUsageRegex.Matches(content))
             {
                 var key = match.Groups["key"].Value.Trim();
@@ -108,9 +108,9 @@ public sealed class DevClientLabelScanner
                 output[key] = new ScannedLabel(
                     Key: key,
                     Area: "client",
-                    Group: area,
-                    Component: group,
-                    Description: area + " labeli: " + key,
+                    Group: group,
+                    Component: component,
+                    Description: group + " labeli: " + key,
                     DefaultText: defaultText,
                     SourceFile: NormalizeRelative(root, file));
             }

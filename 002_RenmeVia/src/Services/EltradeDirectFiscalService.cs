@@ -60,8 +60,8 @@ public sealed class EltradeDirectFiscalService
             throw new InvalidOperationException("Eltrade A3 faturali tahsilat akisi henuz hazir degil.");
         }
 
-        // Zero or negative amounts are treated as if no amount had been given. Beyond this line,
-        // requestedAmount is not used in the shown code.
+        // Zero or negative amounts are treated as if no amount had been given; requestedAmount is
+        // not used after this point.
         if (requestedAmount.HasValue && requestedAmount.Value <= 0m)
         {
             requestedAmount = null;
@@ -669,7 +669,7 @@ ORDER BY Sira, Siparis_Detay_UUID;
         EltradeFiscalProtocolClient? client = null;
         // Set once 90h succeeds and cleared after 38h. The catch block uses it to decide whether
         // an open receipt should be voided.
-        var fiscalFiscalOpened = false;
+        var fiscalReceiptOpened = false;
         // Once any 35h payment is accepted the receipt is no longer auto-cancelled with 3Ch. A
         // failure after that point leaves the device document as it stands.
         var paymentCommandAccepted = false;
@@ -704,7 +704,7 @@ ORDER BY Sira, Siparis_Detay_UUID;
             var openReceipt = client.Send(0x90, BuildDirectFiscalOpenReceiptData(plan), "90h open fiscal receipt");
             logs.Add(openReceipt);
             ThrowIfDirectFiscalStatusFailed(openReceipt);
-            fiscalFiscalOpened = true;
+            fiscalReceiptOpened = true;
 
             foreach (var line in BuildDirectFiscalFreeTextLines(plan))
             {
@@ -745,7 +745,7 @@ ORDER BY Sira, Siparis_Detay_UUID;
             logs.Add(close);
             ThrowIfDirectFiscalStatusFailed(close);
 
-            fiscalFiscalOpened = false;
+            fiscalReceiptOpened = false;
             return BuildDirectFiscalSessionResult("DIRECT FISCAL RECEIPT", true, logs, null);
         }
         catch (Exception ex)
@@ -754,7 +754,7 @@ ORDER BY Sira, Siparis_Detay_UUID;
             // Cancel is attempted only when the receipt was opened and no payment was taken. If
             // the cancel fails, both messages are kept in one exception so the log shows the
             // receipt may still be open.
-            if (fiscalFiscalOpened && !paymentCommandAccepted && client is not null)
+            if (fiscalReceiptOpened && !paymentCommandAccepted && client is not null)
             {
                 try
                 {

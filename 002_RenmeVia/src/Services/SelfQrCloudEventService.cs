@@ -472,7 +472,7 @@ public sealed class SelfQrCloudEventService
         // A session is active only if it is not closed, its table is not deleted, its order row
         // exists and that order is unpaid. A LEFT JOIN miss on the order makes the session
         // inactive instead of throwing.
-        var closedAt = !reader.IsDBNull(reader.GetOrdinal("Kapanis_Zamani"));
+        var isClosed = !reader.IsDBNull(reader.GetOrdinal("Kapanis_Zamani"));
         var deleted = reader.GetBoolean("Masa_Silindi");
         var hasOrderLine = !reader.IsDBNull(reader.GetOrdinal("Siparis_Satir_UUID"));
         var paid = hasOrderLine && reader.GetBoolean("Odendi");
@@ -484,7 +484,7 @@ public sealed class SelfQrCloudEventService
             reader.GetString("Masa_UUID"),
             reader.GetString("Masa_No"),
             reader.GetString("Siparis_UUID"),
-            !closedAt && !deleted && hasOrderLine && !paid,
+            !isClosed && !deleted && hasOrderLine && !paid,
             reader.GetBoolean("SelfQr_Menu_Siparis_Aktif"),
             reader.GetBoolean("SelfQr_Garson_Cagri_Aktif"));
     }

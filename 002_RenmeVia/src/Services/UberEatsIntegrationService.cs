@@ -128,7 +128,7 @@ public sealed class UberEatsIntegrationService
         try
         {
             await EnsureSchemaAsync(cancellationToken);
-            var opts = _selfQrOptions.CurrentValue;
+            var selfQrOptions = _selfQrOptions.CurrentValue;
 
             // Bir onceki turda basariyla islenen olaylarin id'leri onay olarak gonderilir.
             long[] acks;
@@ -143,7 +143,7 @@ public sealed class UberEatsIntegrationService
             try
             {
                 pull = await _selfQrMenuClient.PullUberEatsEventsAsync(
-                    opts, acks, Math.Clamp(options.ProcessBatchSize, 1, 100), cancellationToken);
+                    selfQrOptions, acks, Math.Clamp(options.ProcessBatchSize, 1, 100), cancellationToken);
             }
             catch (Exception ex)
             {
