@@ -3,7 +3,7 @@ using MySqlConnector;
 
 internal partial class Program
 {
-    internal static void ConfigureHostedWebFallback(
+    internal static void UseApiExceptionHandler(
         WebApplication app,
         string hostedWebIndexPath)
     {

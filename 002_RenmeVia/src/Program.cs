@@ -250,7 +250,7 @@ internal partial class Program
                 await buffer.CopyToAsync(originalBody);
             }
         });
-        ConfigureHostedWebFallback(app, hostedWebIndexPath);
+        UseApiExceptionHandler(app, hostedWebIndexPath);
         app.Use(async (context, next) =>
         {
             var allowPrivateNetwork = string.Equals(

@@ -108,11 +108,11 @@ public class KitchenDisplayController : ControllerBase
             {
                 // Every mapping row must name a printer; a NULL here would throw out of the
                 // request.
-                var uid = r.GetString("Yazici_UUID");
+                var printerId = r.GetString("Yazici_UUID");
                 if (!r.IsDBNull(r.GetOrdinal("Urun_UUID")))
-                    productMap[r.GetString("Urun_UUID")] = uid;
+                    productMap[r.GetString("Urun_UUID")] = printerId;
                 if (!r.IsDBNull(r.GetOrdinal("Urun_Kategori_UUID")))
-                    categoryMap[r.GetString("Urun_Kategori_UUID")] = uid;
+                    categoryMap[r.GetString("Urun_Kategori_UUID")] = printerId;
             }
         }
 

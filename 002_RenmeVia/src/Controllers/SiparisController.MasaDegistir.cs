@@ -166,7 +166,7 @@ public partial class SiparisController : ControllerBase
                     await cmd.ExecuteNonQueryAsync(cancellationToken);
                 }
                     // Detay seceneklerini kopyala
-                var newDetailSecenekIds = new List<(string UrunSecenekId, string Adi, decimal Fiyat)>();
+                var sourceOptions = new List<(string UrunSecenekId, string Adi, decimal Fiyat)>();
                 // Options are read from the source line before it may be deleted below, so a fully
                 // moved line still carries its options to the copy.
                 await using (var cmd = new MySqlCommand(@"SELECT Urun_Secenek_UUID, Secenek_Adi, Fiyat_Farki FROM siparis_detay_secenek WHERE Siparis_Detay_UUID = @srcDetailId", conn, transaction))
@@ -175,10 +175,10 @@ public partial class SiparisController : ControllerBase
                     await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
                     while (await reader.ReadAsync(cancellationToken))
                     {
-                        newDetailSecenekIds.Add((reader.GetString("Urun_Secenek_UUID"), reader.GetString("Secenek_Adi"), reader.GetDecimal("Fiyat_Farki")));
+                        sourceOptions.Add((reader.GetString("Urun_Secenek_UUID"), reader.GetString("Secenek_Adi"), reader.GetDecimal("Fiyat_Farki")));
                     }
                 }
-                foreach (var ds in newDetailSecenekIds)
+                foreach (var ds in sourceOptions)
                 {
                     await using var cmd = new MySqlCommand(@"INSERT INTO siparis_detay_secenek (Siparis_Detay_Secenek_UUID, Siparis_Detay_UUID, Urun_Secenek_UUID, Secenek_Adi, Fiyat_Farki)
                           VALUES (@id, @detayId, @urunSecenekId, @adi, @fiyat)", conn, transaction);
@@ -282,10 +282,8 @@ public partial class SiparisController : ControllerBase
                 // A cash-paid source counts as fully settled when its non-discount cash total
                 // reaches the full pre-transfer total within 0.01. Example: total 250.00 and cash
                 // 249.995 qualifies, but cash 249.98 does not. A zero total never qualifies.
-                var tamTransferKismiOdemeli = fullSourceTotal > 0.0001m && kaynakNakitToplam >= fullSourceTotal - 0.01m;
-                // The non-short-circuit & is used here, but both operands are already-computed
-                // bools, so it behaves the same as &&.
-                if (sourceEmpty & tamTransferKismiOdemeli)
+                var kaynakNakitleOdendi = fullSourceTotal > 0.0001m && kaynakNakitToplam >= fullSourceTotal - 0.01m;
+                if (sourceEmpty && kaynakNakitleOdendi)
                 {
                     // idMap holds only source lines that were fully moved and deleted.
                     // Payment-detail rows that point at a partially moved line keep their old

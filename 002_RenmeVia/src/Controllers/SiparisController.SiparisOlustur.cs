@@ -9,7 +9,7 @@ using RenmeVia.Security;
 
 namespace RenmeVia.Controllers;
 
-// POS-09: bu controller'a kasiyer rolü erişebilir (sadece 'kasa' izni).
+// Bu controller'a kasiyer rolü erişebilir (sadece 'kasa' izni).
 public partial class SiparisController : ControllerBase
 {
     /// <summary>

@@ -288,7 +288,7 @@ VALUES(
                 await insertOrder.ExecuteNonQueryAsync(cancellationToken);
             }
 
-            var sourceTargetItems = new List<SiparisDetayKapatItem>();
+            var targetItems = new List<SiparisDetayKapatItem>();
 
             foreach (var item in items)
             {
@@ -451,7 +451,7 @@ WHERE Siparis_Detay_UUID = @sourceId;";
                     await addToLine.ExecuteNonQueryAsync(cancellationToken);
                 }
 
-                sourceTargetItems.Add(new SiparisDetayKapatItem
+                targetItems.Add(new SiparisDetayKapatItem
                 {
                     Siparis_Detay_UUID = destinationDetailId!,
                     Miktar = qty
@@ -671,7 +671,7 @@ SET sdk.Kaynak_Tipi = @kaynakId;",
                 Kaynak_Masa_UUID = request.Kaynak_Masa_UUID,
                 Hedef_Masa_UUID = targetTableId!,
                 Kalemler = items,
-                Hedef_Kalemler = sourceTargetItems,
+                Hedef_Kalemler = targetItems,
                 Tasinan_Tutar = Math.Round(items.Sum(x =>
                 {
                     // Every selected item adds 0 here, so Tasinan_Tutar in the response is always

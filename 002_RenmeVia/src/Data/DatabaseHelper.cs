@@ -28,8 +28,8 @@ namespace RenmeVia.Data
             string password = dbSettings["Password"]!;
             string database = dbSettings["Database"]!;
 
-            // OldGuids=true makes MySqlConnector read CHAR(36) columns as Guid values, which
-            // matters for every char(36) UUID column created in this class.
+            // OldGuids=true keeps MySqlConnector from reading CHAR(36) columns as Guid values, so
+            // every char(36) UUID column created in this class comes back as a string.
             _connectionString = $"Server={server};Port={port};User={user};Password={password};Database={database};SslMode=None;OldGuids=true;";
 
         }
@@ -783,25 +783,25 @@ WHERE Musteri_Tipi IS NULL
 
                 // Any user whose trimmed, lower-cased name is root gets IsRoot = 1. Every other
                 // user keeps their current flag, with NULL turned into 0.
-                var seedRootOverrideCommand = new MySqlCommand(@"UPDATE local_kullanici
+                var userCommand = new MySqlCommand(@"UPDATE local_kullanici
 SET IsRoot = CASE
     WHEN LOWER(TRIM(Kullanici_Adi)) = 'root' THEN 1
     ELSE COALESCE(IsRoot, 0)
 END;", conn);
                 try
                 {
-                    await seedRootOverrideCommand.ExecuteNonQueryAsync();
+                    await userCommand.ExecuteNonQueryAsync();
                 }
                 finally
                 {
-                    await seedRootOverrideCommand.DisposeAsync();
+                    await userCommand.DisposeAsync();
                 }
 
                 // This is sent as two statements in one command. The insert matches on the fixed
                 // UUID, and the UPDATE then applies the same values to any row named root.
                 // Together they leave every root account active, flagged as root, and using the
                 // password given here.
-                seedRootOverrideCommand = new MySqlCommand(@"INSERT INTO local_kullanici
+                userCommand = new MySqlCommand(@"INSERT INTO local_kullanici
   (Local_Kullanici_UUID, Kullanici_Adi, Parola, Kullanici_Rol, IsRoot, atTime, isDeleted)
 VALUES
   ('7c8c9df7-6e3a-4cb3-a7b3-0c4a75b4e9f1', 'root', '<root-password>', 'Kasa', 1, NOW(), 0)
@@ -815,11 +815,11 @@ SET Parola = '<root-password>', IsRoot = 1, isDeleted = 0
 WHERE LOWER(TRIM(Kullanici_Adi)) = 'root';", conn);
                 try
                 {
-                    await seedRootOverrideCommand.ExecuteNonQueryAsync();
+                    await userCommand.ExecuteNonQueryAsync();
                 }
                 finally
                 {
-                    await seedRootOverrideCommand.DisposeAsync();
+                    await userCommand.DisposeAsync();
                 }
 
                 await EnsureTableAsync(conn, "local_kullanici_yetki", @"CREATE TABLE `local_kullanici_yetki` (
@@ -837,12 +837,12 @@ WHERE LOWER(TRIM(Kullanici_Adi)) = 'root';", conn);
                 // Users are read into a list first, because their permission rows cannot be
                 // inserted while the reader still holds this connection.
                 var users = new List<(string UserId, string Username, string Role)>();
-                seedRootOverrideCommand = new MySqlCommand(@"SELECT Local_Kullanici_UUID, Kullanici_Adi, Kullanici_Rol
+                userCommand = new MySqlCommand(@"SELECT Local_Kullanici_UUID, Kullanici_Adi, Kullanici_Rol
 FROM local_kullanici
 WHERE isDeleted = 0;", conn);
                 try
                 {
-                    await using (var reader = await seedRootOverrideCommand.ExecuteReaderAsync())
+                    await using (var reader = await userCommand.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
@@ -855,7 +855,7 @@ WHERE isDeleted = 0;", conn);
                 }
                 finally
                 {
-                    await seedRootOverrideCommand.DisposeAsync();
+                    await userCommand.DisposeAsync();
                 }
 
                 // Every active user gets one row for each catalog resource, using the defaults
@@ -868,7 +868,7 @@ WHERE isDeleted = 0;", conn);
                     foreach (var definition in PermissionCatalog.All)
                     {
                         var grant = PermissionCatalog.BuildDefaultGrant(user.Username, user.Role, definition.ResourceKey);
-                        seedRootOverrideCommand = new MySqlCommand(@"INSERT INTO local_kullanici_yetki (
+                        userCommand = new MySqlCommand(@"INSERT INTO local_kullanici_yetki (
     Local_Kullanici_UUID,
     Kaynak_Kodu,
     Okuma,
@@ -884,17 +884,17 @@ ON DUPLICATE KEY UPDATE
     Silme = Silme;", conn);
                         try
                         {
-                            seedRootOverrideCommand.Parameters.AddWithValue("@userId", user.UserId);
-                            seedRootOverrideCommand.Parameters.AddWithValue("@resourceKey", definition.ResourceKey);
-                            seedRootOverrideCommand.Parameters.AddWithValue("@read", grant.CanRead);
-                            seedRootOverrideCommand.Parameters.AddWithValue("@create", grant.CanCreate);
-                            seedRootOverrideCommand.Parameters.AddWithValue("@update", grant.CanUpdate);
-                            seedRootOverrideCommand.Parameters.AddWithValue("@delete", grant.CanDelete);
-                            await seedRootOverrideCommand.ExecuteNonQueryAsync();
+                            userCommand.Parameters.AddWithValue("@userId", user.UserId);
+                            userCommand.Parameters.AddWithValue("@resourceKey", definition.ResourceKey);
+                            userCommand.Parameters.AddWithValue("@read", grant.CanRead);
+                            userCommand.Parameters.AddWithValue("@create", grant.CanCreate);
+                            userCommand.Parameters.AddWithValue("@update", grant.CanUpdate);
+                            userCommand.Parameters.AddWithValue("@delete", grant.CanDelete);
+                            await userCommand.ExecuteNonQueryAsync();
                         }
                         finally
                         {
-                            await seedRootOverrideCommand.DisposeAsync();
+                            await userCommand.DisposeAsync();
                         }
                     }
                 }
@@ -1079,50 +1079,50 @@ WHERE Masa_UUID = @id;", conn);
 
                 // This renames the column only when the old name is still present. On every later
                 // run the ALTER throws and is ignored, which keeps the step repeatable.
-                var renameCmd = new MySqlCommand(@"ALTER TABLE `ui_label` CHANGE `Açıklama` `Aciklama` VARCHAR(500) COLLATE utf8_bin NOT NULL DEFAULT ''", conn);
+                var migrationCmd = new MySqlCommand(@"ALTER TABLE `ui_label` CHANGE `Açıklama` `Aciklama` VARCHAR(500) COLLATE utf8_bin NOT NULL DEFAULT ''", conn);
                 // Each of these ALTERs is wrapped in its own try/catch, so one failing statement
                 // does not stop the next.
-                try { await renameCmd.ExecuteNonQueryAsync(); } catch { } finally { await renameCmd.DisposeAsync(); }
+                try { await migrationCmd.ExecuteNonQueryAsync(); } catch { } finally { await migrationCmd.DisposeAsync(); }
 
-                renameCmd = new MySqlCommand("ALTER TABLE `urun` ADD COLUMN IF NOT EXISTS `Alerjen_Mi` tinyint(1) NOT NULL DEFAULT 0", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } catch { } finally { await renameCmd.DisposeAsync(); }
+                migrationCmd = new MySqlCommand("ALTER TABLE `urun` ADD COLUMN IF NOT EXISTS `Alerjen_Mi` tinyint(1) NOT NULL DEFAULT 0", conn);
+                try { await migrationCmd.ExecuteNonQueryAsync(); } catch { } finally { await migrationCmd.DisposeAsync(); }
 
-                renameCmd = new MySqlCommand(@"ALTER TABLE `masa`
+                migrationCmd = new MySqlCommand(@"ALTER TABLE `masa`
                   ADD COLUMN IF NOT EXISTS `HesapYazdirildi` tinyint(1) NOT NULL DEFAULT 0,
                   ADD COLUMN IF NOT EXISTS `Rezerve` tinyint(1) NOT NULL DEFAULT 0", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } catch { } finally { await renameCmd.DisposeAsync(); }
+                try { await migrationCmd.ExecuteNonQueryAsync(); } catch { } finally { await migrationCmd.DisposeAsync(); }
 
                 // Any failure in this block is swallowed, so the schema steps below still run even
                 // if the migration table or the price conversion fails.
                 try
                 {
-                    renameCmd = new MySqlCommand(@"CREATE TABLE IF NOT EXISTS `app_migration` (
+                    migrationCmd = new MySqlCommand(@"CREATE TABLE IF NOT EXISTS `app_migration` (
                     `Ad` varchar(190) NOT NULL,
                     `Uygulanma_Zamani` datetime NOT NULL DEFAULT CURRENT_TIMESTAMP,
                     PRIMARY KEY (`Ad`)
                   ) ENGINE=InnoDB DEFAULT CHARSET=utf8 COLLATE=utf8_bin", conn);
                     try
                     {
-                        await renameCmd.ExecuteNonQueryAsync();
+                        await migrationCmd.ExecuteNonQueryAsync();
                     }
                     finally
                     {
-                        await renameCmd.DisposeAsync();
+                        await migrationCmd.DisposeAsync();
                     }
 
                     // The row named urun_fiyat_brut_v1 is the only record that the one-time price
                     // conversion has happened. Deleting or renaming it makes the next startup
                     // convert the prices again.
-                    renameCmd = new MySqlCommand("SELECT COUNT(*) FROM `app_migration` WHERE `Ad` = 'urun_fiyat_brut_v1'", conn);
+                    migrationCmd = new MySqlCommand("SELECT COUNT(*) FROM `app_migration` WHERE `Ad` = 'urun_fiyat_brut_v1'", conn);
                     bool alreadyApplied;
                     try
                     {
-                        object? applied = await renameCmd.ExecuteScalarAsync();
+                        object? applied = await migrationCmd.ExecuteScalarAsync();
                         alreadyApplied = Convert.ToInt64(applied) > 0;
                     }
                     finally
                     {
-                        await renameCmd.DisposeAsync();
+                        await migrationCmd.DisposeAsync();
                     }
 
                     // The price update and the marker row must commit in the same transaction. If
@@ -1139,25 +1139,25 @@ WHERE Masa_UUID = @id;", conn);
                             // counts as 0, which leaves that price unchanged. Running it a second
                             // time would add the tax again, so it must only ever run behind the
                             // app_migration guard.
-                            renameCmd = new MySqlCommand(@"UPDATE `urun`
+                            migrationCmd = new MySqlCommand(@"UPDATE `urun`
                           SET `Birim_Fiyati` = ROUND(`Birim_Fiyati` * (1 + COALESCE(`Kdv_Oran`, 0) / 100), 2)", conn, tx);
                             try
                             {
-                                await renameCmd.ExecuteNonQueryAsync();
+                                await migrationCmd.ExecuteNonQueryAsync();
                             }
                             finally
                             {
-                                await renameCmd.DisposeAsync();
+                                await migrationCmd.DisposeAsync();
                             }
 
-                            renameCmd = new MySqlCommand("INSERT INTO `app_migration` (`Ad`) VALUES ('urun_fiyat_brut_v1')", conn, tx);
+                            migrationCmd = new MySqlCommand("INSERT INTO `app_migration` (`Ad`) VALUES ('urun_fiyat_brut_v1')", conn, tx);
                             try
                             {
-                                await renameCmd.ExecuteNonQueryAsync();
+                                await migrationCmd.ExecuteNonQueryAsync();
                             }
                             finally
                             {
-                                await renameCmd.DisposeAsync();
+                                await migrationCmd.DisposeAsync();
                             }
 
                             await tx.CommitAsync();
@@ -1212,26 +1212,26 @@ WHERE Masa_UUID = @id;", conn);
 
                 // This widens the column before the UPDATE below, so the normalized codes fit, and
                 // it sets TR as the default for new rows.
-                renameCmd = new MySqlCommand(@"ALTER TABLE program
+                migrationCmd = new MySqlCommand(@"ALTER TABLE program
 MODIFY COLUMN Dil_Kodu VARCHAR(10) COLLATE utf8_bin NOT NULL DEFAULT 'TR';", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } finally { await renameCmd.DisposeAsync(); }
+                try { await migrationCmd.ExecuteNonQueryAsync(); } finally { await migrationCmd.DisposeAsync(); }
 
                 // Any value outside this list, including NULL, becomes TR. Valid codes are trimmed
                 // and stored in upper case, for example " en" becomes EN.
-                renameCmd = new MySqlCommand(@"UPDATE program
+                migrationCmd = new MySqlCommand(@"UPDATE program
 SET Dil_Kodu = CASE
         WHEN UPPER(TRIM(COALESCE(Dil_Kodu, 'TR'))) IN ('TR','EN','DE','RU','EL','ES','IT','FR','BG','AR','PT','RO','SK','ID','MS','TH')
             THEN UPPER(TRIM(COALESCE(Dil_Kodu, 'TR')))
         ELSE 'TR'
     END;", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } finally { await renameCmd.DisposeAsync(); }
+                try { await migrationCmd.ExecuteNonQueryAsync(); } finally { await migrationCmd.DisposeAsync(); }
 
                 // The name w_dil is cleared whether it currently exists as a view or as a table,
                 // so the CREATE below cannot fail because the name is already taken.
-                renameCmd = new MySqlCommand(@"DROP VIEW IF EXISTS `w_dil`;", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } finally { await renameCmd.DisposeAsync(); }
-                renameCmd = new MySqlCommand(@"DROP TABLE IF EXISTS `w_dil`;", conn);
-                try { await renameCmd.ExecuteNonQueryAsync(); } finally { await renameCmd.DisposeAsync(); }
+                migrationCmd = new MySqlCommand(@"DROP VIEW IF EXISTS `w_dil`;", conn);
+                try { await migrationCmd.ExecuteNonQueryAsync(); } finally { await migrationCmd.DisposeAsync(); }
+                migrationCmd = new MySqlCommand(@"DROP TABLE IF EXISTS `w_dil`;", conn);
+                try { await migrationCmd.ExecuteNonQueryAsync(); } finally { await migrationCmd.DisposeAsync(); }
                 var createViewCommand = new MySqlCommand(@"CREATE OR REPLACE ALGORITHM=UNDEFINED SQL SECURITY DEFINER VIEW `w_dil` AS
 SELECT Dil_Kodu AS Dil_Kod,
        Dil_Ad,
@@ -1634,17 +1634,17 @@ WHERE TABLE_SCHEMA = DATABASE()
         /// </summary>
         private static async Task EnsureColumnTypeAsync(MySqlConnection conn, string tableName, string columnName, string columnDefinition)
         {
-            await using var existsCommand = new MySqlCommand(@"SELECT DATA_TYPE, IFNULL(CHARACTER_MAXIMUM_LENGTH, 0)
+            await using var columnTypeCommand = new MySqlCommand(@"SELECT DATA_TYPE, IFNULL(CHARACTER_MAXIMUM_LENGTH, 0)
 FROM information_schema.COLUMNS
 WHERE TABLE_SCHEMA = DATABASE()
   AND TABLE_NAME = @tableName
   AND COLUMN_NAME = @columnName
 LIMIT 1;", conn);
 
-            existsCommand.Parameters.AddWithValue("@tableName", tableName);
-            existsCommand.Parameters.AddWithValue("@columnName", columnName);
+            columnTypeCommand.Parameters.AddWithValue("@tableName", tableName);
+            columnTypeCommand.Parameters.AddWithValue("@columnName", columnName);
 
-            await using (var reader = await existsCommand.ExecuteReaderAsync())
+            await using (var reader = await columnTypeCommand.ExecuteReaderAsync())
             {
                 if (await reader.ReadAsync())
                 {
@@ -1679,17 +1679,17 @@ LIMIT 1;", conn);
             string columnDefinition,
             string expectedColumnType)
         {
-            await using var existsCommand = new MySqlCommand(@"SELECT DATA_TYPE, COLUMN_TYPE
+            await using var columnTypeCommand = new MySqlCommand(@"SELECT DATA_TYPE, COLUMN_TYPE
 FROM information_schema.COLUMNS
 WHERE TABLE_SCHEMA = DATABASE()
   AND TABLE_NAME = @tableName
   AND COLUMN_NAME = @columnName
 LIMIT 1;", conn);
 
-            existsCommand.Parameters.AddWithValue("@tableName", tableName);
-            existsCommand.Parameters.AddWithValue("@columnName", columnName);
+            columnTypeCommand.Parameters.AddWithValue("@tableName", tableName);
+            columnTypeCommand.Parameters.AddWithValue("@columnName", columnName);
 
-            await using (var reader = await existsCommand.ExecuteReaderAsync())
+            await using (var reader = await columnTypeCommand.ExecuteReaderAsync())
             {
                 if (await reader.ReadAsync())
                 {
