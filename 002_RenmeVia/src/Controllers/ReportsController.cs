@@ -650,8 +650,7 @@ public class ReportsController : ControllerBase
         await using (var cmd = new MySqlCommand("SELECT Sira_No FROM z_rapor WHERE Z_Rapor_UUID = @uuid LIMIT 1;", conn))
         {
             cmd.Parameters.AddWithValue("@uuid", reportId);
-            var seq = await cmd.ExecuteScalarAsync(cancellationToken);
-            sequenceNo = SafeInt(seq);
+            sequenceNo = SafeInt(await cmd.ExecuteScalarAsync(cancellationToken));
         }
 
         var response = new ZReportCloseResponse
@@ -971,8 +970,7 @@ public class ReportsController : ControllerBase
     private static async Task<DateTime?> GetLastCutoffAsync(MySqlConnection conn, CancellationToken cancellationToken)
     {
         await using var cmd = new MySqlCommand("SELECT Donem_Bitis FROM z_rapor ORDER BY Sira_No DESC LIMIT 1;", conn);
-        var v = await cmd.ExecuteScalarAsync(cancellationToken);
-        return SafeDate(v);
+        return SafeDate(await cmd.ExecuteScalarAsync(cancellationToken));
     }
 
     /// <summary>
@@ -1172,8 +1170,7 @@ public class ReportsController : ControllerBase
                   GROUP BY p.Siparis_UUID
                 ) pm ON pm.Siparis_UUID = s.Siparis_UUID
                 WHERE COALESCE(s.Odendi, 0) = 0;", conn);
-            var ot = await cmd.ExecuteScalarAsync(cancellationToken);
-            summary.OpenTableTotal = SafeDecimal(ot);
+            summary.OpenTableTotal = SafeDecimal(await cmd.ExecuteScalarAsync(cancellationToken));
         }
         catch (MySqlException)
         {

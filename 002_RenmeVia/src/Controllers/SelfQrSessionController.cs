@@ -293,8 +293,7 @@ LIMIT 1";
         command.Parameters.AddWithValue("@Masa_No", session.TableNo);
         command.Parameters.AddWithValue("@Siparis_UUID", session.OrderId);
         command.Parameters.AddWithValue("@Cagri_Nedeni", (object?)waiterCallReason ?? DBNull.Value);
-        var now = DateTime.Now;
-        command.Parameters.AddWithValue("@Now", now);
+        command.Parameters.AddWithValue("@Now", DateTime.Now);
 
         await command.ExecuteNonQueryAsync(cancellationToken);
     }

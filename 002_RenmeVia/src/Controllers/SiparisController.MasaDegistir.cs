@@ -234,8 +234,7 @@ public partial class SiparisController : ControllerBase
             {
                 cmd.Parameters.AddWithValue("@srcId", sourceOrderId);
                 var val = await cmd.ExecuteScalarAsync(cancellationToken);
-                var remaining = Convert.ToInt32(val);
-                sourceEmpty = remaining == 0;
+                sourceEmpty = Convert.ToInt32(val) == 0;
             }
 
             // Kaynakta kart/havale (Pavo) odeme kaydi var mi?

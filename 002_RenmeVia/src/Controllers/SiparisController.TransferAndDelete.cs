@@ -348,7 +348,7 @@ VALUES(
                     return BadRequest(new ApiMessage("Tasinacak miktar kaynak kalemden buyuk olamaz."));
                 }
 
-                var targetRemainingQty = await GetOpenQtyForDetailAsync(conn, transaction, targetOrderId!, detail.Urun_UUID, detail.Menu_UUID, detail.Adet_Serbest, cancellationToken);
+                var targetRemainingQty = await GetOpenQtyForProductAsync(conn, transaction, targetOrderId!, detail.Urun_UUID, detail.Menu_UUID, detail.Adet_Serbest, cancellationToken);
                 var destinationDetailId = await FindReusableDetailAsync(
                     conn,
                     transaction,

@@ -116,7 +116,7 @@ FOR UPDATE;",
     }
 
     /// <summary>Open quantity of every line of the order for the same product, menu and Adet_Serbest.</summary>
-    private static async Task<decimal> GetOpenQtyForDetailAsync(
+    private static async Task<decimal> GetOpenQtyForProductAsync(
         MySqlConnection conn,
         MySqlTransaction transaction,
         string orderId,

@@ -371,7 +371,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
             // Odendi and Odeme_Zamani are always rewritten together. Odeme_Zamani is cleared
             // whenever the order is no longer fully settled.
             var isPaid = OrderPaymentState.IsOrderPaid(financials.OrderTotal, financials.SettledAmount);
-            var paidAt = isPaid ? financials.LastSettlementAt : (DateTime?)null;
+            var paidAt = isPaid ? financials.LastSettlementAt : null;
 
             // Siparisin tamami odemeye baglandiginda zamanli urunler dondurulur.
             if (financials.PlannedAmount + 0.01m >= financials.OrderTotal && financials.OrderTotal > 0)

@@ -31,8 +31,7 @@ public sealed class YemeksepetiController : ControllerBase
         // in the integration service.
         using var reader = new StreamReader(Request.Body, System.Text.Encoding.UTF8);
 
-        string payload;
-        payload = await reader.ReadToEndAsync();
+        var payload = await reader.ReadToEndAsync();
 
         try
         {

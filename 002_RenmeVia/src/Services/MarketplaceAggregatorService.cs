@@ -454,7 +454,7 @@ public sealed class MarketplaceAggregatorService
                     {
                         LineId = i.InstanceId,
                         ProductName = i.Title,
-                        Quantity = (decimal)i.Quantity,
+                        Quantity = i.Quantity,
                         UnitPrice = 0,
                         Total = 0,
                         Note = null,

@@ -318,12 +318,11 @@ WHERE Odeme_UUID = @Odeme_UUID;",
                 // fixed 2 s delay above, and later polls wait 2 s each. The total wait is roughly
                 // 2 s + fallback delay + 2 s × (SaleResultPollMaxAttempts − 1), plus query time.
                 await Task.Delay(attempt == 0 ? FallbackCompletionCheckDelayMilliseconds : 2000, cancellationToken);
-                PavoPaymentResult latest = await QuerySaleResultWithRetryAsync(
+                current = await QuerySaleResultWithRetryAsync(
                     pos,
                     orderNo,
                     sequenceCursor,
                     cancellationToken);
-                current = latest;
 
                 if (DoesSuccessfulPaymentCoverSale(current) ||
                     !(current.IsInFlightSale == true || IsPendingStatus(current.StatusId)))

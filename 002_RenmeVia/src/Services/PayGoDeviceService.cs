@@ -133,10 +133,9 @@ public sealed class PayGoDeviceService
         command.Parameters.AddWithValue("@discountPercentPrefix", $"{DiscountPercentNotePrefix}%");
         var scalar = await command.ExecuteScalarAsync(cancellationToken);
         // A null or DBNull result is read as zero, which the caller treats as fully paid.
-        decimal remaining = scalar is null or DBNull
+        return scalar is null or DBNull
             ? 0m
             : Convert.ToDecimal(scalar, CultureInfo.InvariantCulture);
-        return remaining;
     }
 
     private async Task<string> LoadIntegrationModeAsync(

@@ -266,11 +266,10 @@ public sealed class UberEatsApiClient
         timeoutSource.CancelAfter(TimeSpan.FromSeconds(Math.Max(5, options.RequestTimeoutSeconds)));
         // ResponseContentRead buffers the whole body under the timeout, so a slow body read also
         // counts against the limit.
-        var response = await _httpClient.SendAsync(
+        return await _httpClient.SendAsync(
             request,
             HttpCompletionOption.ResponseContentRead,
             timeoutSource.Token);
-        return response;
     }
 
     /// <summary>
