@@ -172,7 +172,7 @@ namespace RenmeVia.Controllers
             {
                 await cmd.ExecuteNonQueryAsync();
             }
-            catch (MySqlException ex) when (ex.Number == 1062)
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.DuplicateKeyEntry)
             {
                 return Conflict($"{masaNo} numarali masa zaten mevcut.");
             }
@@ -259,7 +259,7 @@ namespace RenmeVia.Controllers
             {
                 rows = await cmd.ExecuteNonQueryAsync();
             }
-            catch (MySqlException ex) when (ex.Number == 1062)
+            catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.DuplicateKeyEntry)
             {
                 return Conflict($"{masaNo} numarali masa zaten mevcut.");
             }

@@ -250,7 +250,7 @@ WHERE s.Siparis_UUID = @orderId
             closeCmd.Parameters.AddWithValue("@now", DateTime.Now);
             closeCmd.Parameters.AddWithValue("@orderId", orderId);
             closeCmd.Parameters.AddWithValue("@kurye", "z-kurye");
-            closeCmd.Parameters.AddWithValue("@tol", 0.01m);
+            closeCmd.Parameters.AddWithValue("@tol", OrderPaymentState.BalanceTolerance);
             await closeCmd.ExecuteNonQueryAsync(cancellationToken);
             _sync.TriggerPushSoon();
         }

@@ -159,7 +159,7 @@ WHERE ID = @id;", conn);
             Musteri_Butonu_Goster = body?.Musteri_Butonu_Goster ?? existing?.Musteri_Butonu_Goster ?? true,
             Masa_Tutar_Goster = body?.Masa_Tutar_Goster ?? existing?.Masa_Tutar_Goster ?? true,
             Masa_Bekleme_Uyari_Dakika = ProgramModel.NormalizeMasaBeklemeUyariDakika(
-                body?.Masa_Bekleme_Uyari_Dakika ?? existing?.Masa_Bekleme_Uyari_Dakika ?? 60),
+                body?.Masa_Bekleme_Uyari_Dakika ?? existing?.Masa_Bekleme_Uyari_Dakika ?? ProgramModel.DefaultMasaBeklemeUyariDakika),
             Masa_Bekleme_Uyari_Renk = ProgramModel.NormalizeMasaBeklemeUyariRenk(
                 body?.Masa_Bekleme_Uyari_Renk ?? existing?.Masa_Bekleme_Uyari_Renk),
             atTime = DateTime.Now

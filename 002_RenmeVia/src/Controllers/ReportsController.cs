@@ -1609,9 +1609,10 @@ public class ReportsController : ControllerBase
         public string Mode { get; set; } = "local";
         public bool UsesArchive { get; set; }
         /// <summary>
-        /// RetentionDays is never set in this controller, so the default of 7 is what is reported.
+        /// RetentionDays is never set in this controller, so the local window's length is what is
+        /// reported.
         /// </summary>
-        public int RetentionDays { get; set; } = 7;
+        public int RetentionDays { get; set; } = HistoricalDataRetentionPolicy.LocalWindowDays;
         public DateTime LocalWindowStart { get; set; }
         public string Message { get; set; } = string.Empty;
     }

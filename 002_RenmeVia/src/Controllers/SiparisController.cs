@@ -103,7 +103,7 @@ namespace RenmeVia.Controllers
                         item.Siparis_UUID,
                         CancellationToken.None);
 
-                    if (remainingAmount > 0.01m)
+                    if (remainingAmount > OrderPaymentState.BalanceTolerance)
                     {
                         await transaction.RollbackAsync();
                         return BadRequest(new
@@ -342,7 +342,7 @@ WHERE s.Siparis_UUID = @orderId;
                         transaction,
                         orderId,
                         cancellationToken);
-                    if (remainingAmount > 0.01m)
+                    if (remainingAmount > OrderPaymentState.BalanceTolerance)
                     {
                         await transaction.RollbackAsync(cancellationToken);
                         return BadRequest(new

@@ -344,7 +344,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
 
             // A tolerance of 0.01 allows rounding. Example: with 50.00 remaining, 50.01 is
             // accepted and 50.02 is rejected.
-            if (item.Tutar - remainingAmount > 0.01m)
+            if (item.Tutar - remainingAmount > OrderPaymentState.BalanceTolerance)
                 throw new InvalidOperationException($"Girilen tutar kalan bakiyeyi asiyor. Kalan: {remainingAmount.ToString("0.00", CultureInfo.InvariantCulture)}");
 
             // A default date (none supplied) is replaced by the server's local time.
@@ -374,7 +374,7 @@ ORDER BY sd.Sira, sd.Urun_Adi", conn);
             var paidAt = isPaid ? financials.LastSettlementAt : null;
 
             // Siparisin tamami odemeye baglandiginda zamanli urunler dondurulur.
-            if (financials.PlannedAmount + 0.01m >= financials.OrderTotal && financials.OrderTotal > 0)
+            if (financials.PlannedAmount + OrderPaymentState.BalanceTolerance >= financials.OrderTotal && financials.OrderTotal > 0)
             {
                 try { await TimedItemService.FreezeAsync(conn, orderId, null, null, cancellationToken); }
                 catch (MySqlException) { }

@@ -1651,7 +1651,7 @@ ON DUPLICATE KEY UPDATE
             // names and tender labels are truncated by byte count before they get here.
             if (data.Length > MaxDataLength)
             {
-                throw new InvalidOperationException($"Direct fiscal DATA alani 213 byte sinirini asti: {data.Length} byte.");
+                throw new InvalidOperationException($"Direct fiscal DATA alani {MaxDataLength} byte sinirini asti: {data.Length} byte.");
             }
 
             var body = new List<byte>(data.Length + 8)

@@ -193,7 +193,7 @@ public sealed partial class PavoDeviceService
                     break;
                 }
 
-                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                await Task.Delay(BusyRetryDelayMilliseconds, cancellationToken);
             }
             catch (InvalidOperationException ex) when (IsPavoSaleNotFoundError(ex.Message))
             {
@@ -314,7 +314,7 @@ public sealed partial class PavoDeviceService
                     break;
                 }
 
-                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                await Task.Delay(BusyRetryDelayMilliseconds, cancellationToken);
             }
             catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
@@ -535,7 +535,7 @@ public sealed partial class PavoDeviceService
                     break;
                 }
 
-                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                await Task.Delay(BusyRetryDelayMilliseconds, cancellationToken);
             }
             catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {

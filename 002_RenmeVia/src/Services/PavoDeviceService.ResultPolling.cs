@@ -308,7 +308,7 @@ WHERE Odeme_UUID = @Odeme_UUID;",
                 return saleResult;
             }
 
-            await Task.Delay(2000, cancellationToken);
+            await Task.Delay(PostCompletionSettleDelayMilliseconds, cancellationToken);
             string orderNo = string.IsNullOrWhiteSpace(saleResult.OrderNo) ? paymentId : saleResult.OrderNo.Trim();
             PavoPaymentResult current = saleResult;
 
@@ -317,7 +317,7 @@ WHERE Odeme_UUID = @Odeme_UUID;",
                 // The first poll waits FallbackCompletionCheckDelayMilliseconds on top of the
                 // fixed 2 s delay above, and later polls wait 2 s each. The total wait is roughly
                 // 2 s + fallback delay + 2 s × (SaleResultPollMaxAttempts − 1), plus query time.
-                await Task.Delay(attempt == 0 ? FallbackCompletionCheckDelayMilliseconds : 2000, cancellationToken);
+                await Task.Delay(attempt == 0 ? FallbackCompletionCheckDelayMilliseconds : SaleResultPollDelayMilliseconds, cancellationToken);
                 current = await QuerySaleResultWithRetryAsync(
                     pos,
                     orderNo,
@@ -525,7 +525,7 @@ WHERE Odeme_UUID = @Odeme_UUID;",
                 return cancellationResult;
             }
 
-            await Task.Delay(2000, cancellationToken);
+            await Task.Delay(PostCompletionSettleDelayMilliseconds, cancellationToken);
             // The OrderNo from the device is preferred and the persisted sale's OrderNo is the
             // fallback. Both are trimmed before being used as the query key.
             string orderNo = string.IsNullOrWhiteSpace(cancellationResult.OrderNo)
@@ -535,7 +535,7 @@ WHERE Odeme_UUID = @Odeme_UUID;",
 
             for (int attempt = 0; attempt < SaleResultPollMaxAttempts; attempt++)
             {
-                await Task.Delay(attempt == 0 ? FallbackCompletionCheckDelayMilliseconds : 2000, cancellationToken);
+                await Task.Delay(attempt == 0 ? FallbackCompletionCheckDelayMilliseconds : SaleResultPollDelayMilliseconds, cancellationToken);
 
                 try
                 {
