@@ -304,7 +304,7 @@ internal sealed class SetupForm : Form
         BackColor       = Color.White;
 
         if (_isInstalled)
-            BuildUninstallUi();
+            BuildManageUi();
         else
             BuildInstallUi();
     }
@@ -326,13 +326,13 @@ internal sealed class SetupForm : Form
             BackColor = Color.White,
             Padding = new Padding(0)
         };
-        var blankTab = new TabPage
+        var registerTab = new TabPage
         {
             BackColor = Color.White,
             Padding = new Padding(0)
         };
         tabs.TabPages.Add(setupTab);
-        tabs.TabPages.Add(blankTab);
+        tabs.TabPages.Add(registerTab);
 
         var lblInstallMode = new Label
         {
@@ -433,7 +433,7 @@ internal sealed class SetupForm : Form
             MaxLength = 5,
         };
 
-        var lblPass = new Label
+        var lblLocalApiHost = new Label
         {
             Location = new Point(18, 134),
             AutoSize = true,
@@ -450,19 +450,19 @@ internal sealed class SetupForm : Form
             Location = new Point(18, 162),
             AutoSize = true,
         };
-        var txtPass = new TextBox
+        var txtDbPass = new TextBox
         {
             Text = "123456sps",
             Location = new Point(185, 159),
             Width = 220,
             PasswordChar = '●',
         };
-        var chkShowPass = new CheckBox
+        var chkShowDbPass = new CheckBox
         {
             Location = new Point(420, 161),
             AutoSize = true,
         };
-        chkShowPass.CheckedChanged += (_, _) => txtPass.PasswordChar = chkShowPass.Checked ? '\0' : '●';
+        chkShowDbPass.CheckedChanged += (_, _) => txtDbPass.PasswordChar = chkShowDbPass.Checked ? '\0' : '●';
 
         var syncSep = new Panel
         {
@@ -683,8 +683,8 @@ internal sealed class SetupForm : Form
             SelectedInstallMode = mode;
             // The register tab is disabled in client-only mode, and the view moves away from it if
             // it is open, because registration only feeds the Full mode sync fields.
-            blankTab.Enabled = !isClientOnly;
-            if (isClientOnly && tabs.SelectedTab == blankTab)
+            registerTab.Enabled = !isClientOnly;
+            if (isClientOnly && tabs.SelectedTab == registerTab)
             {
                 tabs.SelectedTab = setupTab;
             }
@@ -694,8 +694,8 @@ internal sealed class SetupForm : Form
             lblWebPort.Visible = !isClientOnly;
             txtWebPort.Visible = !isClientOnly;
             lblDbPass.Visible = !isClientOnly;
-            txtPass.Visible = !isClientOnly;
-            chkShowPass.Visible = !isClientOnly;
+            txtDbPass.Visible = !isClientOnly;
+            chkShowDbPass.Visible = !isClientOnly;
             syncSep.Visible = !isClientOnly;
             lblSyncTitle.Visible = !isClientOnly;
             lblSyncHost.Visible = !isClientOnly;
@@ -709,7 +709,7 @@ internal sealed class SetupForm : Form
             lblApiPort.Text = isClientOnly
                 ? L("setup.install.field.server_api_port", "Ana Sunucu API Port:")
                 : L("setup.install.field.api_port", "API Port:");
-            lblPass.Text = isClientOnly ? L("setup.install.field.server_host", "Ana Sunucu IP/Host:") : L("setup.install.field.local_api_host", "Lokal API IP:");
+            lblLocalApiHost.Text = isClientOnly ? L("setup.install.field.server_host", "Ana Sunucu IP/Host:") : L("setup.install.field.local_api_host", "Lokal API IP:");
             lblModeNote.Text = isClientOnly
                 ? L("setup.install.mode_note.client_only", "Bu mod sadece Adisyon Client kurar. Servis, MariaDB ve SelfQR senkron ayarlari kurulmaz.")
                 : L("setup.install.mode_note.full", "Tam kurulumda bu bilgisayara servis, MariaDB ve istemci birlikte kurulur.");
@@ -744,14 +744,14 @@ internal sealed class SetupForm : Form
                 lblLanguage.Text = L("setup.common.language", "Dil:");
             }
             setupTab.Text = L("setup.install.tab.setup", "Kurulum Yap");
-            blankTab.Text = L("setup.install.tab.register", "Kayit Ol");
+            registerTab.Text = L("setup.install.tab.register", "Kayit Ol");
 
             lblInstallMode.Text = L("setup.install.field.install_mode", "Kurulum Tipi:");
             lblInstallDrive.Text = L("setup.install.field.install_drive", "Kurulum Diski:");
             lblPort.Text = L("setup.install.field.db_port", "MariaDB Port:");
             lblWebPort.Text = L("setup.install.field.web_port", "Web Port:");
             lblDbPass.Text = L("setup.install.field.db_password", "MariaDB Root Parolasi:");
-            chkShowPass.Text = L("setup.common.show", "Goster");
+            chkShowDbPass.Text = L("setup.common.show", "Goster");
             lblSyncTitle.Text = L("setup.install.section.selfqr", "Web Veri Senkron Ayarlari (SelfQR)");
             lblSyncHost.Text = L("setup.install.field.selfqr_host", "SelfQR Host:");
             lblSyncUser.Text = L("setup.install.field.selfqr_username", "Web Kullanici Adi:");
@@ -775,7 +775,7 @@ internal sealed class SetupForm : Form
             cmbInstallMode.Items.Add(L("setup.install.mode.client_only", "Sadece client kurulumu"));
             // Rebuilding the items raises SelectedIndexChanged. The mode is read before the
             // rebuild so the re-selection keeps the current mode rather than the default.
-            cmbInstallMode.SelectedIndex = mode == SetupInstallMode.ClientOnly ? 1 : 0;
+            cmbInstallMode.SelectedIndex = (int)mode;
 
             ApplyInstallMode(mode);
         }
@@ -784,10 +784,10 @@ internal sealed class SetupForm : Form
         // stored SelfQR host.
         string GetCurrentLocalizationHost()
         {
-            var loginHost = txtSyncHost.Text.Trim();
-            if (!string.IsNullOrWhiteSpace(loginHost))
+            var syncHost = txtSyncHost.Text.Trim();
+            if (!string.IsNullOrWhiteSpace(syncHost))
             {
-                return loginHost;
+                return syncHost;
             }
 
             var registerHost = txtRegisterHost.Text.Trim();
@@ -1364,7 +1364,7 @@ internal sealed class SetupForm : Form
                     return;
                 }
 
-                if (string.IsNullOrWhiteSpace(txtPass.Text))
+                if (string.IsNullOrWhiteSpace(txtDbPass.Text))
                 {
                     MessageBox.Show(L("setup.validation.db_admin_password_required", "Admin parolasi bos birakilamaz."), L("setup.common.error_title", "Hata"),
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1393,7 +1393,7 @@ internal sealed class SetupForm : Form
                 SelectedApiPort = apiPort;
                 SelectedWebPort = webPort;
                 SelectedDbPassword = string.Empty;
-                SelectedDbAdminPassword = txtPass.Text;
+                SelectedDbAdminPassword = txtDbPass.Text;
                 SelectedLocalApiHost = localApiHost;
                 SelectedSelfQrHost = syncHost;
                 SelectedSelfQrUsername = syncUsername;
@@ -1583,8 +1583,8 @@ internal sealed class SetupForm : Form
             lblInstallMode, cmbInstallMode, lblModeNote,
             lblPort, txtPort, lblInstallDrive, cmbInstallDrive,
             lblApiPort, txtApiPort, lblWebPort, txtWebPort,
-            lblPass, txtLocalApiHost,
-            lblDbPass, txtPass, chkShowPass,
+            lblLocalApiHost, txtLocalApiHost,
+            lblDbPass, txtDbPass, chkShowDbPass,
             syncSep, lblSyncTitle,
             lblSyncHost, txtSyncHost,
             lblSyncUser, txtSyncUser,
@@ -1606,7 +1606,7 @@ internal sealed class SetupForm : Form
         };
 
         setupTab.Controls.AddRange(setupControls);
-        blankTab.Controls.AddRange(registerControls);
+        registerTab.Controls.AddRange(registerControls);
         // Runs after the controls are added so that ApplyInstallMode sets visibility on controls
         // that are already parented.
         ApplyLocalizedInstallTexts();
@@ -1631,7 +1631,7 @@ internal sealed class SetupForm : Form
     // ------------------------------------------------------------------
     // Yönetim formu — mevcut kurulum var
     // ------------------------------------------------------------------
-    private void BuildUninstallUi()
+    private void BuildManageUi()
     {
         ClientSize = new Size(560, 228);
 
