@@ -198,7 +198,7 @@ public static partial class CloudPortal
         var acked = (body?["ack_ids"] as JsonArray ?? new JsonArray()).Select(id => (long?)id ?? 0).ToHashSet();
         UberEvents.RemoveAll(evt => acked.Contains((long?)evt["id"] ?? 0));
         var limit = Math.Max(1, (int?)body?["limit"] ?? 10);
-        return Ok(new JsonObject { ["events"] = new JsonArray(UberEvents.Take(limit).Select(evt => (JsonNode)evt.DeepClone()).ToArray()) });
+        return Ok(new JsonObject { ["events"] = new JsonArray(UberEvents.Take(limit).Select(evt => evt.DeepClone()).ToArray()) });
     }
 
     // The device's own key is adopted the first time; a device without one gets a new key.

@@ -35,9 +35,9 @@ public static class Getir
         app.MapPost("/auth/login", async (HttpContext ctx) =>
         {
             var body = await ReadAsync(ctx);
-            var app_ = S(body?["appSecretKey"]);
+            var appSecret = S(body?["appSecretKey"]);
             var restaurant = S(body?["restaurantSecretKey"]);
-            if (string.IsNullOrWhiteSpace(app_) || string.IsNullOrWhiteSpace(restaurant))
+            if (string.IsNullOrWhiteSpace(appSecret) || string.IsNullOrWhiteSpace(restaurant))
             {
                 return Results.Json(new { message = "appSecretKey ve restaurantSecretKey gerekli." }, statusCode: 401);
             }
@@ -52,7 +52,7 @@ public static class Getir
             if (!Authorized(ctx)) return Unauthorized();
             lock (Gate)
             {
-                var active = Orders.Values.Where(o => (int?)o["status"] is not (400 or 500)).Select(o => (JsonNode)o.DeepClone()).ToArray();
+                var active = Orders.Values.Where(o => (int?)o["status"] is not (400 or 500)).Select(o => o.DeepClone()).ToArray();
                 return Results.Text(new JsonArray(active).ToJsonString(), "application/json");
             }
         });

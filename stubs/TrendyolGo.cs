@@ -61,7 +61,7 @@ public static class TrendyolGo
                 var pageNo = Math.Max(0, page ?? 0);
                 return Json(new JsonObject
                 {
-                    ["content"] = new JsonArray(list.Skip(pageNo * pageSize).Take(pageSize).Select(p => (JsonNode)p.DeepClone()).ToArray()),
+                    ["content"] = new JsonArray(list.Skip(pageNo * pageSize).Take(pageSize).Select(p => p.DeepClone()).ToArray()),
                     ["page"] = pageNo,
                     ["size"] = pageSize,
                     ["totalElements"] = list.Count,
@@ -126,7 +126,7 @@ public static class TrendyolGo
                 var pageSize = Math.Max(1, size ?? 30);
                 return Json(new JsonObject
                 {
-                    ["content"] = new JsonArray(Claims.Skip(Math.Max(0, page ?? 0) * pageSize).Take(pageSize).Select(c => (JsonNode)c.DeepClone()).ToArray()),
+                    ["content"] = new JsonArray(Claims.Skip(Math.Max(0, page ?? 0) * pageSize).Take(pageSize).Select(c => c.DeepClone()).ToArray()),
                     ["totalElements"] = Claims.Count,
                 });
             }
@@ -154,7 +154,7 @@ public static class TrendyolGo
             lock (Gate)
             {
                 foreach (var storeId in Packages.Values.Select(p => S(p["storeId"])).Where(s => s is not null).Distinct()) Store(storeId!);
-                return Json(new JsonArray(Stores.Values.Select(s => (JsonNode)s.DeepClone()).ToArray()));
+                return Json(new JsonArray(Stores.Values.Select(s => s.DeepClone()).ToArray()));
             }
         });
 
@@ -226,7 +226,7 @@ public static class TrendyolGo
                 var pageSize = Math.Max(1, size ?? 30);
                 return Json(new JsonObject
                 {
-                    ["content"] = new JsonArray(Reviews.Skip(Math.Max(0, page ?? 0) * pageSize).Take(pageSize).Select(r => (JsonNode)r.DeepClone()).ToArray()),
+                    ["content"] = new JsonArray(Reviews.Skip(Math.Max(0, page ?? 0) * pageSize).Take(pageSize).Select(r => r.DeepClone()).ToArray()),
                     ["totalElements"] = Reviews.Count,
                 });
             }

@@ -83,7 +83,7 @@ public static class Yemeksepeti
 
         api.MapGet("/vendors/{vendorId}/orders", (string chainId, string vendorId) =>
         {
-            lock (Gate) return Json(new JsonObject { ["orders"] = new JsonArray(OfVendor(chainId, vendorId).Select(o => (JsonNode)o.DeepClone()).ToArray()) });
+            lock (Gate) return Json(new JsonObject { ["orders"] = new JsonArray(OfVendor(chainId, vendorId).Select(o => o.DeepClone()).ToArray()) });
         });
 
         api.MapGet("/vendors/{vendorId}/catalog", (string chainId, string vendorId) =>

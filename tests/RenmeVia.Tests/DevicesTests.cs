@@ -8,7 +8,8 @@ using RenmeVia.Models;
 namespace RenmeVia.Tests;
 
 /// <summary>
-/// Payment and fiscal devices (J16, J17, J19, J20) against the Pavo stand-in of stubs/ (STUB_PAVO_PORT).
+/// Payment and fiscal devices against the Pavo, Hugin S1 and Beko Token stand-ins of stubs/ and an Ingenico
+/// terminal of the test's own.
 /// </summary>
 [Collection("server")]
 public sealed class DevicesTests(ServerFixture server)

@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace RenmeVia.Tests;
 
 /// <summary>
-/// Marketplace jobs (J30-J34) against the Getir, Trendyol Go and Yemeksepeti stand-ins of stubs/.
+/// Marketplace orders and stores against the Getir, Trendyol Go, Yemeksepeti and Uber Eats stand-ins of stubs/.
 /// </summary>
 [Collection("server")]
 public sealed class MarketplaceTests(ServerFixture server)
@@ -149,7 +149,7 @@ public sealed class MarketplaceTests(ServerFixture server)
         Assert.Equal(new[] { "i1" }, cart.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetString()));
         Assert.Equal(HttpStatusCode.OK, await ActAsync(client, $"yemeksepeti/{id}/prepared"));
 
-        // Store management (J34) works on the vendor the webhook named.
+        // Store management works on the vendor the webhook named.
         var closed = await client.PostAsJsonAsync("api/marketplace/yemeksepeti/outlet-status", new { Status = "CLOSED", ClosedReason = "TOO_BUSY" });
         Assert.Equal(HttpStatusCode.OK, closed.StatusCode);
         var outlet = await client.GetFromJsonAsync<JsonElement>("api/marketplace/yemeksepeti/outlet-status");

@@ -70,7 +70,7 @@ public sealed class OrdersTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Equal(40m, unpaid.GetProperty("kalan_tutar").GetDecimal());
 
-        // J11: the whole bill closes once every line is closed and its payments cover it.
+        // The whole bill closes once every line is closed and its payments cover it.
         var payments = new[] { await PayAsync(order, 25m), await PayAsync(order, 15m) };
         var closed = await OkAsync(HttpMethod.Post, $"api/Siparis/{order}/detay-kapat", new { Detaylar = new[] { new { Siparis_Detay_UUID = cay, Miktar = 2 }, new { Siparis_Detay_UUID = tost, Miktar = 1 } }, Siparis_Odeme_UUIDleri = payments });
         Assert.True(closed.GetProperty("Siparis_Kapandi").GetBoolean());

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace SetupBootstrapper.Tests;
 
-/// <summary>The checks that guard each job.</summary>
+/// <summary>The form's input checks that stop an action before it runs.</summary>
 [Collection("machine")]
 public sealed class FormCheckTests
 {
@@ -105,13 +105,13 @@ public sealed class FormCheckTests
         Program.SaveState(new UpdateConfigModel { BackendInstallDir = backend, FrontendInstallDir = backend });
         try
         {
-            Assert.False(JobTests.Manage("Kaldir", mouse: false).Ran);
+            Assert.False(InstallerFlowTests.Manage("Kaldir", mouse: false).Ran);
             Assert.NotNull(Program.LoadState());
             Assert.False(Directory.Exists(backend));
 
             // A folder where appsettings.json goes, so writing it fails.
             Directory.CreateDirectory(Path.Combine(backend, "appsettings.json"));
-            var update = JobTests.Manage("Guncelle");
+            var update = InstallerFlowTests.Manage("Guncelle");
             Assert.False(update.Ran);
             Assert.Contains(SetupDiagnostics.LogPath, update.Messages.Last());
         }

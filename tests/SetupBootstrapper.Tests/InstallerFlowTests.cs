@@ -2,9 +2,10 @@ using System.Text.Json.Nodes;
 
 namespace SetupBootstrapper.Tests;
 
-/// <summary>Each job from the program's start: SetupForm, then Main's steps as Main joins them.</summary>
+/// <summary>Each installer action (register, install, update, uninstall, language) from the program's start: SetupForm,
+/// then Main's steps as Main joins them.</summary>
 [Collection("machine")]
-public sealed class JobTests
+public sealed class InstallerFlowTests
 {
     [Fact]
     public void Register_CopiesTheReturnedCredentialsIntoTheInstallTab()
