@@ -146,8 +146,7 @@ namespace RenmeVia.Controllers
             }
             catch
             {
-                // Rolls back and rethrows, so the caller receives the original exception, unlike
-                // Reopen, which answers with a 500 body.
+                // Rolls back and rethrows, so the caller receives the original exception.
                 await transaction.RollbackAsync();
                 throw;
             }

@@ -345,7 +345,7 @@ public partial class CatalogSyncService
                 // NumberStyles.Any with the invariant culture allows thousands separators, signs
                 // and currency symbols. For example "1,000" parses as 1000, while "1.5" fails and
                 // then falls to the bool check.
-                if (int.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var orNull)) return orNull;
+                if (int.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)) return parsed;
                 if (bool.TryParse(t, out var b)) return b ? 1 : 0;
             }
         }

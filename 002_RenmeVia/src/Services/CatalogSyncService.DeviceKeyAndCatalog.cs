@@ -434,14 +434,14 @@ ON DUPLICATE KEY UPDATE
 
             // The delete runs after the list is built and before the inserts, inside the
             // transaction, so a failure rolls back with the label update.
-            await using (var labelCommand = new MySqlCommand(
+            await using (var deleteTranslationsCommand = new MySqlCommand(
                 "DELETE FROM ui_label_translation WHERE Label_Key = @key",
                 connection,
                 transaction
             ))
             {
-                labelCommand.Parameters.AddWithValue("@key", key);
-                await labelCommand.ExecuteNonQueryAsync(cancellationToken);
+                deleteTranslationsCommand.Parameters.AddWithValue("@key", key);
+                await deleteTranslationsCommand.ExecuteNonQueryAsync(cancellationToken);
             }
 
             foreach (var translation in translations)

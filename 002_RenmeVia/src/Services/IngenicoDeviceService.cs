@@ -228,8 +228,8 @@ public sealed class IngenicoDeviceService
 
         // The reference field is always exactly 16 characters: longer input is cut and shorter
         // input is padded with spaces.
-        var refBytes = reference.Length >= 16 ? reference[..16] : reference.PadRight(16);
-        parts.Add(EncodeTlv(TagGmp3Reference, Encoding.ASCII.GetBytes(refBytes)));
+        var paddedReference = reference.Length >= 16 ? reference[..16] : reference.PadRight(16);
+        parts.Add(EncodeTlv(TagGmp3Reference, Encoding.ASCII.GetBytes(paddedReference)));
 
         var totalLen = parts.Sum(p => p.Length);
         var result = new byte[totalLen];

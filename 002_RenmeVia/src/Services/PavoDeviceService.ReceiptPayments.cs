@@ -128,7 +128,7 @@ WHERE Pavo_Satis_UUID = @saleGroupId;", connection, transaction))
                 // device-confirmed amount, with 0.009 tolerance for rounding; the rows are all or
                 // nothing. Example: rows 40.00 and 60.00 with 100.00 confirmed are all marked,
                 // with 99.00 confirmed none are, and the count stays 0.
-                await using (var saleCommand = new MySqlCommand(@"UPDATE siparis_odeme o
+                await using (var paymentCommand = new MySqlCommand(@"UPDATE siparis_odeme o
 SET o.Pavo_Satis_UUID = @saleGroupId,
     o.Odeme_Kontrol = 0,
     o.Fis_Yazildi = 1
@@ -151,12 +151,12 @@ WHERE o.Siparis_UUID = @orderId
         )
   ) <= @confirmedAmount + 0.009;", connection, transaction))
                 {
-                    saleCommand.Parameters.AddWithValue("@saleGroupId", persistedSale.SaleGroupId);
-                    saleCommand.Parameters.AddWithValue("@orderId", persistedSale.OrderId);
-                    saleCommand.Parameters.AddWithValue("@discountNoteMarker", DiscountNoteMarker);
-                    saleCommand.Parameters.AddWithValue("@discountPercentPrefix", DiscountPercentNotePrefix + "%");
-                    saleCommand.Parameters.AddWithValue("@confirmedAmount", confirmedAmount);
-                    confirmedCount = await saleCommand.ExecuteNonQueryAsync(cancellationToken);
+                    paymentCommand.Parameters.AddWithValue("@saleGroupId", persistedSale.SaleGroupId);
+                    paymentCommand.Parameters.AddWithValue("@orderId", persistedSale.OrderId);
+                    paymentCommand.Parameters.AddWithValue("@discountNoteMarker", DiscountNoteMarker);
+                    paymentCommand.Parameters.AddWithValue("@discountPercentPrefix", DiscountPercentNotePrefix + "%");
+                    paymentCommand.Parameters.AddWithValue("@confirmedAmount", confirmedAmount);
+                    confirmedCount = await paymentCommand.ExecuteNonQueryAsync(cancellationToken);
                 }
 
                 // The order's paid state is recomputed after the rows change so the Odendi read
@@ -164,13 +164,13 @@ WHERE o.Siparis_UUID = @orderId
                 await RefreshOrderPaymentStateAsync(
                     connection, transaction, persistedSale.OrderId, fisYazildi: true, cancellationToken);
 
-                await using (var saleCommand = new MySqlCommand(
+                await using (var orderPaidCommand = new MySqlCommand(
                     "SELECT COALESCE(Odendi, 0) FROM siparis WHERE Siparis_UUID = @id LIMIT 1;",
                     connection,
                     transaction))
                 {
-                    saleCommand.Parameters.AddWithValue("@id", persistedSale.OrderId);
-                    var paidValue = await saleCommand.ExecuteScalarAsync(cancellationToken);
+                    orderPaidCommand.Parameters.AddWithValue("@id", persistedSale.OrderId);
+                    var paidValue = await orderPaidCommand.ExecuteScalarAsync(cancellationToken);
                     // A missing order row reads as not closed.
                     orderClosed = paidValue is not null
                         && Convert.ToInt32(paidValue) == 1;
