@@ -12,7 +12,7 @@ public sealed class AuthFloorCatalogTests(ServerFixture server)
     {
         var name = "kasiyer" + Guid.NewGuid().ToString("N")[..6];
         var root = await server.ClientAsync();
-        (await root.PostAsJsonAsync("api/Kullanici", new { Kullanici_Adi = name, Kullanici_Rol = "kasa", Yeni_Parola = "parola1" })).EnsureSuccessStatusCode();
+        (await root.PostAsJsonAsync("api/Kullanici", new { Kullanici_Adi = name, Kullanici_Rol = "kasa", Yeni_Parola = "parola1", Permissions = new[] { new { ResourceKey = "users", CanRead = true } } })).EnsureSuccessStatusCode();
 
         var first = await server.ClientAsync(name, "parola1", session: "s1-" + name);
         Assert.Equal(HttpStatusCode.OK, (await first.GetAsync("api/Auth/session-probe")).StatusCode);
@@ -31,6 +31,9 @@ public sealed class AuthFloorCatalogTests(ServerFixture server)
 
         var online = await root.GetFromJsonAsync<JsonElement>("api/Auth/online-users");
         Assert.Contains(online.EnumerateArray(), s => s.GetProperty("Username").GetString() == name);
+        // Reading users lists the sessions; ending one takes the right to update users.
+        Assert.Equal(HttpStatusCode.OK, (await second.GetAsync("api/Auth/online-users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await second.PostAsync($"api/Auth/online-users/s2-{name}/disconnect", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await second.PostAsync("api/Auth/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await second.GetAsync("api/Auth/me")).StatusCode);
     }

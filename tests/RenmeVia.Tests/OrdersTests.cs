@@ -114,6 +114,15 @@ public sealed class OrdersTests(ServerFixture server)
         await OkAsync(HttpMethod.Post, "api/SiparisDetay/cancel", new { Siparis_UUID = newOrder, Siparis_Detay_UUID = movedLine, Miktar = 1 });
         Assert.Equal("10.00|10.00", await ColumnAsync("SELECT CONCAT(ROUND(k.Iptal_Tutar, 2), '|', ROUND(d.Tutar, 2)) FROM siparis_detay_kapanis k JOIN siparis_detay d ON d.Siparis_Detay_UUID = k.Siparis_Detay_UUID WHERE k.Siparis_Detay_UUID = @id", movedLine));
 
+        // A bill whose every line moves is deleted, its basket discount going along; the target, still
+        // open, gets no payment time.
+        var other = await OrderAsync(await TableAsync());
+        var su = await LineAsync(other, "su", 1, 5m);
+        await ServerFixture.ExecAsync("INSERT INTO siparis_detay_kapanis (Siparis_UUID, Siparis_Detay_UUID, Miktar, Kaynak_Tipi, Garson_UUID) VALUES (@o, UUID(), -2, 'INDIRIM_SEPETTEN_UYGULAMA', @w)", ("@o", other), ("@w", waiter));
+        await OkAsync(HttpMethod.Post, "api/Siparis/transfer", new { Siparis_UUID = other, Garson_UUID = waiter, Masa_UUID = target, Kalemler = new[] { new { Siparis_Detay_UUID = su, Miktar = 1 } } });
+        Assert.Equal("0|-2.000000", (await ServerFixture.ScalarAsync("SELECT CONCAT((SELECT COUNT(*) FROM siparis WHERE Siparis_UUID = @o), '|', Miktar) FROM siparis_detay_kapanis WHERE Siparis_UUID = @id AND Kaynak_Tipi = 'INDIRIM_SEPETTEN_UYGULAMA'", ("@o", other), ("@id", newOrder)))?.ToString());
+        Assert.Equal("1", await ColumnAsync("SELECT Odeme_Zamani IS NULL FROM siparis WHERE Siparis_UUID = @id", newOrder));
+
         // A bill that already took a payment receives nothing.
         await PayAsync(newOrder, 5m);
         Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(HttpMethod.Post, "api/Siparis/transfer", Move(tost, 1, target))).Status);

@@ -169,7 +169,8 @@ public class AuthController : ControllerBase
     [HttpPost("online-users/{sessionId}/disconnect")]
     public async Task<ActionResult<object>> DisconnectOnlineUser(string sessionId, CancellationToken cancellationToken)
     {
-        var canManage = await CanManageOperatorSessionsAsync(cancellationToken);
+        // Ending another operator's session takes the right to update users; reading them only lists.
+        var canManage = await _permissionService.HasPermissionAsync(User, PermissionCatalog.Users, PermissionAction.Update, cancellationToken);
         if (!canManage)
         {
             return Forbid();

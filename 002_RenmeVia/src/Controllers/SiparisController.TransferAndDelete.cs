@@ -577,13 +577,9 @@ WHERE Siparis_UUID = @orderId;",
             // HasOpenDetailsAsync counts Pavo sales only when Odeme_Kontrol is 0.
             await ConfirmAllOrderPaymentsAsync(conn, transaction, targetOrderId!, cancellationToken);
 
-            // A source bill with no lines left is deleted together with all its records. Otherwise
-            // its total and paid state are recalculated from what remains.
-            if (sourceRemainingCount <= 0)
-            {
-                await DeleteSourceOrderAsync();
-            }
-            else
+            // A source bill with lines left gets its total and paid state recalculated from what
+            // remains; one with no lines left is deleted below, once its discount rows have moved.
+            if (sourceRemainingCount > 0)
             {
                 await using var sumSourceCmd = new MySqlCommand(
                     "SELECT COALESCE(SUM(Tutar), 0) FROM siparis_detay WHERE Siparis_UUID = @id;",
@@ -627,6 +623,12 @@ WHERE Siparis_UUID = @sourceId
             targetDiscountUpdateCmd.Parameters.AddWithValue("@garsonId", sourceWaiterId);
             await targetDiscountUpdateCmd.ExecuteNonQueryAsync(cancellationToken);
 
+            // A source bill with no lines left is deleted together with all its records.
+            if (sourceRemainingCount <= 0)
+            {
+                await DeleteSourceOrderAsync();
+            }
+
         // For each detail, only the newest positive TRANSFER row on the target that is tagged with
         // the source id is selected. The MAX is taken over the UUID string, not over a time.
         // Kaynak_Tipi is then set to the source id, the same value it is matched on.
@@ -649,14 +651,14 @@ SET sdk.Kaynak_Tipi = @kaynakId;",
             sourceMarkerUpdateCmd.Parameters.AddWithValue("@hedefId", sourceOrderId);
             await sourceMarkerUpdateCmd.ExecuteNonQueryAsync(cancellationToken);
 
-            // The target is marked closed only if no line stays open. paidAt is passed in either
-            // case.
+            // The target is marked closed, with its payment time, only if no line stays open.
+            var targetClosed = !await HasOpenDetailsAsync(conn, transaction, targetOrderId!, cancellationToken);
             await UpdateOrderClosedStateAsync(
                 conn,
                 transaction,
                 targetOrderId!,
-                !await HasOpenDetailsAsync(conn, transaction, targetOrderId!, cancellationToken),
-                DateTime.Now,
+                targetClosed,
+                targetClosed ? DateTime.Now : null,
                 cancellationToken);
 
             await transaction.CommitAsync(cancellationToken);
